@@ -94,6 +94,7 @@ namespace App.Streaming
             int prev = order[0];
             int cur = order[1];
             result.Clear();
+            result.Add((byte)rowLength);
             for (int i = 0; i < rowLength; i++)
                 result.Add(mapped[prev * rowLength + i]);
             byte length;

@@ -209,7 +209,7 @@ namespace VALSANO.Reactor
 		/// <returns>Euler angles.</returns>
 		public ksVector3 ToEuler()
 		{
-			return ToEulerRadians() * ksMath.RadToDeg;
+			return ToEulerRadians() * ksMathConstants.FRADIANS_TO_DEGREES;
 		}
 		
 		/// <summary>
@@ -251,7 +251,7 @@ namespace VALSANO.Reactor
 		/// <param name="euler">Values representing euler angles.</param>
 		public static ksQuaternion FromEuler(ksVector3 euler)
 		{
-			return FromEulerRadians(euler * ksMath.DegToRad);
+			return FromEulerRadians(euler * ksMathConstants.FDEGREES_TO_RADIANS);
 		}
 
 		/// <summary>
@@ -291,7 +291,7 @@ namespace VALSANO.Reactor
 		public void ToAxisAngle(out ksVector3 axis, out float angle)
 		{
 			ToAxisAngleRadians(out axis, out angle);
-			angle *= ksMath.RadToDeg;
+			angle *= ksMathConstants.FRADIANS_TO_DEGREES;
 		}
 		
 		/// <summary>
@@ -336,11 +336,11 @@ namespace VALSANO.Reactor
 			angle = ((float)Math.Atan2(num, num2)) * 2.0f;
 			if (angle > Math.PI)
 			{
-				angle = angle - ksMath.DoublePI;
+				angle = angle - ksMathConstants.FTWO_PI;
 			}
 			else if (angle <= -Math.PI)
 			{
-				angle = angle + ksMath.DoublePI;
+				angle = angle + ksMathConstants.FTWO_PI;
 			}
 		}
 		
@@ -352,7 +352,7 @@ namespace VALSANO.Reactor
 		/// <param name="angle">Angle.</param>
 		public static ksQuaternion FromAxisAngle(ksVector3 axis, float angle)
 		{
-			angle *= ksMath.DegToRad;
+			angle *= ksMathConstants.FDEGREES_TO_RADIANS;
 			return FromAxisAngleRadians(axis, angle);
 		}
 		
@@ -598,7 +598,7 @@ namespace VALSANO.Reactor
 		/// <param name="b">B quaternion to find the difference of.</param>
 		public static float DeltaDegrees(ksQuaternion a, ksQuaternion b)
 		{
-			return DeltaRadians(a, b) * ksMath.RadToDeg;
+			return DeltaRadians(a, b) * ksMathConstants.FRADIANS_TO_DEGREES;
 		}
 		
 		/// <summary>
@@ -781,7 +781,7 @@ namespace VALSANO.Reactor
 		/// <param name="deltaAngle">Angle increment in radians.</param>
 		public static ksQuaternion RotateTowardsRadians(ksQuaternion start, ksQuaternion target, float deltaAngle)
 		{
-			return RotateTowards(start, target, deltaAngle * ksMath.RadToDeg);
+			return RotateTowards(start, target, deltaAngle * ksMathConstants.FRADIANS_TO_DEGREES);
 		}
 		
 		/// <summary>
@@ -792,7 +792,7 @@ namespace VALSANO.Reactor
 		/// <param name="end">End quaternion.</param>
 		public static ksVector3 AngularDisplacement(ksQuaternion start, ksQuaternion end)
 		{
-			return AngularDisplacementRadians(start, end) * ksMath.RadToDeg;
+			return AngularDisplacementRadians(start, end) * ksMathConstants.FRADIANS_TO_DEGREES;
 		}
 		
 		/// <summary>
@@ -858,7 +858,7 @@ namespace VALSANO.Reactor
 		/// <param name="angularDisplacement">Angular displacement.</param>
 		public static ksQuaternion AddAngularDisplacement(ksQuaternion quaternion, ksVector3 angularDisplacement)
 		{
-			return AddAngularDisplacementRadians(quaternion, angularDisplacement * ksMath.DegToRad);
+			return AddAngularDisplacementRadians(quaternion, angularDisplacement * ksMathConstants.FDEGREES_TO_RADIANS);
 		}
 		
 		/// <summary>

@@ -62,7 +62,7 @@ namespace VALSANO.Reactor
 		/// <returns>A vector representing the random unit vector.</returns>
 		public ksVector2 NextUnitVector2()
 		{
-			return ksVector2.FromRadians(NextFloat() * ksMath.DoublePI, 1f);
+			return ksVector2.FromRadians(NextFloat() * ksMathConstants.FTWO_PI, 1f);
 		}
 		
 		/// <summary>
@@ -119,7 +119,7 @@ namespace VALSANO.Reactor
 		/// <returns>A vector representing the random unit vector.</returns>
 		public ksVector3 NextUnitVector3()
 		{
-			float theta = NextFloat() * ksMath.DoublePI;
+			float theta = NextFloat() * ksMathConstants.FTWO_PI;
 			// Drawing z uniformly in [-1, 1] with a uniform angle gives a uniform direction on the
 			// sphere.
 			float z = NextFloat(-1f, 1f);
@@ -186,7 +186,7 @@ namespace VALSANO.Reactor
 			ksQuaternion x = ksQuaternion.FromDirection(axis);
 			// The result combines a rotation that faces along the random axis with a random spin
 			// about that same axis; the spin is applied last.
-			return ksQuaternion.FromAxisAngleRadians(axis, NextFloat() * ksMath.DoublePI) * x;
+			return ksQuaternion.FromAxisAngleRadians(axis, NextFloat() * ksMathConstants.FTWO_PI) * x;
 		}
 		
 		/// <summary>

@@ -46,7 +46,7 @@ namespace VALSANO.Reactor.Client
             // Angle is in degrees and length is weighted by 30, so a length gap of 1 counts as 30
             // degrees.
             var delta = lhs - rhs;
-            delta.X *= ksMath.RAD2DEG;
+            delta.X *= ksMathConstants.FRADIANS_TO_DEGREES;
             delta.Y *= DELTA_MAGNITUDE_WEIGHT;
             return delta.Magnitude();
         }

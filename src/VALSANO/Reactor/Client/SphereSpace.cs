@@ -82,7 +82,7 @@ namespace VALSANO.Reactor.Client
 
         public float CompareDeltas(Delta lhs, Delta rhs)
         {
-            var degrees = ((lhs.Angular - rhs.Angular).Magnitude() * ksMath.RAD2DEG);
+            var degrees = ((lhs.Angular - rhs.Angular).Magnitude() * ksMathConstants.FRADIANS_TO_DEGREES);
             // Length gaps are weighted by 30 to match degrees, as in CircleSpace.
             var magnitude = (lhs.Magnitude - rhs.Magnitude) * DELTA_MAGNITUDE_WEIGHT;
 
