@@ -106,7 +106,7 @@ namespace VALSANO.Reactor.Client
 
             public void SetValue(ksMultiType value)
             {
-                m_clientValue = value.GetValue<Vector>();
+                m_clientValue = (Vector)value.GetValue(typeof(Vector));
             }
 
             public void StoreValue()
@@ -154,7 +154,7 @@ namespace VALSANO.Reactor.Client
                     // While correcting, the client value follows the target's own motion this
                     // frame and then closes part of the remaining gap, so moving objects don't lag
                     // further behind.
-                    Vector delta = m_space.Subtract(m_target, m_last);
+                    Delta delta = m_space.Subtract(m_target, m_last);
                     m_clientValue = m_space.Add(m_clientValue, delta);
                     ApplyCorrection(deltaTime);
                 }
@@ -166,7 +166,7 @@ namespace VALSANO.Reactor.Client
 
             public void Initialize(ksMultiType serverValue)
             {
-                Initialize(serverValue.GetValue<Vector>());
+                Initialize((Vector)serverValue.GetValue(typeof(Vector)));
             }
 
             public void Initialize(Vector serverValue)
@@ -192,7 +192,7 @@ namespace VALSANO.Reactor.Client
 
             public void Teleport(ksMultiType value)
             {
-                Teleport(value.GetValue<Vector>());
+                Teleport((Vector)value.GetValue(typeof(Vector)));
             }
 
             public void Teleport(Vector value)
@@ -203,7 +203,7 @@ namespace VALSANO.Reactor.Client
 
             public void CalculateVelocity(ksMultiType nextValue, float deltaTime)
             {
-                CalculateVelocity(nextValue.GetValue<Vector>(), deltaTime);
+                CalculateVelocity((Vector)nextValue.GetValue(typeof(Vector)), deltaTime);
             }
 
             public void CalculateVelocity(Vector nextValue, float deltaTime)

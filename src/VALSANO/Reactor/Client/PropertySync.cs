@@ -215,8 +215,8 @@ namespace VALSANO.Reactor.Client {
 			
 			m_properties[propertyId] = value;
 			
-			ksDelegates.PropertyChangeHandler[] handlers = m_propertyChangeEventMap.GetHandlers(propertyId);
-			for(int i = 0; i < handlers.Length; ++i) {
+			ksLinkedList<ksDelegates.PropertyChangeHandler> handlers = m_propertyChangeEventMap.GetHandlers(propertyId);
+			for(int i = 0; i < handlers.Count; ++i) {
 				handlers[i](oldValue, value);
 			}
 		}

@@ -17,9 +17,9 @@ namespace VALSANO.Reactor.Client {
 				ksLog.Error(LOG_CHANNEL, error);
 			} else {
 				string value = null;
-				if (response.GetField("msg", out value)) {
+				if (response.GetField("msg", ref value)) {
 					ksLog.Info(value);
-				} else if (response.GetField("err", out value)) {
+				} else if (response.GetField("err", ref value)) {
 					ksLog.Error(LOG_CHANNEL, value);
 				}
 			}
@@ -67,7 +67,7 @@ namespace VALSANO.Reactor.Client {
 					serverList = new List<ksRoomInfo>();
 					if (response.IsArray) {
 						foreach(ksJSON serverInfo in response.Array) {
-							serverList.Add(ksRoomInfo.FromJSON(serverInfo));
+							serverList.Add(ParseServerInfo(serverInfo));
 						}
 					}
 				}
@@ -97,13 +97,13 @@ namespace VALSANO.Reactor.Client {
 
 				if (response == null || (!response.HasField("msg") && !response.HasField("err"))) {
 					ksLog.Error("Invalid response.");
-				} else if (response.GetField("err", out error)) {
+				} else if (response.GetField("err", ref error)) {
 					ksLog.Error(error);
 				} else {
 					ksJSON serverInfoList = response["msg"];
 					if (serverInfoList.IsArray) {
 						foreach(ksJSON serverInfo in serverInfoList.Array) {
-							serverList.Add(ksRoomInfo.FromJSON(serverInfo));
+							serverList.Add(ParseServerInfo(serverInfo));
 						}
 					}
 				}

@@ -50,7 +50,7 @@ namespace VALSANO.Reactor.Client {
 		public ksPropertyMap Properties { get { return m_propertySync.Properties; } }
 		public sealed override bool IsConnecting { get { return m_connecting; } }
 		public sealed override bool IsConnected { get { return m_authenticated && m_connection != null && m_connection.IsConnected(); } }
-		public sealed override bool IsDisconnecting { get { return IsConnected && m_packetIO != null && !m_packetIO.Enabled(); } }
+		public sealed override bool IsDisconnecting { get { return IsConnected && m_packetIO != null && !m_packetIO.Enabled; } }
 		public sealed override bool SuppressCannotCallRPCWarning { get { return m_suppressCannotCallRPCWarning; } set { m_suppressCannotCallRPCWarning = value; } }
 
 		Player m_localPlayer;
@@ -392,9 +392,6 @@ namespace VALSANO.Reactor.Client {
 				m_connection = m_connectionFactories[protocol]();
 			} else {
 				switch( protocol ) {
-					case Protocol.RUDP:
-						m_connection = new RudpConnection();
-						break;
 					case Protocol.WEBSOCKETS:
 						ksLog.Warning( "Websocket connections are not supported in this build. Aborting connection attempt." );
 						break;
@@ -447,7 +444,7 @@ namespace VALSANO.Reactor.Client {
 			if ( !m_updating || immediate ) {
 				DisposeConnection( immediate );
 			} else if ( m_packetIO != null ) {
-				m_packetIO.Enabled( false );
+				m_packetIO.Enabled = false;
 			}
 		}
 
@@ -877,8 +874,8 @@ namespace VALSANO.Reactor.Client {
 				case ConnectStatus.ABORTED:
 					ksLog.Debug( this, "Connection attempt aborted. " + DescriptiveName );
 					break;
-				case ConnectStatus.AUTH_ERR_INCORRECT:
-				case ConnectStatus.AUTH_ERR_UNKNOWN:
+				case ConnectStatus.AUTH_ERR_USER_DEFINED:
+				case ConnectStatus.AUTH_ERR_INVALID_PROTOCOL:
 					ksLog.Debug( this, "Authentication with the remote host failed. " + DescriptiveName );
 					break;
 				case ConnectStatus.AUTH_ERR_CONNECTION_LIMIT:

@@ -210,7 +210,7 @@ namespace VALSANO.Reactor.Client
 		/// the next Update.
 		/// </summary>
 		private void OnJoinRoom(ksBaseRoom room, ksBaseRoom.ConnectStatus status) {
-			if (status == ksBaseRoom.ConnectStatus.SUCCESS) {
+			if (status == ksBaseRoom.ConnectStatus.CONNECTED) {
 				m_inputMarshaller.AddRegistrar(room.InputRegistrar);
 			}
 		}

@@ -1,0 +1,25 @@
+// Starts the stand-in room server: ReactorServer.exe PORT [--model FILE] [--limit N]
+using System;
+using System.Threading;
+
+namespace ReactorServer
+{
+	public static class Program
+	{
+		public static void Main(string[] args)
+		{
+			int port = args.Length > 0 ? int.Parse(args[0]) : 8000;
+			string model = null;
+			int limit = 0;
+			for (int i = 1; i + 1 < args.Length; i += 2)
+			{
+				if (args[i] == "--model") { model = args[i + 1]; }
+				else if (args[i] == "--limit") { limit = int.Parse(args[i + 1]); }
+			}
+			RoomServer server = new RoomServer(port, model, limit);
+			server.Start();
+			Console.WriteLine("Room server listening on port " + server.Port);
+			Thread.Sleep(Timeout.Infinite);
+		}
+	}
+}
