@@ -14,10 +14,19 @@ public static class Program
 		ksRoom room = new ksRoom(new ksRoomInfo(host, port));
 		bool connected = false;
 		room.OnDisconnect += status => Console.WriteLine("Disconnected: " + status);
+		room.OnPlayerJoin += player => Console.WriteLine("Player " + player.Id + " joined: " + player.Properties[0]);
+		room.OnPlayerLeave += player => Console.WriteLine("Player " + player.Id + " left");
+		room.OnSpawnEntity += entity => Console.WriteLine("Entity " + entity.Id + " of type " + entity.Type + " spawned at " + entity.Position);
+		room.OnPropertyChange[0] += (oldValue, newValue) => Console.WriteLine("Players in the room: " + oldValue + " -> " + newValue);
+		room.RegisterRPC(1, arguments => Console.WriteLine("RPC 1 came back with " + arguments[0]));
 		ksReactor.Service.JoinRoom(room, ksBaseRoom.Protocol.TCP, (status, customStatus) => {
 			Console.WriteLine("Connect status: " + status + " (" + customStatus + ")");
 			connected = status == ksBaseRoom.ConnectStatus.CONNECTED;
-		});
+			if (connected)
+			{
+				room.CallRPC(1, "hello");
+			}
+		}, "example");
 
 		for (int i = 0; i < 180; i++)
 		{

@@ -1,6 +1,7 @@
 // Stand-in for the game's room server. The real server is not rebuilt: this speaks the server side
 // of the client's protocol on a loopback port (upgrade, model check, authentication, a frame 60
-// times a second, pongs) with no game of its own.
+// times a second, pongs) and keeps a plain room: a player with a name property and an avatar per
+// client, two entities moving along a path, a player count property, and every RPC called back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,8 +27,46 @@ namespace ReactorServer
 			public Socket Socket;
 			public bool Authenticated;
 			public uint PlayerId;
+			public string Name = "";
 			public List<long> RPCPings = new List<long>();
+			public List<Action<ksBitOStream>> Sections = new List<Action<ksBitOStream>>();
+			public HashSet<uint> KnownPlayers = new HashSet<uint>();
+			public HashSet<uint> KnownEntities = new HashSet<uint>();
+			public Dictionary<uint, ksMultiType> KnownRoomProperties = new Dictionary<uint, ksMultiType>();
 		}
+
+		/// <summary>
+		/// An entity as the server holds it; Axes and Changed say what moved this frame.
+		/// </summary>
+		private class Entity
+		{
+			public uint Id;
+			public uint Type;
+			public uint ControllerType;
+			public ksVector3 Position;
+			public ksVector3 Velocity;
+			public bool Extrapolate;
+			public bool Teleported;
+			public bool Changed;
+			public uint Axes;
+			public Dictionary<uint, ksMultiType> Properties = new Dictionary<uint, ksMultiType>();
+		}
+
+		public const uint PLAYER_COUNT_PROPERTY = 0;
+		public const uint STEP_PROPERTY = 1;
+		public const uint NAME_PROPERTY = 0;
+		public const uint AVATAR_TYPE = 1;
+		public const uint AXIS_ENTITY = 1;
+		public const uint EXTRAPOLATED_ENTITY = 2;
+		public const uint AVATAR_ID_BASE = 100;
+		public const float PATH_LENGTH = 10f;
+		private const float AXIS_SPEED = 3f;
+		private const float EXTRAPOLATED_SPEED = 2f;
+		private const int EXTRAPOLATED_SYNC_FRAMES = 4;
+		private const float DELTA_TIME = 1f / 60f;
+
+		private Dictionary<uint, Entity> m_entities = new Dictionary<uint, Entity>();
+		private Dictionary<uint, ksMultiType> m_roomProperties = new Dictionary<uint, ksMultiType>();
 
 		private const long FRAME_MICROSECONDS = 1000000 / 60;
 		private static readonly ProtocolVersion VERSION = PacketEncoder.GetProtocolVersion();
@@ -58,6 +97,10 @@ namespace ReactorServer
 
 		public void Start()
 		{
+			m_entities[AXIS_ENTITY] = new Entity { Id = AXIS_ENTITY, Type = 2, Velocity = new ksVector3(AXIS_SPEED, 0f, 0f), Position = new ksVector3(0f, 1f, 2f) };
+			m_entities[EXTRAPOLATED_ENTITY] = new Entity { Id = EXTRAPOLATED_ENTITY, Type = 3, Velocity = new ksVector3(0f, 0f, EXTRAPOLATED_SPEED), Extrapolate = true };
+			m_roomProperties[PLAYER_COUNT_PROPERTY] = 0;
+			m_roomProperties[STEP_PROPERTY] = 0f;
 			m_running = true;
 			m_listener.Start();
 			StartThread(AcceptLoop);
@@ -130,6 +173,11 @@ namespace ReactorServer
 			lock (m_clients)
 			{
 				m_clients.Remove(client);
+				if (client.Authenticated)
+				{
+					m_entities.Remove(AVATAR_ID_BASE + client.PlayerId);
+					m_roomProperties[PLAYER_COUNT_PROPERTY] = m_clients.Count(c => c.Authenticated);
+				}
 			}
 			client.Socket.Close();
 		}
@@ -160,6 +208,9 @@ namespace ReactorServer
 					long ticks = stream.ReadEncodedLong();
 					Send(client, StreamId.PONG, s => s.WriteEncodedValue(ticks));
 					return true;
+				case StreamId.RPC:
+					CallBack(stream);
+					return true;
 				case StreamId.RPC_PING:
 					lock (client.RPCPings)
 					{
@@ -179,7 +230,7 @@ namespace ReactorServer
 				ProtocolVersion version = new ProtocolVersion(stream.ReadEncodedUInt(), (ushort)stream.ReadEncodedUInt(), (ushort)stream.ReadEncodedUInt());
 				sameLine |= version.IsSameLine(VERSION);
 			}
-			PacketDecoder.ReadArguments(stream);
+			ksMultiType[] authArgs = PacketDecoder.ReadArguments(stream);
 
 			ksBaseRoom.ConnectStatus status = ksBaseRoom.ConnectStatus.CONNECTED;
 			uint customStatus = 0;
@@ -198,6 +249,10 @@ namespace ReactorServer
 				{
 					client.Authenticated = true;
 					client.PlayerId = m_nextPlayerId++;
+					client.Name = authArgs.Length > 0 ? authArgs[0].String : "";
+					uint avatarId = AVATAR_ID_BASE + client.PlayerId;
+					m_entities[avatarId] = new Entity { Id = avatarId, Type = AVATAR_TYPE, Position = new ksVector3(client.PlayerId, 0f, 0f) };
+					m_roomProperties[PLAYER_COUNT_PROPERTY] = m_clients.Count(c => c.Authenticated);
 				}
 			}
 			Send(client, StreamId.AUTH_REPLY, s => {
@@ -229,30 +284,206 @@ namespace ReactorServer
 				Thread.Sleep(16);
 				ulong frame = ++m_frame;
 				ulong uptime = (ulong)((DateTime.UtcNow - start).Ticks / 10);
-				Client[] clients;
 				lock (m_clients)
 				{
-					clients = m_clients.Where(c => c.Authenticated).ToArray();
-				}
-				foreach (Client client in clients)
-				{
-					long[] pongs;
-					lock (client.RPCPings)
+					Step(frame);
+					foreach (Client client in m_clients.Where(c => c.Authenticated))
 					{
-						pongs = client.RPCPings.ToArray();
-						client.RPCPings.Clear();
+						List<Action<ksBitOStream>> sections = Sections(client);
+						Send(client, StreamId.FRAME, s => {
+							s.WriteEncodedValue(uptime);
+							s.WriteEncodedValue(frame * (ulong)FRAME_MICROSECONDS);
+							s.WriteEncodedValue(frame);
+							foreach (Action<ksBitOStream> section in sections)
+							{
+								section(s);
+							}
+							s.WriteBits((uint)FrameSection.END, 8);
+						});
 					}
-					Send(client, StreamId.FRAME, s => {
-						s.WriteEncodedValue(uptime);
-						s.WriteEncodedValue(frame * (ulong)FRAME_MICROSECONDS);
-						s.WriteEncodedValue(frame);
-						foreach (long ticks in pongs)
-						{
-							s.WriteBits((uint)FrameSection.RPC_PONG, 8);
-							s.WriteEncodedValue(ticks);
-						}
-						s.WriteBits((uint)FrameSection.END, 8);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Moves the path entities: one along X, sending only that axis, and one along Z, sending
+		/// its position every few frames for the client to extrapolate between. Each jumps back to
+		/// the start of its path at the end. The step property counts half seconds.
+		/// </summary>
+		private void Step(ulong frame)
+		{
+			foreach (Entity entity in m_entities.Values)
+			{
+				entity.Changed = false;
+				entity.Teleported = false;
+				entity.Axes = 0;
+			}
+			Move(m_entities[AXIS_ENTITY], 0, true);
+			Move(m_entities[EXTRAPOLATED_ENTITY], 2, frame % EXTRAPOLATED_SYNC_FRAMES == 0);
+			m_roomProperties[STEP_PROPERTY] = (float)(frame / 30);
+		}
+
+		private static void Move(Entity entity, int axis, bool send)
+		{
+			ksVector3 position = entity.Position + entity.Velocity * DELTA_TIME;
+			entity.Teleported = position[axis] > PATH_LENGTH;
+			if (entity.Teleported)
+			{
+				position[axis] = 0f;
+			}
+			entity.Position = position;
+			entity.Changed = true;
+			entity.Axes = entity.Teleported ? 7u : send ? 1u << axis : 0u;
+		}
+
+		/// <summary>
+		/// What a client has not seen yet: changed room properties, players who joined or left, new,
+		/// changed and removed entities, then the queued RPCs and pongs.
+		/// </summary>
+		private List<Action<ksBitOStream>> Sections(Client client)
+		{
+			List<Action<ksBitOStream>> sections = new List<Action<ksBitOStream>>();
+			foreach (KeyValuePair<uint, ksMultiType> property in m_roomProperties)
+			{
+				ksMultiType known;
+				if (!client.KnownRoomProperties.TryGetValue(property.Key, out known) || !known.Equals(property.Value))
+				{
+					client.KnownRoomProperties[property.Key] = property.Value;
+					sections.Add(s => {
+						s.WriteBits((uint)FrameSection.ROOM_PROPERTY, 8);
+						s.WriteEncodedValue(property.Key);
+						s.WriteMultiType(property.Value);
 					});
+				}
+			}
+			HashSet<uint> players = new HashSet<uint>(m_clients.Where(c => c.Authenticated).Select(c => c.PlayerId));
+			foreach (Client other in m_clients.Where(c => c.Authenticated && !client.KnownPlayers.Contains(c.PlayerId)))
+			{
+				client.KnownPlayers.Add(other.PlayerId);
+				sections.Add(s => {
+					s.WriteBits((uint)FrameSection.PLAYER, 8);
+					s.WriteEncodedValue(other.PlayerId);
+					s.WriteEncodedValue(1u);
+					s.WriteEncodedValue(NAME_PROPERTY);
+					s.WriteMultiType(other.Name);
+				});
+			}
+			foreach (uint left in client.KnownPlayers.Where(id => !players.Contains(id)).ToArray())
+			{
+				client.KnownPlayers.Remove(left);
+				sections.Add(s => {
+					s.WriteBits((uint)FrameSection.PLAYER_LEAVE, 8);
+					s.WriteEncodedValue(left);
+				});
+			}
+			foreach (Entity entity in m_entities.Values)
+			{
+				bool known = client.KnownEntities.Contains(entity.Id);
+				if (!known || entity.Changed)
+				{
+					client.KnownEntities.Add(entity.Id);
+					uint axes = known ? entity.Axes : 7u;
+					ksVector3 position = entity.Position;
+					EntityFlags flags = (entity.Teleported ? EntityFlags.TELEPORTED : EntityFlags.NONE) | (entity.Extrapolate ? EntityFlags.EXTRAPOLATE : EntityFlags.NONE);
+					KeyValuePair<uint, ksMultiType>[] properties = known ? new KeyValuePair<uint, ksMultiType>[0] : entity.Properties.ToArray();
+					sections.Add(s => WriteEntity(s, entity, flags, axes, position, properties));
+				}
+			}
+			foreach (uint removed in client.KnownEntities.Where(id => !m_entities.ContainsKey(id)).ToArray())
+			{
+				client.KnownEntities.Remove(removed);
+				sections.Add(s => {
+					s.WriteBits((uint)FrameSection.ENTITY_DESTROY, 8);
+					s.WriteEncodedValue(removed);
+				});
+			}
+			lock (client.Sections)
+			{
+				sections.AddRange(client.Sections);
+				client.Sections.Clear();
+			}
+			lock (client.RPCPings)
+			{
+				foreach (long ticks in client.RPCPings)
+				{
+					sections.Add(s => {
+						s.WriteBits((uint)FrameSection.RPC_PONG, 8);
+						s.WriteEncodedValue(ticks);
+					});
+				}
+				client.RPCPings.Clear();
+			}
+			return sections;
+		}
+
+		private static void WriteEntity(ksBitOStream s, Entity entity, EntityFlags flags, uint axes, ksVector3 position, KeyValuePair<uint, ksMultiType>[] properties)
+		{
+			s.WriteBits((uint)FrameSection.ENTITY, 8);
+			s.WriteEncodedValue(entity.Id);
+			s.WriteEncodedValue(entity.Type);
+			s.WriteEncodedValue(entity.ControllerType);
+			s.WriteBits((uint)flags, 8);
+			s.WriteBits(axes, 3);
+			for (int axis = 0; axis < 3; axis++)
+			{
+				if ((axes & (1u << axis)) != 0)
+				{
+					PacketEncoder.WriteFloat(s, position[axis]);
+				}
+			}
+			foreach (ksVector3 vector in new ksVector3[] { entity.Velocity, ksVector3.Zero })
+			{
+				for (int axis = 0; axis < 3; axis++)
+				{
+					PacketEncoder.WriteFloat(s, vector[axis]);
+				}
+			}
+			s.WriteEncodedValue((uint)properties.Length);
+			foreach (KeyValuePair<uint, ksMultiType> property in properties)
+			{
+				s.WriteEncodedValue(property.Key);
+				s.WriteMultiType(property.Value);
+			}
+		}
+
+		/// <summary>
+		/// Calls the RPC back, with the same id and arguments, on the room or entities it was called
+		/// on, for every client.
+		/// </summary>
+		private void CallBack(ksBitIStream stream)
+		{
+			RPCTarget target = (RPCTarget)stream.ReadBits(8);
+			uint[] entityIds = new uint[target == RPCTarget.ENTITIES ? stream.ReadEncodedUInt() : target == RPCTarget.ENTITY ? 1u : 0u];
+			for (int i = 0; i < entityIds.Length; i++)
+			{
+				entityIds[i] = stream.ReadEncodedUInt();
+			}
+			uint rpcId = stream.ReadEncodedUInt();
+			ksMultiType[] arguments = PacketDecoder.ReadArguments(stream);
+			lock (m_clients)
+			{
+				foreach (Client client in m_clients.Where(c => c.Authenticated))
+				{
+					lock (client.Sections)
+					{
+						if (target == RPCTarget.ROOM)
+						{
+							client.Sections.Add(s => {
+								s.WriteBits((uint)FrameSection.ROOM_RPC, 8);
+								s.WriteEncodedValue(rpcId);
+								PacketEncoder.WriteArguments(s, arguments);
+							});
+						}
+						foreach (uint entityId in entityIds)
+						{
+							client.Sections.Add(s => {
+								s.WriteBits((uint)FrameSection.ENTITY_RPC, 8);
+								s.WriteEncodedValue(entityId);
+								s.WriteEncodedValue(rpcId);
+								PacketEncoder.WriteArguments(s, arguments);
+							});
+						}
+					}
 				}
 			}
 		}

@@ -28,7 +28,28 @@ namespace App.Streaming
   internal enum FrameSection : byte
   {
     END = 0,
-    RPC_PONG = 1
+    RPC_PONG = 1,
+    ROOM_PROPERTY = 2,
+    PLAYER = 3,
+    PLAYER_LEAVE = 4,
+    ENTITY = 5,
+    ENTITY_DESTROY = 6,
+    ROOM_RPC = 7,
+    ENTITY_RPC = 8
+  }
+
+  /// <summary>
+  /// Flags of an ENTITY section: what it carries beyond the changed position axes, velocities and
+  /// properties.
+  /// </summary>
+  [System.Flags]
+  internal enum EntityFlags : byte
+  {
+    NONE = 0,
+    TELEPORTED = 1,
+    EXTRAPOLATE = 2,
+    ROTATION = 4,
+    SCALE = 8
   }
 
   /// <summary>

@@ -82,11 +82,148 @@ namespace VALSANO.Reactor.Client
 						long ticks = stream.ReadEncodedLong();
 						update.Add(() => m_room.HandlePong(ticks, true));
 						break;
+					case FrameSection.ROOM_PROPERTY:
+						uint propertyId = stream.ReadEncodedUInt();
+						ksMultiType value = stream.ReadMultiType();
+						update.Add(() => m_room.PropertySync.Push(propertyId, value));
+						break;
+					case FrameSection.PLAYER:
+						update.Add(ReadPlayer(stream));
+						break;
+					case FrameSection.PLAYER_LEAVE:
+						uint playerId = stream.ReadEncodedUInt();
+						update.Add(() => m_room.DestroyPlayer(playerId));
+						break;
+					case FrameSection.ENTITY:
+						update.Add(ReadEntity(stream, frame));
+						break;
+					case FrameSection.ENTITY_DESTROY:
+						uint entityId = stream.ReadEncodedUInt();
+						update.Add(() => m_room.DestroySyncObject(entityId));
+						break;
+					case FrameSection.ROOM_RPC:
+						uint roomRPCId = stream.ReadEncodedUInt();
+						ksMultiType[] roomArguments = ReadArguments(stream);
+						update.Add(() => m_room.ServerEvents.QueueRoomRPC(roomRPCId, roomArguments));
+						break;
+					case FrameSection.ENTITY_RPC:
+						uint rpcEntityId = stream.ReadEncodedUInt();
+						uint entityRPCId = stream.ReadEncodedUInt();
+						ksMultiType[] entityArguments = ReadArguments(stream);
+						update.Add(() => m_room.ServerEvents.QueueEntityRPC(rpcEntityId, entityRPCId, entityArguments));
+						break;
 					default:
 						throw new FormatException("Unknown frame section " + section);
 				}
 			}
 			return update;
+		}
+
+		/// <summary>
+		/// A player's id and properties; a player new to the room joins once they are set.
+		/// </summary>
+		private Action ReadPlayer(ksBitIStream stream)
+		{
+			uint id = stream.ReadEncodedUInt();
+			ksMultiType[] properties = ReadProperties(stream);
+			return () => {
+				ksBasePlayer player;
+				bool created = m_room.FindOrCreatePlayer(id, out player);
+				for (int i = 0; i < properties.Length; i += 2)
+				{
+					player.PropertySync.Push(properties[i].UInt, properties[i + 1]);
+				}
+				m_room.ActivatePlayer(id);
+				if (created)
+				{
+					m_room.InvokePlayerJoin(id);
+				}
+			};
+		}
+
+		/// <summary>
+		/// An entity's state as far as the server changed it this frame. A new entity spawns at the
+		/// server's state.
+		/// </summary>
+		private Action ReadEntity(ksBitIStream stream, ulong frame)
+		{
+			uint id = stream.ReadEncodedUInt();
+			uint type = stream.ReadEncodedUInt();
+			uint controllerType = stream.ReadEncodedUInt();
+			EntityFlags flags = (EntityFlags)stream.ReadBits(8);
+			uint axes = stream.ReadBits(3);
+			float[] position = new float[3];
+			for (int axis = 0; axis < 3; axis++)
+			{
+				if ((axes & (1u << axis)) != 0)
+				{
+					position[axis] = ReadFloat(stream);
+				}
+			}
+			ksQuaternion rotation = (flags & EntityFlags.ROTATION) != 0
+				? new ksQuaternion(ReadFloat(stream), ReadFloat(stream), ReadFloat(stream), ReadFloat(stream)) : ksQuaternion.Identity;
+			ksVector3 scale = (flags & EntityFlags.SCALE) != 0 ? ReadVector3(stream) : ksVector3.One;
+			ksVector3 velocity = ReadVector3(stream);
+			ksVector3 angularVelocity = ReadVector3(stream);
+			ksMultiType[] properties = ReadProperties(stream);
+			return () => {
+				SyncObject syncObject;
+				m_room.FindOrCreateSyncObject(id, out syncObject);
+				bool spawning = syncObject.ServerState == null;
+				if (spawning)
+				{
+					syncObject.Type = type;
+					syncObject.ServerState = new PhysicsState();
+				}
+				syncObject.ControllerType = controllerType;
+				if ((flags & EntityFlags.EXTRAPOLATE) != 0 && syncObject.CompressorUtility == null)
+				{
+					syncObject.CompressorUtility = new StateCompressor();
+				}
+				for (int axis = 0; axis < 3; axis++)
+				{
+					if ((axes & (1u << axis)) != 0)
+					{
+						syncObject.SetServerPosition(axis, position[axis]);
+					}
+				}
+				if ((flags & EntityFlags.ROTATION) != 0)
+				{
+					syncObject.SetServerRotation(rotation);
+				}
+				if ((flags & EntityFlags.SCALE) != 0)
+				{
+					syncObject.SetServerScale(scale);
+				}
+				syncObject.ServerState.Velocity = velocity;
+				syncObject.ServerState.AngularVelocity = angularVelocity;
+				syncObject.Teleported = (flags & EntityFlags.TELEPORTED) != 0;
+				syncObject.LastUpdateFrame = frame;
+				for (int i = 0; i < properties.Length; i += 2)
+				{
+					syncObject.PushProperty(properties[i].UInt, properties[i + 1]);
+				}
+				if (spawning)
+				{
+					syncObject.ClientState = syncObject.ServerState.Clone();
+					syncObject.Init();
+				}
+				m_room.ActivateSyncObject(syncObject);
+			};
+		}
+
+		/// <summary>
+		/// Property ids and values, alternating.
+		/// </summary>
+		private static ksMultiType[] ReadProperties(ksBitIStream stream)
+		{
+			ksMultiType[] properties = new ksMultiType[stream.ReadEncodedUInt() * 2];
+			for (int i = 0; i < properties.Length; i += 2)
+			{
+				properties[i] = new ksMultiType(stream.ReadEncodedUInt());
+				properties[i + 1] = stream.ReadMultiType();
+			}
+			return properties;
 		}
 
 		internal static float ReadFloat(ksBitIStream stream)

@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.Linq;
+using ReactorServer;
+using VALSANO.Reactor;
+using VALSANO.Reactor.Client;
+using Xunit;
+
+public class StateTests {
+	[Fact]
+	public void TwoClientsSeeEachOtherJoinAndLeave() {
+		using (RoomHarness harness = new RoomHarness()) {
+			RoomServer server = harness.StartServer();
+			ksRoom first = harness.Join(server, "first");
+			List<string> joined = new List<string>();
+			List<string> left = new List<string>();
+			List<uint> destroyed = new List<uint>();
+			first.OnPlayerJoin += player => joined.Add(player.Properties[RoomServer.NAME_PROPERTY].String);
+			first.OnPlayerLeave += player => left.Add(player.Properties[RoomServer.NAME_PROPERTY].String);
+			first.OnDestroyEntity += entity => { Assert.True(entity.IsDestroyed); destroyed.Add(entity.Id); };
+			Assert.True(harness.PumpUntil(() => joined.Count == 1));
+			ksRoom second = harness.Join(server, "second");
+			Assert.True(harness.PumpUntil(() => joined.Count == 2 && second.Players.Count == 2));
+			Assert.Equal(new[] { "first", "second" }, joined);
+			Assert.Equal("first", first.LocalPlayer.Properties[RoomServer.NAME_PROPERTY].String);
+			Assert.Equal("second", second.LocalPlayer.Properties[RoomServer.NAME_PROPERTY].String);
+			Assert.True(second.LocalPlayer.IsLocal);
+			uint secondAvatar = RoomServer.AVATAR_ID_BASE + second.LocalPlayer.Id;
+			Assert.True(harness.PumpUntil(() => first.GetEntity(secondAvatar) != null));
+
+			ksReactor.Service.LeaveRoom(second);
+			Assert.True(harness.PumpUntil(() => left.Count == 1));
+			Assert.Equal("second", left[0]);
+			Assert.True(harness.PumpUntil(() => destroyed.Contains(secondAvatar)));
+			Assert.Single(first.Players);
+		}
+	}
+
+	[Fact]
+	public void EntitiesSpawnAndFollowTheServer() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksRoom room = harness.Join(harness.StartServer());
+			List<ksEntity> spawned = new List<ksEntity>();
+			room.OnSpawnEntity += entity => spawned.Add(entity);
+			Assert.True(harness.PumpUntil(() => spawned.Count == 3));
+			ksEntity axis = room.GetEntity(RoomServer.AXIS_ENTITY);
+			ksEntity extrapolated = room.GetEntity(RoomServer.EXTRAPOLATED_ENTITY);
+			Assert.Equal("2", axis.Type);
+			Assert.Equal("3", extrapolated.Type);
+			Assert.Equal(1f, axis.Position.Y);
+			Assert.Equal(2f, axis.Position.Z);
+
+			// Both move forward between frames, then jump back at the end of the path.
+			float x = axis.Position.X;
+			float z = extrapolated.Position.Z;
+			Assert.True(harness.PumpUntil(() => axis.Position.X > x + 0.5f && extrapolated.Position.Z > z + 0.5f));
+			Assert.Equal(1f, axis.Position.Y);
+			float highest = 0f;
+			Assert.True(harness.PumpUntil(() => {
+				highest = System.Math.Max(highest, axis.Position.X);
+				return highest > 8f && axis.Position.X < 2f;
+			}, 6000));
+			// The server sends the extrapolated position every fourth frame; the client moves it on
+			// every frame in between.
+			SyncObject server = room.GetObject(RoomServer.EXTRAPOLATED_ENTITY);
+			HashSet<float> positions = new HashSet<float>();
+			ulong firstFrame = room.Time.Frame;
+			harness.PumpUntil(() => { positions.Add(server.ServerState.Position.Z); return room.Time.Frame > firstFrame + 40; });
+			Assert.True(positions.Count > 20, positions.Count + " positions");
+		}
+	}
+
+	[Fact]
+	public void PropertiesArriveWithChangeEvents() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksRoom room = harness.Join(harness.StartServer());
+			List<KeyValuePair<int, int>> counts = new List<KeyValuePair<int, int>>();
+			room.OnPropertyChange[RoomServer.PLAYER_COUNT_PROPERTY] += (oldValue, newValue) => counts.Add(new KeyValuePair<int, int>(oldValue.Int, newValue.Int));
+			room.SetSmoothingData(RoomServer.STEP_PROPERTY, SmoothingData.Types.LINEAR_FLOAT);
+			Assert.True(harness.PumpUntil(() => counts.Count > 0));
+			Assert.Equal(new KeyValuePair<int, int>(0, 1), counts[0]);
+			Assert.Equal(1, room.Properties[RoomServer.PLAYER_COUNT_PROPERTY].Int);
+
+			HashSet<float> seen = new HashSet<float>();
+			Assert.True(harness.PumpUntil(() => {
+				seen.Add(room.Properties[RoomServer.STEP_PROPERTY].Float);
+				return seen.Any(value => value > 0f && value != (float)System.Math.Floor(value));
+			}));
+		}
+	}
+
+	[Fact]
+	public void RPCsComeBackToTheirHandlers() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksRoom room = harness.Join(harness.StartServer());
+			Assert.True(harness.PumpUntil(() => room.GetEntity(RoomServer.AXIS_ENTITY) != null));
+			ksEntity entity = room.GetEntity(RoomServer.AXIS_ENTITY);
+			ksMultiType[] roomArguments = null;
+			ksMultiType[] entityArguments = null;
+			room.RegisterRPC(5, arguments => roomArguments = arguments);
+			entity.RegisterRPC(6, arguments => entityArguments = arguments);
+			room.CallRPC(5, 7, "seven");
+			entity.CallRPC(6, 1.5f);
+			room.CallRPC(99);
+			Assert.True(harness.PumpUntil(() => roomArguments != null && entityArguments != null));
+			Assert.Equal(7, roomArguments[0].Int);
+			Assert.Equal("seven", roomArguments[1].String);
+			Assert.Equal(1.5f, entityArguments[0].Float);
+			Assert.True(harness.PumpUntil(() => harness.Warnings.Any(w => w.Contains("RPC with id 99"))));
+		}
+	}
+
+	[Fact]
+	public void ServerGhostFollowsTheServerState() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksRoom room = harness.Join(harness.StartServer());
+			Assert.True(harness.PumpUntil(() => room.GetEntity(RoomServer.AXIS_ENTITY) != null));
+			ksEntity entity = room.GetEntity(RoomServer.AXIS_ENTITY);
+			SyncObject syncObject = room.GetObject(RoomServer.AXIS_ENTITY);
+			entity.ShowServerGhost(true);
+			ksEntity ghost = (ksEntity)syncObject.ServerGhostEntity;
+			Assert.True(ghost.IsServerGhost);
+			float x = ghost.Position.X;
+			Assert.True(harness.PumpUntil(() => ghost.Position.X > x + 0.5f));
+			Assert.True(ghost.Visible);
+			Assert.Equal(syncObject.ServerState.Position.X, ghost.Position.X, 0);
+			entity.ShowServerGhost(false);
+			Assert.Null(syncObject.ServerGhostEntity);
+		}
+	}
+}
