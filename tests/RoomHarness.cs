@@ -28,8 +28,8 @@ public class RoomHarness : IDisposable {
 		ksLog.RegisterHandler(m_handler, ksLog.Level.WARNING);
 	}
 
-	public RoomServer StartServer(string model = null, int limit = 0) {
-		RoomServer server = new RoomServer(0, model, limit);
+	public RoomServer StartServer(string model = null, int limit = 0, uint controller = 1) {
+		RoomServer server = new RoomServer(0, model, limit, controller);
 		server.Start();
 		m_servers.Add(server);
 		return server;

@@ -1,4 +1,4 @@
-// Starts the stand-in room server: ReactorServer.exe PORT [--model FILE] [--limit N]
+// Starts the stand-in room server: ReactorServer.exe PORT [--model FILE] [--limit N] [--controller TYPE]
 using System;
 using System.Threading;
 
@@ -11,12 +11,14 @@ namespace ReactorServer
 			int port = args.Length > 0 ? int.Parse(args[0]) : 8000;
 			string model = null;
 			int limit = 0;
+			uint controller = 1;
 			for (int i = 1; i + 1 < args.Length; i += 2)
 			{
 				if (args[i] == "--model") { model = args[i + 1]; }
 				else if (args[i] == "--limit") { limit = int.Parse(args[i + 1]); }
+				else if (args[i] == "--controller") { controller = uint.Parse(args[i + 1]); }
 			}
-			RoomServer server = new RoomServer(port, model, limit);
+			RoomServer server = new RoomServer(port, model, limit, controller);
 			server.Start();
 			Console.WriteLine("Room server listening on port " + server.Port);
 			Thread.Sleep(Timeout.Infinite);

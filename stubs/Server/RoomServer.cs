@@ -74,6 +74,7 @@ namespace ReactorServer
 		private TcpListener m_listener;
 		private byte[] m_modelChecksum;
 		private int m_connectionLimit;
+		private uint m_controllerType;
 		private List<Client> m_clients = new List<Client>();
 		private uint m_nextPlayerId = 1;
 		private ulong m_frame;
@@ -81,10 +82,12 @@ namespace ReactorServer
 
 		/// <summary>
 		/// Port 0 takes a free port; Port tells which. A model file makes the server accept only its
-		/// checksum; a connection limit above 0 refuses authentication past that many clients.
+		/// checksum; a connection limit above 0 refuses authentication past that many clients. Each
+		/// avatar gets the controller type given.
 		/// </summary>
-		public RoomServer(int port, string modelFile = null, int connectionLimit = 0)
+		public RoomServer(int port, string modelFile = null, int connectionLimit = 0, uint controllerType = 1)
 		{
+			m_controllerType = controllerType;
 			m_listener = new TcpListener(IPAddress.Loopback, port);
 			m_connectionLimit = connectionLimit;
 			if (modelFile != null)
@@ -211,6 +214,15 @@ namespace ReactorServer
 				case StreamId.RPC:
 					CallBack(stream);
 					return true;
+				case StreamId.INPUT:
+					lock (client.Sections)
+					{
+						client.Sections.Add(s => {
+							s.WriteBits((uint)FrameSection.INPUT_ACK, 8);
+							s.WriteEncodedValue(1u);
+						});
+					}
+					return true;
 				case StreamId.RPC_PING:
 					lock (client.RPCPings)
 					{
@@ -251,7 +263,7 @@ namespace ReactorServer
 					client.PlayerId = m_nextPlayerId++;
 					client.Name = authArgs.Length > 0 ? authArgs[0].String : "";
 					uint avatarId = AVATAR_ID_BASE + client.PlayerId;
-					m_entities[avatarId] = new Entity { Id = avatarId, Type = AVATAR_TYPE, Position = new ksVector3(client.PlayerId, 0f, 0f) };
+					m_entities[avatarId] = new Entity { Id = avatarId, Type = AVATAR_TYPE, ControllerType = m_controllerType, Position = new ksVector3(client.PlayerId, 0f, 0f) };
 					m_roomProperties[PLAYER_COUNT_PROPERTY] = m_clients.Count(c => c.Authenticated);
 				}
 			}

@@ -35,7 +35,8 @@ namespace App.Streaming
     ENTITY = 5,
     ENTITY_DESTROY = 6,
     ROOM_RPC = 7,
-    ENTITY_RPC = 8
+    ENTITY_RPC = 8,
+    INPUT_ACK = 9
   }
 
   /// <summary>

@@ -112,6 +112,10 @@ namespace VALSANO.Reactor.Client
 						ksMultiType[] entityArguments = ReadArguments(stream);
 						update.Add(() => m_room.ServerEvents.QueueEntityRPC(rpcEntityId, entityRPCId, entityArguments));
 						break;
+					case FrameSection.INPUT_ACK:
+						int acknowledgements = (int)stream.ReadEncodedUInt();
+						update.Add(() => m_room.AcknowledgeInput(acknowledgements));
+						break;
 					default:
 						throw new FormatException("Unknown frame section " + section);
 				}
