@@ -59,3 +59,23 @@ public class InputTests {
 		}
 	}
 }
+
+public class InputMovementTests {
+	[Fact]
+	public void AnAxisReachesTheServerWhichMovesTheAvatar() {
+		Assert.True(ksReactor.RegisterPlayerController(typeof(AxisController)));
+		using (RoomHarness harness = new RoomHarness()) {
+			ksRoom room = harness.Join(harness.StartServer(controller: 7));
+			Assert.True(harness.PumpUntil(() => room.InputAcknowledged));
+			ksEntity avatar = room.GetEntity(RoomServer.AVATAR_ID_BASE + room.LocalPlayer.Id);
+			SyncObject syncObject = room.GetObject(avatar.Id);
+			float start = syncObject.ServerState.Position.X;
+			ksReactor.SetAxis(0, 1f);
+			harness.Pump(500);
+			ksReactor.SetAxis(0, 0f);
+			float moved = syncObject.ServerState.Position.X - start;
+			Assert.InRange(moved, 0.5f, 2f);
+			Assert.True(harness.PumpUntil(() => System.Math.Abs(avatar.Position.X - syncObject.ServerState.Position.X) < 0.05f));
+		}
+	}
+}

@@ -28,6 +28,7 @@ namespace ReactorServer
 			public bool Authenticated;
 			public uint PlayerId;
 			public string Name = "";
+			public float Axis;
 			public List<long> RPCPings = new List<long>();
 			public List<Action<ksBitOStream>> Sections = new List<Action<ksBitOStream>>();
 			public HashSet<uint> KnownPlayers = new HashSet<uint>();
@@ -61,6 +62,7 @@ namespace ReactorServer
 		public const uint AVATAR_ID_BASE = 100;
 		public const float PATH_LENGTH = 10f;
 		private const float AXIS_SPEED = 3f;
+		public const float AVATAR_SPEED = 2f;
 		private const float EXTRAPOLATED_SPEED = 2f;
 		private const int EXTRAPOLATED_SYNC_FRAMES = 4;
 		private const float DELTA_TIME = 1f / 60f;
@@ -214,7 +216,15 @@ namespace ReactorServer
 				case StreamId.RPC:
 					CallBack(stream);
 					return true;
+				case StreamId.INPUT_STATE:
+					ReadInputState(client, stream);
+					return true;
 				case StreamId.INPUT:
+					for (uint count = stream.ReadEncodedUInt(); count > 0; count--)
+					{
+						stream.ReadEncodedUInt();
+					}
+					ReadInputState(client, stream);
 					lock (client.Sections)
 					{
 						client.Sections.Add(s => {
@@ -231,6 +241,27 @@ namespace ReactorServer
 					return true;
 				default:
 					return true;
+			}
+		}
+
+		/// <summary>
+		/// Keeps the value of axis 0, which moves the client's avatar.
+		/// </summary>
+		private static void ReadInputState(Client client, ksBitIStream stream)
+		{
+			for (uint count = stream.ReadEncodedUInt(); count > 0; count--)
+			{
+				stream.ReadEncodedUInt();
+				stream.ReadBits(8);
+			}
+			for (uint count = stream.ReadEncodedUInt(); count > 0; count--)
+			{
+				uint axis = stream.ReadEncodedUInt();
+				float value = PacketDecoder.ReadFloat(stream);
+				if (axis == 0)
+				{
+					client.Axis = value;
+				}
 			}
 		}
 
@@ -332,6 +363,18 @@ namespace ReactorServer
 			}
 			Move(m_entities[AXIS_ENTITY], 0, true);
 			Move(m_entities[EXTRAPOLATED_ENTITY], 2, frame % EXTRAPOLATED_SYNC_FRAMES == 0);
+			foreach (Client client in m_clients.Where(c => c.Authenticated))
+			{
+				// The axis value times a speed is the avatar's velocity along X.
+				Entity avatar = m_entities[AVATAR_ID_BASE + client.PlayerId];
+				avatar.Velocity = new ksVector3(client.Axis * AVATAR_SPEED, 0f, 0f);
+				if (client.Axis != 0f)
+				{
+					avatar.Position += avatar.Velocity * DELTA_TIME;
+					avatar.Changed = true;
+					avatar.Axes = 1u;
+				}
+			}
 			m_roomProperties[STEP_PROPERTY] = (float)(frame / 30);
 		}
 
