@@ -1,9 +1,21 @@
 // Does the engine's part: joins the room on HOST PORT, updates about 60 times a second for a few
-// seconds, prints what the room reports, then leaves.
+// seconds, prints what the room reports, holds axis 0 for a second to move its avatar, then leaves.
 using System;
+using System.Linq;
 using System.Threading;
 using VALSANO.Reactor;
 using VALSANO.Reactor.Client;
+
+/// <summary>
+/// Moves the avatar along X at twice the value of axis 0, as the stand-in server does.
+/// </summary>
+public class AxisController : ksPlayerController
+{
+	public override uint Type { get { return 1; } }
+	public override void RegisterInputs(ksInputRegistrar registrar) { registrar.RegisterAxes(0); }
+	public override void Initialize() { }
+	public override void Update() { RigidBody.Velocity = new ksVector3(Input.GetAxis(0) * 2f, 0f, 0f); }
+}
 
 public static class Program
 {
@@ -11,6 +23,7 @@ public static class Program
 	{
 		string host = args.Length > 0 ? args[0] : "localhost";
 		ushort port = args.Length > 1 ? ushort.Parse(args[1]) : (ushort)8000;
+		ksReactor.RegisterPlayerController(typeof(AxisController));
 		ksRoom room = new ksRoom(new ksRoomInfo(host, port));
 		bool connected = false;
 		room.OnDisconnect += status => Console.WriteLine("Disconnected: " + status);
@@ -34,6 +47,24 @@ public static class Program
 			if (connected && i % 30 == 0)
 			{
 				Console.WriteLine("Frame " + room.Time.Frame + ", latency " + room.Latency + " ms, RPC latency " + room.RPCLatency + " ms");
+			}
+			ksEntity avatar = room.Entities.FirstOrDefault(entity => entity.PlayerController != null);
+			if (avatar == null)
+			{
+				continue;
+			}
+			if (i == 60)
+			{
+				avatar.ShowServerGhost(true);
+				ksReactor.SetAxis(0, 1f);
+			}
+			if (i == 120)
+			{
+				ksReactor.SetAxis(0, 0f);
+			}
+			if (i >= 60 && i % 10 == 0 && avatar.ServerGhost != null)
+			{
+				Console.WriteLine("Avatar at x = " + avatar.Position.X.ToString("0.00") + " on the client, " + avatar.ServerGhost.Position.X.ToString("0.00") + " on the server");
 			}
 		}
 

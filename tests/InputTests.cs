@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using ReactorServer;
 using VALSANO.Reactor;
@@ -60,22 +61,101 @@ public class InputTests {
 	}
 }
 
+/// <summary>
+/// Moves as AxisController does, with the prediction type it is given.
+/// </summary>
+public class PredictedAxisController : AxisController {
+	public static ksPlayerController.PredictionTypes Prediction = ksPlayerController.PredictionTypes.CONVERGE;
+	public override uint Type { get { return 8; } }
+	public override void Initialize() { PredictionType = Prediction; }
+}
+
+/// <summary>
+/// Predicts three times the server's speed, with a velocity tolerance that this exceeds.
+/// </summary>
+public class FastAxisController : AxisController {
+	public static List<ksVector3> Resets = new List<ksVector3>();
+	public override uint Type { get { return 9; } }
+	public override void Update() { RigidBody.Velocity = new ksVector3(Input.GetAxis(0) * SPEED * 3f, 0f, 0f); }
+	public override object GetPredictorParams() {
+		return new ksConvergePredictorParams { VelocityTolerance = 0.5f, PositionResetCallback = (position, velocity) => Resets.Add(position) };
+	}
+}
+
 public class InputMovementTests {
+	/// <summary>
+	/// Joins a room whose avatars get the controller type given, and waits for the acknowledgement.
+	/// </summary>
+	static ksEntity Avatar(RoomHarness harness, uint controllerType, out SyncObject syncObject) {
+		ksReactor.RegisterPlayerControllers(typeof(InputTests).Assembly);
+		ksRoom room = harness.Join(harness.StartServer(controller: controllerType));
+		Assert.True(harness.PumpUntil(() => room.InputAcknowledged));
+		ksEntity avatar = room.GetEntity(RoomServer.AVATAR_ID_BASE + room.LocalPlayer.Id);
+		syncObject = room.GetObject(avatar.Id);
+		return avatar;
+	}
+
+	/// <summary>
+	/// Holds the axis for half a second, then checks that the server moved the avatar about a
+	/// second's worth and that the client's avatar converged with it.
+	/// </summary>
+	static void HoldAxisAndConverge(RoomHarness harness, ksEntity avatar, SyncObject syncObject) {
+		float start = syncObject.ServerState.Position.X;
+		ksReactor.SetAxis(0, 1f);
+		harness.Pump(500);
+		ksReactor.SetAxis(0, 0f);
+		Assert.InRange(syncObject.ServerState.Position.X - start, 0.5f, 2f);
+		Assert.True(harness.PumpUntil(() => System.Math.Abs(avatar.Position.X - syncObject.ServerState.Position.X) < 0.05f));
+	}
+
 	[Fact]
-	public void AnAxisReachesTheServerWhichMovesTheAvatar() {
-		Assert.True(ksReactor.RegisterPlayerController(typeof(AxisController)));
+	public void PredictionMovesTheAvatarBeforeTheServerMovesItAndConverges() {
 		using (RoomHarness harness = new RoomHarness()) {
-			ksRoom room = harness.Join(harness.StartServer(controller: 7));
-			Assert.True(harness.PumpUntil(() => room.InputAcknowledged));
-			ksEntity avatar = room.GetEntity(RoomServer.AVATAR_ID_BASE + room.LocalPlayer.Id);
-			SyncObject syncObject = room.GetObject(avatar.Id);
-			float start = syncObject.ServerState.Position.X;
+			SyncObject syncObject;
+			ksEntity avatar = Avatar(harness, 7, out syncObject);
+			Assert.IsType<ConvergingInputPredictor>(syncObject.PropertySync.Predictor);
+			float start = avatar.Position.X;
+			float serverStart = syncObject.ServerState.Position.X;
 			ksReactor.SetAxis(0, 1f);
-			harness.Pump(500);
+			ksReactor.Update(1f / 60f);
+			Assert.True(avatar.Position.X > start);
+			Assert.Equal(serverStart, syncObject.ServerState.Position.X);
+			HoldAxisAndConverge(harness, avatar, syncObject);
+		}
+	}
+
+	[Theory]
+	[InlineData(ksPlayerController.PredictionTypes.FORWARD, typeof(ForwardInputPredictor))]
+	[InlineData(ksPlayerController.PredictionTypes.CLIENT, typeof(ClientInputPredictor))]
+	public void EachPredictionTypeDrivesTheAvatar(ksPlayerController.PredictionTypes prediction, System.Type predictor) {
+		PredictedAxisController.Prediction = prediction;
+		using (RoomHarness harness = new RoomHarness()) {
+			SyncObject syncObject;
+			ksEntity avatar = Avatar(harness, 8, out syncObject);
+			Assert.IsType(predictor, syncObject.PropertySync.Predictor);
+			HoldAxisAndConverge(harness, avatar, syncObject);
+		}
+	}
+
+	[Fact]
+	public void APredictionTypeChangeSwapsThePredictor() {
+		using (RoomHarness harness = new RoomHarness()) {
+			SyncObject syncObject;
+			ksEntity avatar = Avatar(harness, 7, out syncObject);
+			avatar.PlayerController.PredictionType = ksPlayerController.PredictionTypes.FORWARD;
+			Assert.IsType<ForwardInputPredictor>(syncObject.PropertySync.Predictor);
+		}
+	}
+
+	[Fact]
+	public void AVelocityBeyondToleranceResetsThePosition() {
+		FastAxisController.Resets.Clear();
+		using (RoomHarness harness = new RoomHarness()) {
+			SyncObject syncObject;
+			Avatar(harness, 9, out syncObject);
+			ksReactor.SetAxis(0, 1f);
+			Assert.True(harness.PumpUntil(() => FastAxisController.Resets.Count > 0));
 			ksReactor.SetAxis(0, 0f);
-			float moved = syncObject.ServerState.Position.X - start;
-			Assert.InRange(moved, 0.5f, 2f);
-			Assert.True(harness.PumpUntil(() => System.Math.Abs(avatar.Position.X - syncObject.ServerState.Position.X) < 0.05f));
 		}
 	}
 }

@@ -367,13 +367,11 @@ namespace ReactorServer
 			{
 				// The axis value times a speed is the avatar's velocity along X.
 				Entity avatar = m_entities[AVATAR_ID_BASE + client.PlayerId];
-				avatar.Velocity = new ksVector3(client.Axis * AVATAR_SPEED, 0f, 0f);
-				if (client.Axis != 0f)
-				{
-					avatar.Position += avatar.Velocity * DELTA_TIME;
-					avatar.Changed = true;
-					avatar.Axes = 1u;
-				}
+				ksVector3 velocity = new ksVector3(client.Axis * AVATAR_SPEED, 0f, 0f);
+				avatar.Changed = velocity != avatar.Velocity || client.Axis != 0f;
+				avatar.Velocity = velocity;
+				avatar.Position += velocity * DELTA_TIME;
+				avatar.Axes = client.Axis != 0f ? 1u : 0u;
 			}
 			m_roomProperties[STEP_PROPERTY] = (float)(frame / 30);
 		}
@@ -439,7 +437,8 @@ namespace ReactorServer
 					client.KnownEntities.Add(entity.Id);
 					uint axes = known ? entity.Axes : 7u;
 					ksVector3 position = entity.Position;
-					EntityFlags flags = (entity.Teleported ? EntityFlags.TELEPORTED : EntityFlags.NONE) | (entity.Extrapolate ? EntityFlags.EXTRAPOLATE : EntityFlags.NONE);
+					EntityFlags flags = (entity.Teleported ? EntityFlags.TELEPORTED : EntityFlags.NONE) | (entity.Extrapolate ? EntityFlags.EXTRAPOLATE : EntityFlags.NONE)
+						| (entity.Type == AVATAR_TYPE ? EntityFlags.PHYSICS | EntityFlags.IGNORE_GRAVITY : EntityFlags.NONE);
 					KeyValuePair<uint, ksMultiType>[] properties = known ? new KeyValuePair<uint, ksMultiType>[0] : entity.Properties.ToArray();
 					sections.Add(s => WriteEntity(s, entity, flags, axes, position, properties));
 				}

@@ -50,7 +50,9 @@ namespace App.Streaming
     TELEPORTED = 1,
     EXTRAPOLATE = 2,
     ROTATION = 4,
-    SCALE = 8
+    SCALE = 8,
+    PHYSICS = 16,
+    IGNORE_GRAVITY = 32
   }
 
   /// <summary>

@@ -213,6 +213,12 @@ namespace VALSANO.Reactor.Client
 					syncObject.Init();
 				}
 				m_room.ActivateSyncObject(syncObject);
+				if (syncObject.Entity != null)
+				{
+					// Prediction integrates the controller's velocity only for physics entities.
+					syncObject.Entity.PhysicsEnabled = (flags & EntityFlags.PHYSICS) != 0;
+					syncObject.Entity.IgnoreGravity = (flags & EntityFlags.IGNORE_GRAVITY) != 0;
+				}
 			};
 		}
 

@@ -25,6 +25,18 @@ namespace VALSANO.Reactor.Client
 		/// </summary>
 		public bool Visible { get { return m_visible; } }
 
+		/// <summary>
+		/// The ghost showing the server's state of this entity while ShowServerGhost is on, else null.
+		/// </summary>
+		public ksEntity ServerGhost
+		{
+			get
+			{
+				SyncObject syncObject = m_room == null ? null : m_room.GetObject(Id);
+				return syncObject == null ? null : syncObject.ServerGhostEntity as ksEntity;
+			}
+		}
+
 		public void AddScript(ksEntityScript script)
 		{
 			script.Entity = this;
