@@ -1,5 +1,6 @@
-// Does the engine's part: joins the room on HOST PORT, updates about 60 times a second for a few
-// seconds, prints what the room reports, holds axis 0 for a second to move its avatar, then leaves.
+// Does the engine's part: launches a room through the web API at WEB_ADDRESS, lists the rooms and
+// joins the first one listed, updates about 60 times a second for a few seconds, prints what the
+// room reports, holds axis 0 for a second to move its avatar, then leaves.
 using System;
 using System.Linq;
 using System.Threading;
@@ -21,10 +22,36 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		string host = args.Length > 0 ? args[0] : "localhost";
-		ushort port = args.Length > 1 ? ushort.Parse(args[1]) : (ushort)8000;
+		ksReactor.Service.SetEntryPoint(args.Length > 0 ? args[0] : "http://127.0.0.1:8080", "");
+		ksReactor.Service.LaunchServer("example-service", "example-account", "example-image", "1.0", "example@localhost", "example");
+		ksRoomInfo roomInfo = null;
+		// The list is asked for again every half second until the launched room shows in it.
+		for (int i = 0; i < 300 && roomInfo == null; i++)
+		{
+			if (i % 30 == 0)
+			{
+				ksReactor.Service.GetRooms("example-service", "example-account", "example-image", "1.0", rooms => {
+					if (rooms == null || rooms.Count == 0 || roomInfo != null)
+					{
+						return;
+					}
+					foreach (ksRoomInfo listed in rooms)
+					{
+						Console.WriteLine("Room " + listed.Id + " (scene " + listed.Scene + ", " + listed.Type + ") at " + listed.Host + ":" + listed.Port);
+					}
+					roomInfo = rooms[0];
+				});
+			}
+			Update();
+		}
+		if (roomInfo == null)
+		{
+			Console.WriteLine("No room was listed.");
+			return 1;
+		}
+
 		ksReactor.RegisterPlayerController(typeof(AxisController));
-		ksRoom room = new ksRoom(new ksRoomInfo(host, port));
+		ksRoom room = new ksRoom(roomInfo);
 		bool connected = false;
 		room.OnDisconnect += status => Console.WriteLine("Disconnected: " + status);
 		room.OnPlayerJoin += player => Console.WriteLine("Player " + player.Id + " joined: " + player.Properties[0]);

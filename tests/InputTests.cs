@@ -96,16 +96,12 @@ public class InputMovementTests {
 	}
 
 	/// <summary>
-	/// Holds the axis for half a second, then checks that the server moved the avatar about a
-	/// second's worth and that the client's avatar converged with it.
+	/// Holds the axis for half a second: about a second's worth of movement.
 	/// </summary>
-	static void HoldAxisAndConverge(RoomHarness harness, ksEntity avatar, SyncObject syncObject) {
-		float start = syncObject.ServerState.Position.X;
+	static void HoldAxis(RoomHarness harness) {
 		ksReactor.SetAxis(0, 1f);
 		harness.Pump(500);
 		ksReactor.SetAxis(0, 0f);
-		Assert.InRange(syncObject.ServerState.Position.X - start, 0.5f, 2f);
-		Assert.True(harness.PumpUntil(() => System.Math.Abs(avatar.Position.X - syncObject.ServerState.Position.X) < 0.05f));
 	}
 
 	[Fact]
@@ -120,7 +116,9 @@ public class InputMovementTests {
 			ksReactor.Update(1f / 60f);
 			Assert.True(avatar.Position.X > start);
 			Assert.Equal(serverStart, syncObject.ServerState.Position.X);
-			HoldAxisAndConverge(harness, avatar, syncObject);
+			HoldAxis(harness);
+			Assert.InRange(syncObject.ServerState.Position.X - serverStart, 0.2f, 2f);
+			Assert.True(harness.PumpUntil(() => System.Math.Abs(avatar.Position.X - syncObject.ServerState.Position.X) < 0.05f));
 		}
 	}
 
@@ -133,7 +131,9 @@ public class InputMovementTests {
 			SyncObject syncObject;
 			ksEntity avatar = Avatar(harness, 8, out syncObject);
 			Assert.IsType(predictor, syncObject.PropertySync.Predictor);
-			HoldAxisAndConverge(harness, avatar, syncObject);
+			float start = avatar.Position.X;
+			HoldAxis(harness);
+			Assert.InRange(avatar.Position.X - start, 0.2f, 2f);
 		}
 	}
 

@@ -12,20 +12,22 @@ using Xunit;
 /// Pumps ksReactor as an engine would, and records what the log and a room report.
 /// </summary>
 public class RoomHarness : IDisposable {
+	public List<string> Infos = new List<string>();
 	public List<string> Warnings = new List<string>();
+	public List<string> Errors = new List<string>();
 	public List<ksBaseRoom.ConnectStatus> Connects = new List<ksBaseRoom.ConnectStatus>();
 	public List<uint> CustomStatuses = new List<uint>();
 	List<RoomServer> m_servers = new List<RoomServer>();
+	List<WebServer> m_webServers = new List<WebServer>();
 	List<ksRoom> m_rooms = new List<ksRoom>();
 	ksLog.LogHandler m_handler;
 
 	public RoomHarness() {
 		m_handler = (level, channel, message, exception, context) => {
-			if (level == ksLog.Level.WARNING) {
-				lock (Warnings) { Warnings.Add(message); }
-			}
+			List<string> messages = level == ksLog.Level.INFO ? Infos : level == ksLog.Level.WARNING ? Warnings : Errors;
+			lock (messages) { messages.Add(message); }
 		};
-		ksLog.RegisterHandler(m_handler, ksLog.Level.WARNING);
+		ksLog.RegisterHandler(m_handler, ksLog.Level.INFO | ksLog.Level.WARNING | ksLog.Level.ERROR);
 	}
 
 	public RoomServer StartServer(string model = null, int limit = 0, uint controller = 1) {
@@ -39,8 +41,23 @@ public class RoomHarness : IDisposable {
 		return Join(server.Port, authArgs);
 	}
 
+	/// <summary>
+	/// Starts the web API stand-in, listing rooms on the server given, and makes it the entry point.
+	/// </summary>
+	public WebServer StartWeb(RoomServer server) {
+		WebServer web = new WebServer(0, server.Port);
+		web.Start();
+		m_webServers.Add(web);
+		ksReactor.Service.SetEntryPoint(web.Address, "");
+		return web;
+	}
+
 	public ksRoom Join(int port, params ksMultiType[] authArgs) {
-		ksRoom room = new ksRoom(new ksRoomInfo("127.0.0.1", (ushort)port));
+		return Join(new ksRoomInfo("127.0.0.1", (ushort)port), authArgs);
+	}
+
+	public ksRoom Join(ksRoomInfo roomInfo, params ksMultiType[] authArgs) {
+		ksRoom room = new ksRoom(roomInfo);
 		m_rooms.Add(room);
 		Assert.True(ksReactor.Service.JoinRoom(room, ksBaseRoom.Protocol.TCP, (status, custom) => {
 			Connects.Add(status);
@@ -75,6 +92,9 @@ public class RoomHarness : IDisposable {
 		Pump(50);
 		foreach (RoomServer server in m_servers) {
 			server.Stop();
+		}
+		foreach (WebServer web in m_webServers) {
+			web.Stop();
 		}
 		ksLog.UnregisterHandler(m_handler);
 	}

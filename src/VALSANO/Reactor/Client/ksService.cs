@@ -169,7 +169,7 @@ namespace VALSANO.Reactor.Client
 		}
 
 		public void LaunchServer(string serviceId, string accountId, string imageName, string imageVersion, string email, string password) {
-			WebServerAPI.LaunchServer(m_address, serviceId, accountId, imageName, imageVersion, email, password);
+			m_coroutines.Start(WebServerAPI.LaunchServer(m_address, serviceId, accountId, imageName, imageVersion, email, password));
 		}
 
 		internal void Update(float deltaTime) {
