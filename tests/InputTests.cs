@@ -96,7 +96,7 @@ public class InputMovementTests {
 	}
 
 	/// <summary>
-	/// Holds the axis for half a second: about a second's worth of movement.
+	/// Holds the axis for half a second, which moves the avatar about one unit at speed 2.
 	/// </summary>
 	static void HoldAxis(RoomHarness harness) {
 		ksReactor.SetAxis(0, 1f);
