@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using ReactorServer;
 using VALSANO.Reactor;
 using VALSANO.Reactor.Client;
@@ -72,10 +70,7 @@ public class ConnectTests {
 
 	[Fact]
 	public void APortWithNoServerIsRefused() {
-		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = WebServer.FreePort();
 		using (RoomHarness harness = new RoomHarness()) {
 			harness.Join(port);
 			Assert.True(harness.PumpUntil(() => harness.Connects.Count > 0));

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using App.Streaming;
+using ReactorServer;
 using VALSANO.Reactor;
 using Xunit;
 
@@ -106,10 +107,7 @@ public class TcpConnectionTests {
 
 	[Fact]
 	public void PortWithNoListenerIsRefused() {
-		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = WebServer.FreePort();
 		ManualResetEvent done = new ManualResetEvent(false);
 		ConnectionStatus result = ConnectionStatus.CONNECTED;
 		new TcpConnection().Connect("127.0.0.1", port, status => { result = status; done.Set(); });

@@ -302,10 +302,7 @@ namespace ReactorServer
 				s.WriteEncodedValue((uint)status);
 				s.WriteEncodedValue(customStatus);
 				s.WriteEncodedValue(client.PlayerId);
-				foreach (float value in new float[] { 0f, -9.81f, 0f })
-				{
-					PacketEncoder.WriteFloat(s, value);
-				}
+				WriteVector3(s, new ksVector3(0f, -9.81f, 0f));
 			});
 			return client.Authenticated || Refused();
 		}
@@ -485,18 +482,21 @@ namespace ReactorServer
 					PacketEncoder.WriteFloat(s, position[axis]);
 				}
 			}
-			foreach (ksVector3 vector in new ksVector3[] { entity.Velocity, ksVector3.Zero })
-			{
-				for (int axis = 0; axis < 3; axis++)
-				{
-					PacketEncoder.WriteFloat(s, vector[axis]);
-				}
-			}
+			WriteVector3(s, entity.Velocity);
+			WriteVector3(s, ksVector3.Zero);
 			s.WriteEncodedValue((uint)properties.Length);
 			foreach (KeyValuePair<uint, ksMultiType> property in properties)
 			{
 				s.WriteEncodedValue(property.Key);
 				s.WriteMultiType(property.Value);
+			}
+		}
+
+		private static void WriteVector3(ksBitOStream s, ksVector3 vector)
+		{
+			for (int axis = 0; axis < 3; axis++)
+			{
+				PacketEncoder.WriteFloat(s, vector[axis]);
 			}
 		}
 
@@ -546,9 +546,8 @@ namespace ReactorServer
 		{
 			List<byte> payload = new List<byte>();
 			write(new ksBitOStream(payload));
-			List<byte> message = new List<byte>(BitConverter.GetBytes((uint)payload.Count));
-			message.Add((byte)streamId);
-			message.AddRange(payload);
+			List<byte> message = new List<byte>();
+			PacketChannel.AppendMessage(message, streamId, payload);
 			try
 			{
 				lock (client)

@@ -52,10 +52,18 @@ namespace App.Streaming
       }
       lock (m_queue)
       {
-        m_queue.AddRange(BitConverter.GetBytes((uint)data.Count));
-        m_queue.Add((byte)stream);
-        m_queue.AddRange(data);
+        AppendMessage(m_queue, stream, data);
       }
+    }
+
+    /// <summary>
+    /// Appends one framed message to the buffer: its length, its stream id and the data.
+    /// </summary>
+    internal static void AppendMessage(List<byte> buffer, StreamId stream, IList<byte> data)
+    {
+      buffer.AddRange(BitConverter.GetBytes((uint)data.Count));
+      buffer.Add((byte)stream);
+      buffer.AddRange(data);
     }
 
     public void SendBuffer(StreamId stream, byte[] data)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using App.Streaming;
 
 namespace VALSANO.Reactor.Client
@@ -74,12 +75,7 @@ namespace VALSANO.Reactor.Client
 		{
 			ksBitOStream stream;
 			List<byte> buffer = StartRPC(RPCTarget.ENTITIES, out stream);
-			List<ksIEntity> list = new List<ksIEntity>(entities);
-			stream.WriteEncodedValue((uint)list.Count);
-			foreach (ksIEntity entity in list)
-			{
-				stream.WriteEncodedValue(entity.Id);
-			}
+			WriteIds(stream, entities.Select(entity => entity.Id).ToList());
 			FinishRPC(buffer, stream, rpcId, arguments);
 		}
 
