@@ -145,12 +145,16 @@ namespace ReactorServer
 
 		private ksJSON GetServers(ksJSON request)
 		{
-			if (string.IsNullOrEmpty(Field(request, "serviceId")))
+			string serviceId = Field(request, "serviceId");
+			string accountId = Field(request, "accountId");
+			string imageName = Field(request, "imageName");
+			string imageVersion = Field(request, "imageVersion");
+			if (string.IsNullOrEmpty(serviceId))
 			{
 				return Answer("err", "A serviceId is needed to list servers.");
 			}
-			return List(room => room.ServiceId == Field(request, "serviceId") && room.AccountId == Field(request, "accountId")
-				&& room.ImageName == Field(request, "imageName") && room.ImageVersion == Field(request, "imageVersion"));
+			return List(room => room.ServiceId == serviceId && room.AccountId == accountId
+				&& room.ImageName == imageName && room.ImageVersion == imageVersion);
 		}
 
 		/// <summary>
@@ -158,9 +162,11 @@ namespace ReactorServer
 		/// </summary>
 		private ksJSON GetRoomInfo(ksJSON request)
 		{
+			string accountId = Field(request, "accountId");
+			string projectId = Field(request, "projectId");
+			string imageId = Field(request, "imageId");
 			ksJSON answer = new ksJSON();
-			answer["msg"] = List(room => room.AccountId == Field(request, "accountId")
-				&& room.ServiceId == Field(request, "projectId") && room.ImageName == Field(request, "imageId"));
+			answer["msg"] = List(room => room.AccountId == accountId && room.ServiceId == projectId && room.ImageName == imageId);
 			return answer;
 		}
 
