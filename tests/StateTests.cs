@@ -72,7 +72,8 @@ public class StateTests {
 	[Fact]
 	public void PropertiesArriveWithChangeEvents() {
 		using (RoomHarness harness = new RoomHarness()) {
-			ksRoom room = harness.Join(harness.StartServer());
+			RoomServer server = harness.StartServer();
+			ksRoom room = harness.Join(server);
 			List<KeyValuePair<int, int>> counts = new List<KeyValuePair<int, int>>();
 			room.OnPropertyChange[RoomServer.PLAYER_COUNT_PROPERTY] += (oldValue, newValue) => counts.Add(new KeyValuePair<int, int>(oldValue.Int, newValue.Int));
 			room.SetSmoothingData(RoomServer.STEP_PROPERTY, SmoothingData.Types.LINEAR_FLOAT);
@@ -85,6 +86,28 @@ public class StateTests {
 				seen.Add(room.Properties[RoomServer.STEP_PROPERTY].Float);
 				return seen.Any(value => value > 0f && value != (float)System.Math.Floor(value));
 			}));
+
+			// The first entity's travelled property counts whole units along its path.
+			Assert.True(harness.PumpUntil(() => room.GetEntity(RoomServer.AXIS_ENTITY) != null));
+			ksEntity entity = room.GetEntity(RoomServer.AXIS_ENTITY);
+			List<KeyValuePair<int, int>> travelled = new List<KeyValuePair<int, int>>();
+			entity.OnPropertyChange[RoomServer.TRAVELLED_PROPERTY] += (oldValue, newValue) => travelled.Add(new KeyValuePair<int, int>(oldValue.Int, newValue.Int));
+			Assert.True(harness.PumpUntil(() => travelled.Count >= 2));
+			Assert.Equal(travelled[0].Value, travelled[1].Key);
+			Assert.All(travelled, change => Assert.True(change.Value == change.Key + 1 || change.Value == 0, change.ToString()));
+			Assert.Equal(travelled.Last().Value, entity.Properties[RoomServer.TRAVELLED_PROPERTY].Int);
+
+			// A player's RPC count reaches its own client and every other one.
+			ksRoom second = harness.Join(server, "second");
+			Assert.True(harness.PumpUntil(() => second.GetPlayer(room.LocalPlayer.Id) != null));
+			Assert.Equal(0, second.GetPlayer(room.LocalPlayer.Id).Properties[RoomServer.RPC_COUNT_PROPERTY].Int);
+			List<string> rpcCounts = new List<string>();
+			foreach (ksPlayer player in new[] { room.LocalPlayer, second.GetPlayer(room.LocalPlayer.Id) }) {
+				player.OnPropertyChange[RoomServer.RPC_COUNT_PROPERTY] += (oldValue, newValue) => rpcCounts.Add(oldValue.Int + " to " + newValue.Int);
+			}
+			room.CallRPC(5);
+			Assert.True(harness.PumpUntil(() => rpcCounts.Count == 2));
+			Assert.Equal(new[] { "0 to 1", "0 to 1" }, rpcCounts);
 		}
 	}
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's room server. The real server is not rebuilt: this speaks the server side
 // of the client's protocol on a loopback port (upgrade, model check, authentication, a frame 60
-// times a second, pongs) and keeps a plain room: a player with a name property and an avatar per
-// client, two entities moving along a path, a player count property, and every RPC called back.
+// times a second, pongs) and keeps a plain room: a player with a name and an RPC count property and
+// an avatar per client, two entities moving along a path, one counting the units it has travelled,
+// a player count property, and every RPC called back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,15 +30,16 @@ namespace ReactorServer
 			public uint PlayerId;
 			public string Name = "";
 			public float Axis;
+			public int RPCCount;
 			public List<long> RPCPings = new List<long>();
 			public List<Action<ksBitOStream>> Sections = new List<Action<ksBitOStream>>();
-			public HashSet<uint> KnownPlayers = new HashSet<uint>();
+			public Dictionary<uint, int> KnownPlayers = new Dictionary<uint, int>();
 			public HashSet<uint> KnownEntities = new HashSet<uint>();
 			public Dictionary<uint, ksMultiType> KnownRoomProperties = new Dictionary<uint, ksMultiType>();
 		}
 
 		/// <summary>
-		/// An entity as the server holds it; Axes and Changed say what moved this frame.
+		/// An entity as the server holds it; Axes, Changed and ChangedProperties say what changed this frame.
 		/// </summary>
 		private class Entity
 		{
@@ -51,11 +53,14 @@ namespace ReactorServer
 			public bool Changed;
 			public uint Axes;
 			public Dictionary<uint, ksMultiType> Properties = new Dictionary<uint, ksMultiType>();
+			public HashSet<uint> ChangedProperties = new HashSet<uint>();
 		}
 
 		public const uint PLAYER_COUNT_PROPERTY = 0;
 		public const uint STEP_PROPERTY = 1;
 		public const uint NAME_PROPERTY = 0;
+		public const uint RPC_COUNT_PROPERTY = 1;
+		public const uint TRAVELLED_PROPERTY = 0;
 		public const uint AVATAR_TYPE = 1;
 		public const uint AXIS_ENTITY = 1;
 		public const uint EXTRAPOLATED_ENTITY = 2;
@@ -103,6 +108,7 @@ namespace ReactorServer
 		public void Start()
 		{
 			m_entities[AXIS_ENTITY] = new Entity { Id = AXIS_ENTITY, Type = 2, Velocity = new ksVector3(AXIS_SPEED, 0f, 0f), Position = new ksVector3(0f, 1f, 2f) };
+			m_entities[AXIS_ENTITY].Properties[TRAVELLED_PROPERTY] = 0;
 			m_entities[EXTRAPOLATED_ENTITY] = new Entity { Id = EXTRAPOLATED_ENTITY, Type = 3, Velocity = new ksVector3(0f, 0f, EXTRAPOLATED_SPEED), Extrapolate = true };
 			m_roomProperties[PLAYER_COUNT_PROPERTY] = 0;
 			m_roomProperties[STEP_PROPERTY] = 0f;
@@ -214,6 +220,7 @@ namespace ReactorServer
 					Send(client, StreamId.PONG, s => s.WriteEncodedValue(ticks));
 					return true;
 				case StreamId.RPC:
+					client.RPCCount++;
 					CallBack(stream);
 					return true;
 				case StreamId.INPUT_STATE:
@@ -348,7 +355,8 @@ namespace ReactorServer
 		/// <summary>
 		/// Moves the path entities: one along X, sending only that axis, and one along Z, sending
 		/// its position every few frames for the client to extrapolate between. Each jumps back to
-		/// the start of its path at the end. The step property counts half seconds.
+		/// the start of its path at the end. The step property counts half seconds; the first entity's
+		/// travelled property is its X rounded down.
 		/// </summary>
 		private void Step(ulong frame)
 		{
@@ -357,8 +365,16 @@ namespace ReactorServer
 				entity.Changed = false;
 				entity.Teleported = false;
 				entity.Axes = 0;
+				entity.ChangedProperties.Clear();
 			}
-			Move(m_entities[AXIS_ENTITY], 0, true);
+			Entity axisEntity = m_entities[AXIS_ENTITY];
+			Move(axisEntity, 0, true);
+			ksMultiType travelled = (int)Math.Floor(axisEntity.Position.X);
+			if (!axisEntity.Properties[TRAVELLED_PROPERTY].Equals(travelled))
+			{
+				axisEntity.Properties[TRAVELLED_PROPERTY] = travelled;
+				axisEntity.ChangedProperties.Add(TRAVELLED_PROPERTY);
+			}
 			Move(m_entities[EXTRAPOLATED_ENTITY], 2, frame % EXTRAPOLATED_SYNC_FRAMES == 0);
 			foreach (Client client in m_clients.Where(c => c.Authenticated))
 			{
@@ -387,8 +403,8 @@ namespace ReactorServer
 		}
 
 		/// <summary>
-		/// What a client has not seen yet: changed room properties, players who joined or left, new,
-		/// changed and removed entities, then the queued RPCs and pongs.
+		/// What a client has not seen yet: changed room properties, players who joined, changed or left,
+		/// new, changed and removed entities, then the queued RPCs and pongs.
 		/// </summary>
 		private List<Action<ksBitOStream>> Sections(Client client)
 		{
@@ -407,18 +423,30 @@ namespace ReactorServer
 				}
 			}
 			HashSet<uint> players = new HashSet<uint>(m_clients.Where(c => c.Authenticated).Select(c => c.PlayerId));
-			foreach (Client other in m_clients.Where(c => c.Authenticated && !client.KnownPlayers.Contains(c.PlayerId)))
+			foreach (Client other in m_clients.Where(c => c.Authenticated))
 			{
-				client.KnownPlayers.Add(other.PlayerId);
-				sections.Add(s => {
-					s.WriteBits((uint)FrameSection.PLAYER, 8);
-					s.WriteEncodedValue(other.PlayerId);
-					s.WriteEncodedValue(1u);
-					s.WriteEncodedValue(NAME_PROPERTY);
-					s.WriteMultiType(other.Name);
-				});
+				int knownCount;
+				bool joined = !client.KnownPlayers.TryGetValue(other.PlayerId, out knownCount);
+				int count = other.RPCCount;
+				if (joined || knownCount != count)
+				{
+					// A joining player comes with every property, a known one with the changed count.
+					client.KnownPlayers[other.PlayerId] = count;
+					sections.Add(s => {
+						s.WriteBits((uint)FrameSection.PLAYER, 8);
+						s.WriteEncodedValue(other.PlayerId);
+						s.WriteEncodedValue(joined ? 2u : 1u);
+						if (joined)
+						{
+							s.WriteEncodedValue(NAME_PROPERTY);
+							s.WriteMultiType(other.Name);
+						}
+						s.WriteEncodedValue(RPC_COUNT_PROPERTY);
+						s.WriteMultiType(count);
+					});
+				}
 			}
-			foreach (uint left in client.KnownPlayers.Where(id => !players.Contains(id)).ToArray())
+			foreach (uint left in client.KnownPlayers.Keys.Where(id => !players.Contains(id)).ToArray())
 			{
 				client.KnownPlayers.Remove(left);
 				sections.Add(s => {
@@ -429,14 +457,14 @@ namespace ReactorServer
 			foreach (Entity entity in m_entities.Values)
 			{
 				bool known = client.KnownEntities.Contains(entity.Id);
-				if (!known || entity.Changed)
+				if (!known || entity.Changed || entity.ChangedProperties.Count > 0)
 				{
 					client.KnownEntities.Add(entity.Id);
 					uint axes = known ? entity.Axes : 7u;
 					ksVector3 position = entity.Position;
 					EntityFlags flags = (entity.Teleported ? EntityFlags.TELEPORTED : EntityFlags.NONE) | (entity.Extrapolate ? EntityFlags.EXTRAPOLATE : EntityFlags.NONE)
 						| (entity.Type == AVATAR_TYPE ? EntityFlags.PHYSICS | EntityFlags.IGNORE_GRAVITY : EntityFlags.NONE);
-					KeyValuePair<uint, ksMultiType>[] properties = known ? new KeyValuePair<uint, ksMultiType>[0] : entity.Properties.ToArray();
+					KeyValuePair<uint, ksMultiType>[] properties = entity.Properties.Where(p => !known || entity.ChangedProperties.Contains(p.Key)).ToArray();
 					sections.Add(s => WriteEntity(s, entity, flags, axes, position, properties));
 				}
 			}

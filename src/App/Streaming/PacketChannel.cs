@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using VALSANO.Reactor;
 using VALSANO.Reactor.Client;
 
@@ -129,7 +130,7 @@ namespace App.Streaming
       {
         m_options.FrameHandler(m_stream, payload);
       }
-      catch (Exception e)
+      catch (Exception e) when (!(e is ThreadAbortException))
       {
         ksLog.Error(this, "Error handling message " + m_stream, e);
       }
