@@ -92,7 +92,7 @@ namespace App.Streaming
         public void BuildOutput()
         {
             int prev = order[0];
-            int cur = order[1];
+            int cur;
             result.Clear();
             result.Add((byte)rowLength);
             for (int i = 0; i < rowLength; i++)

@@ -80,7 +80,7 @@ namespace App.Streaming
       try
       {
         // Keeps only IPv4 and IPv6 addresses; if none remain, First() throws and the catch below
-        // logs it without calling the handler.
+        // logs it and reports UNKNOWN_ERROR to the handler.
         IEnumerable<IPAddress> ips = Dns.GetHostEntry(addressIn).AddressList.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork
           || ip.AddressFamily == AddressFamily.InterNetworkV6);
 
@@ -96,6 +96,8 @@ namespace App.Streaming
       catch(Exception e)
       {
         ksLog.Error(this, "Error connecting to " + addressIn, e);
+        if(mConnectHandler != null)
+          mConnectHandler(ConnectionStatus.UNKNOWN_ERROR);
       }
     }
 
@@ -183,21 +185,22 @@ namespace App.Streaming
     
     public void Disconnect(bool immediate)
     {
+      // A graceful disconnect waits until the write thread has drained the queue before the
+      // threads are stopped. It waits outside the lock, so a read or write thread that fails
+      // meanwhile can run its own Disconnect, which clears the queue.
+      if(immediate == false)
+      {
+        while(mWriteRequests.Count > 0)
+        {
+          // finish sending
+          continue;
+        }
+      }
+
       lock(mLockObject)
       {
         try
         {
-          // A graceful disconnect waits until the write thread has drained the queue before the
-          // threads are stopped.
-          if(immediate == false)
-          {
-            while(mWriteRequests.Count > 0)
-            {
-              // finish sending
-              continue;
-            }
-          }
-
           // The threads are stopped before the socket is closed, so no thread is left blocked on a
           // socket that is being released.
           StopThread(mConnectThread);
@@ -305,20 +308,20 @@ namespace App.Streaming
 
     private bool readHTTPResponse()
     {
-      // Spins until the first bytes arrive and reads only what is available at that moment, so the
-      // status line is expected to come in the first chunk.
-      while(mSocket.Available <= 0) {}
-
-      byte[] buffer = new byte[mSocket.Available];
-      mSocket.Receive(buffer, 0, buffer.Length, SocketFlags.None);
-      string response = Encoding.UTF8.GetString(buffer);
+      // Reads a byte at a time up to the blank line that ends the reply, so whatever the server
+      // sends after it is left for the read thread. Receive blocks until the receive timeout, and
+      // returns 0 when the server closes the link.
+      string response = "";
+      byte[] next = new byte[1];
+      while(!response.EndsWith("\r\n\r\n", StringComparison.Ordinal) && mSocket.Receive(next, 0, 1, SocketFlags.None) > 0)
+        response += (char)next[0];
 
       string statusLine = response.Split(new string[] {"\r\n"}, StringSplitOptions.None)[0];
       // The status line splits into at most three parts; for "HTTP/1.1 101 Switching Protocols"
-      // the code is "101".
-      string statusCode = statusLine.Split(new char[] {' '}, 3)[1];
+      // the code is "101". A line with no space has no code.
+      string[] status = statusLine.Split(new char[] {' '}, 3);
 
-      if(statusCode != "101") {
+      if(status.Length < 2 || status[1] != "101") {
         ksLog.Error("Connection refused: " + response);
         return false;
       }
