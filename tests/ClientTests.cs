@@ -26,7 +26,8 @@ public class ConnectTests {
 		using (RoomHarness harness = new RoomHarness()) {
 			RoomServer server = harness.StartServer();
 			ksRoom room = harness.Join(server);
-			Assert.True(harness.PumpUntil(() => room.IsConnected));
+			room.SetSmoothingData(RoomServer.STEP_PROPERTY, SmoothingData.Types.LINEAR_FLOAT);
+			Assert.True(harness.PumpUntil(() => room.IsConnected && room.Properties.Contains(RoomServer.STEP_PROPERTY)));
 			int disconnects = 0;
 			room.OnDisconnect += status => {
 				disconnects++;
@@ -36,9 +37,10 @@ public class ConnectTests {
 			harness.Pump(200);
 			Assert.Equal(1, disconnects);
 			Assert.False(room.IsConnected);
-			// A dropped room can be joined again.
+			// A dropped room can be joined again, and its smoothed property is smoothed again.
 			Assert.True(ksReactor.Service.JoinRoom(room));
-			Assert.True(harness.PumpUntil(() => room.IsConnected));
+			Assert.True(harness.PumpUntil(() => room.IsConnected && room.Properties.Contains(RoomServer.STEP_PROPERTY)));
+			Assert.True(room.PropertySync.Push(RoomServer.STEP_PROPERTY, 1f));
 		}
 	}
 

@@ -174,6 +174,8 @@ public class VersionTests {
 		Assert.Equal(new ksVersion(1, 2, 3, 4), version);
 		Assert.True(ksVersion.FromString("1.10") > ksVersion.FromString("1.9.9-9"));
 		Assert.True(ksVersion.FromString("2") == new ksVersion(2, 0, 0, 0));
+		Assert.Equal(new ksVersion(1, 0, 3, 0), ksVersion.FromString("1..3-"));
+		Assert.Equal(new ksVersion(), ksVersion.FromString(""));
 	}
 
 	[Theory]

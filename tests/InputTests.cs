@@ -16,7 +16,22 @@ public class AxisController : ksPlayerController {
 	public override void Update() { RigidBody.Velocity = new ksVector3(Input.GetAxis(0) * SPEED, 0f, 0f); }
 }
 
+/// <summary>
+/// A shared base that controllers could derive from; it cannot be created itself.
+/// </summary>
+public abstract class AbstractAxisController : AxisController {
+}
+
 public class InputTests {
+	[Fact]
+	public void AnAbstractControllerIsRefusedAndTheOthersRegister() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksReactor.RegisterPlayerControllers(typeof(InputTests).Assembly);
+			Assert.Contains(harness.Warnings, warning => warning == "Unable to create instance of AbstractAxisController to register");
+			Assert.False(ksReactor.RegisterPlayerController(typeof(AbstractAxisController)));
+		}
+	}
+
 	[Fact]
 	public void TheAvatarGetsItsControllerAndTheServerAcknowledgesIt() {
 		Assert.True(ksReactor.RegisterPlayerController(typeof(AxisController)));
@@ -122,6 +137,23 @@ public class InputMovementTests {
 		}
 	}
 
+	[Fact]
+	public void AnAvatarWithItsGhostShownMovesOnEveryUpdate() {
+		using (RoomHarness harness = new RoomHarness()) {
+			SyncObject syncObject;
+			ksEntity avatar = Avatar(harness, 7, out syncObject);
+			avatar.ShowServerGhost(true);
+			ksReactor.SetAxis(0, 1f);
+			// Updates in a row: most of them come with no new server frame.
+			for (int i = 0; i < 3; i++) {
+				float x = avatar.Position.X;
+				ksReactor.Update(1f / 60f);
+				Assert.True(avatar.Position.X > x, "update " + i);
+			}
+			ksReactor.SetAxis(0, 0f);
+		}
+	}
+
 	[Theory]
 	[InlineData(ksPlayerController.PredictionTypes.FORWARD, typeof(ForwardInputPredictor))]
 	[InlineData(ksPlayerController.PredictionTypes.CLIENT, typeof(ClientInputPredictor))]
@@ -156,6 +188,22 @@ public class InputMovementTests {
 			ksReactor.SetAxis(0, 1f);
 			Assert.True(harness.PumpUntil(() => FastAxisController.Resets.Count > 0));
 			ksReactor.SetAxis(0, 0f);
+		}
+	}
+
+	[Fact]
+	public void AServerFrameBeforeTheNewPredictorsFirstUpdateIsCompared() {
+		using (RoomHarness harness = new RoomHarness()) {
+			SyncObject syncObject;
+			ksEntity avatar = Avatar(harness, 9, out syncObject);
+			avatar.PlayerController.PredictionType = ksPlayerController.PredictionTypes.FORWARD;
+			avatar.PlayerController.PredictionType = ksPlayerController.PredictionTypes.CONVERGE;
+			Assert.IsType<ConvergingInputPredictor>(syncObject.PropertySync.Predictor);
+			// The next update applies server frames to the new predictor before it has predicted
+			// anything.
+			System.Threading.Thread.Sleep(100);
+			ksReactor.Update(1f / 60f);
+			Assert.Empty(harness.Errors);
 		}
 	}
 }

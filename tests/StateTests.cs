@@ -151,3 +151,47 @@ public class StateTests {
 		}
 	}
 }
+
+public class PropertySyncTests {
+	[Fact]
+	public void SmoothingSetToNoneAppliesValuesDirectly() {
+		PropertySync sync = new PropertySync();
+		sync.Predictor = LinearPredictor.Create(false);
+		sync.SetSmoothingData(1, SmoothingData.Types.LINEAR_FLOAT);
+		Assert.True(sync.Push(1, 1f));
+		sync.SmoothUpdate(0.1f);
+		sync.SetSmoothingData(1, SmoothingData.Types.NONE);
+		Assert.False(sync.Push(1, 2f));
+		sync.Update();
+		Assert.Equal(2f, sync.Properties[1].Float);
+		sync.Predictor = LinearPredictor.Create(false);
+
+		// A property that was never smoothed stays direct.
+		sync.Push(2, 3f);
+		sync.SetSmoothingData(2, SmoothingData.Types.NONE);
+		Assert.False(sync.Push(2, 4f));
+		Assert.Equal(4f, sync.Properties[2].Float);
+	}
+}
+
+public class LinearPredictorTests {
+	[Fact]
+	public void AnIdleServerPullsAnExtrapolatedValueBack() {
+		LinearPredictor predictor = new LinearPredictor(false);
+		predictor.AddProperty(1, 0f, new SmoothingData { Type = SmoothingData.Types.LINEAR_FLOAT });
+		Dictionary<uint, ksMultiType> values = new Dictionary<uint, ksMultiType>();
+		foreach (float value in new[] { 0f, 1f }) {
+			predictor.OnServerFrame(new ServerFrame(new Dictionary<uint, ksMultiType> { { 1, value } }, 0.1f));
+			predictor.Update(values, 0.1f);
+		}
+		// With no frame after the last one, the value runs on past it...
+		predictor.Update(values, 0.05f);
+		Assert.True(values[1].Float > 1f, values[1].Float.ToString());
+		// ...until the server goes idle, which brings it back to the server's value.
+		predictor.OnServerFrame(null);
+		for (int i = 0; i < 10; i++) {
+			predictor.Update(values, 0.1f);
+		}
+		Assert.Equal(1f, values[1].Float);
+	}
+}

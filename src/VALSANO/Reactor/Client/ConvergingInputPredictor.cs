@@ -166,9 +166,9 @@ class ConvergingInputPredictor : IPredictor
         public float CompareChangeRates()
         {
             // Compares the server rate against the rate of the oldest unconfirmed prediction,
-            // which is assumed to line up in time with this server frame; this needs a non-empty
-            // history.
-            return m_space.CompareDeltas(m_serverChangeRate, m_history[0].ChangeRate);
+            // which is assumed to line up in time with this server frame. Before the first
+            // prediction there is nothing to differ from.
+            return m_history.Count == 0 ? 0 : m_space.CompareDeltas(m_serverChangeRate, m_history[0].ChangeRate);
         }
 
         public void AddPrediction(ksMultiType value, float deltaTime)

@@ -812,6 +812,8 @@ namespace VALSANO.Reactor.Client
 
             if (frame.DeltaTime == -1.0f)
             {
+                // Whether time passed since the last frame is read before the timer is reset.
+                bool extrapolated = m_timer > 0.0f;
                 m_numIdleFrames = System.Math.Max(m_numIdleFrames - 1, 0);
 
                 if (m_numIdleFrames == 0)
@@ -831,7 +833,7 @@ namespace VALSANO.Reactor.Client
 
                 // If no time passed since the last frame, targets are already final and no new
                 // correction check is needed.
-                checkCorrection = checkCorrection && m_timer > 0.0f;
+                checkCorrection = checkCorrection && extrapolated;
 
                 foreach (ISmoother it in m_smoothers)
                 {

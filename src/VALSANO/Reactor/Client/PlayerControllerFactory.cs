@@ -18,7 +18,7 @@ namespace VALSANO.Reactor.Client
         public void RegisterFromAssembly(Assembly assembly)
         {
             // Only subclasses are found; ksPlayerController itself is skipped, and abstract
-            // subclasses fail in Register when instantiated.
+            // subclasses are refused in Register with a warning.
             IEnumerable<Type> types = from type in assembly.GetTypes() where type.IsSubclassOf(typeof(ksPlayerController)) select type;
 
             foreach (Type it in types)
@@ -31,7 +31,7 @@ namespace VALSANO.Reactor.Client
         {
             // A throwaway instance is created just to read its type id, so every controller needs
             // a public parameterless constructor.
-            ksPlayerController controller = Activator.CreateInstance(type) as ksPlayerController;
+            ksPlayerController controller = type.IsAbstract ? null : Activator.CreateInstance(type) as ksPlayerController;
 
             if (controller == null)
             {

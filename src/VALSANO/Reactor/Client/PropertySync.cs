@@ -138,25 +138,35 @@ namespace VALSANO.Reactor.Client {
 		}
 
 		/// <summary>
-		/// Applies the predictor's client values through Set, so change handlers fire.
+		/// Applies the predictor's client values of smoothed properties through Set, so change
+		/// handlers fire.
 		/// </summary>
 		public void Update() {
 			if (m_clientValues != null) {
 				foreach(KeyValuePair<uint, ksMultiType> pair in m_clientValues) {
-					Set(pair.Key, pair.Value);
+					if (m_smoothedIds.Contains(pair.Key))
+						Set(pair.Key, pair.Value);
 				}
 			}
 		}
 
+		/// <summary>
+		/// With the values gone nothing is smoothed; the smoothing data stays, so each property is
+		/// handed to the predictor again at its next push.
+		/// </summary>
 		public void Clear() {
 			if (m_properties != null) {
 				m_properties.Clear();
+			}
+			if (m_smoothedIds != null) {
+				m_smoothedIds.Clear();
 			}
 		}
 		
 		/// <summary>
 		/// The first call creates all the smoothing collections together; the other methods test
-		/// only some of them for null. NONE removes existing smoothing data.
+		/// only some of them for null. NONE removes existing smoothing data, and the property's
+		/// values are applied directly again.
 		/// </summary>
 		public void SetSmoothingData(uint propertyId, SmoothingData.Types smoothing, float min = float.MinValue, float max = float.MaxValue) {
 			if (m_smoothingData == null) {
@@ -167,8 +177,9 @@ namespace VALSANO.Reactor.Client {
 				m_serverValues = new Dictionary<uint, ksMultiType>();
 			}
 
-			if (smoothing == SmoothingData.Types.NONE && m_smoothingData.ContainsKey(propertyId)) {
+			if (smoothing == SmoothingData.Types.NONE) {
 				m_smoothingData.Remove(propertyId);
+				m_smoothedIds.Remove(propertyId);
 				return;
 			}
 

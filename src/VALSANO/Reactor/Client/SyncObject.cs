@@ -192,11 +192,9 @@ namespace VALSANO.Reactor.Client {
 		}
 		
 		public void UpdateClientTransform() {
-			if (m_serverGhostEntity != null) {
-				// The ghost copies the server transform only after a server update; the flag is
-				// cleared here once per client update.
-				if (!m_serverUpdated) { return; }
-
+			// The ghost copies the server transform only after a server update; the flag is
+			// cleared here once per client update.
+			if (m_serverGhostEntity != null && m_serverUpdated) {
 				m_serverGhostEntity.Position = m_serverPositionSync.Value;
 				m_serverGhostEntity.Rotation = m_serverRotationSync.Value;
 				m_serverGhostEntity.Scale = m_serverScaleSync.Value;

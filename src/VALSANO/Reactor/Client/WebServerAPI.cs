@@ -65,7 +65,7 @@ namespace VALSANO.Reactor.Client {
 					ksLog.Error((string)response["err"]);
 				} else {
 					serverList = new List<ksRoomInfo>();
-					if (response.IsArray) {
+					if (response != null && response.IsArray) {
 						foreach(ksJSON serverInfo in response.Array) {
 							serverList.Add(ParseServerInfo(serverInfo));
 						}

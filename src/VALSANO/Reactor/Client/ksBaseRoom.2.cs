@@ -452,8 +452,8 @@ namespace VALSANO.Reactor.Client {
 			
 			if ( m_connection != null ) {
 				if ( m_connection.IsConnected() ) {
-					// A live connection is only paused through the packet channel here. An
-					// unconnected attempt is aborted outright.
+					// A live connection is ended through the packet channel, which stops sending
+					// first. An unconnected attempt is aborted outright.
 					m_packetIO.SetPaused( immediate );
 				} else {
 					m_connection.AbortConnection();

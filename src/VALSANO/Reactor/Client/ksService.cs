@@ -239,9 +239,8 @@ namespace VALSANO.Reactor.Client
 					if (!Directory.Exists(PRISATO_PATH))
 						Directory.CreateDirectory(PRISATO_PATH);
 
-					// OpenOrCreate keeps any existing file length, so a shorter model written over
-					// a longer one leaves trailing old bytes.
-					using (var file = File.Open(STATIC_MODEL_PATH, FileMode.OpenOrCreate, FileAccess.Write))
+					// Create truncates an existing file, so a shorter model leaves no old bytes behind.
+					using (var file = File.Open(STATIC_MODEL_PATH, FileMode.Create, FileAccess.Write))
 						file.Write(m_modelData, 0, m_modelData.Length);
 				}
 				catch (System.Exception exception)

@@ -67,28 +67,29 @@ namespace VALSANO.Reactor.Client
 					throw CreateException(versionString);
 			}
 
-			// Fields not given keep zero, so "2.5" means 2.5.0-0; a null string yields 0.0.0-0.
+			// Fields not given or left empty keep zero, so "2.5" and "2.5." mean 2.5.0-0; a null
+			// string yields 0.0.0-0.
 			if (parts.Length < 1) return;
 			// Major
-			if (!uint.TryParse(parts[0], out m_major)) {
+			if (parts[0] != "" && !uint.TryParse(parts[0], out m_major)) {
 					throw CreateException(versionString);
 			}
 
 			if (parts.Length < 2) return;
 			// Minor
-			if (!uint.TryParse(parts[1], out m_minor)) {
+			if (parts[1] != "" && !uint.TryParse(parts[1], out m_minor)) {
 					throw CreateException(versionString);
 			}
 
 			if (parts.Length < 3) return;
 			// Revision
-			if (!uint.TryParse(parts[2], out m_revision)) {
+			if (parts[2] != "" && !uint.TryParse(parts[2], out m_revision)) {
 					throw CreateException(versionString);
 			}
 
 			if (parts.Length < 4) return;
 			// Build
-			if (!uint.TryParse(parts[3], out m_build)) {
+			if (parts[3] != "" && !uint.TryParse(parts[3], out m_build)) {
 					throw CreateException(versionString);
 			}
 		}
