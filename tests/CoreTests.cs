@@ -32,6 +32,27 @@ public class JsonTests {
 	}
 
 	[Fact]
+	public void DecimalsUseAPointWhateverTheCulture() {
+		System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try {
+			Assert.Equal(2.5f, ksJSON.Parse("[2.5]")[0].Float);
+			Assert.Equal("2.5", new ksJSON(2.5f).Print());
+		} finally {
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+		}
+	}
+
+	[Fact]
+	public void ArrayReadsTheComponentsOfANewVector() {
+		ksJSON json = new ksJSON(new ksVector2(1f, 2f));
+		Assert.Equal(2, json.Array.Count);
+		json.Vector3 = new ksVector3(3f, 4f, 5f);
+		Assert.Equal(3, json.Array.Count);
+		Assert.Equal(5f, (float)json.Array[2]);
+	}
+
+	[Fact]
 	public void ColourFieldReadsBackThroughJson() {
 		ksJSON json = ksJSON.Parse(new ksJSON(new ksColor(0.5f, 0.25f, 1f, 0f)).Print());
 		Assert.Equal(new ksColor(0.5f, 0.25f, 1f, 0f), json.Color);
@@ -131,6 +152,12 @@ public class MathTests {
 		ksVector3 mid = ksVector3.Slerp(ksVector3.Right, ksVector3.Up, 0.5f);
 		Assert.Equal(0.7071f, mid.X, 3);
 		Assert.Equal(0.7071f, mid.Y, 3);
+		ksVector3 normal = ksVector3.Up * 2f;
+		ksVector3 tangent = new ksVector3(1f, 1f, 0f);
+		ksVector3.OrthoNormalize(ref normal, ref tangent);
+		Assert.Equal(1f, normal.Y, 4);
+		Assert.Equal(1f, tangent.X, 4);
+		Assert.Equal(0f, tangent.Y, 4);
 	}
 
 	[Fact]
@@ -145,6 +172,10 @@ public class MathTests {
 		b.ToAxisAngle(out axis, out angle);
 		Assert.Equal(90f, angle, 2);
 		Assert.Equal(1f, axis.Y, 4);
+		// Straight down, turned 30 degrees about Y.
+		ksVector3 euler = ksQuaternion.FromEuler(new ksVector3(-90f, 30f, 0f)).ToEuler();
+		Assert.Equal(-90f, euler.X, 2);
+		Assert.Equal(30f, euler.Y, 2);
 	}
 
 	[Fact]
@@ -208,6 +239,45 @@ public class ContainerTests {
 	}
 
 	[Fact]
+	public void LinkedListEditsBeforeTheCurrentItemKeepItLinked() {
+		// Each edit runs while the walk is on the item given, which is then removed; the list
+		// must keep the rest in order.
+		int[] on = { 1, 1, 3 };
+		Action<ksLinkedList<int>>[] edits = {
+			list => { list.InsertPrevious(7); list.InsertPrevious(8); },
+			list => list.Insert(0, 7),
+			list => list.RemoveAt(1),
+		};
+		int[][] expected = { new[] { 7, 8, 2, 3 }, new[] { 7, 2, 3 }, new[] { 1 } };
+		for (int i = 0; i < edits.Length; i++) {
+			ksLinkedList<int> list = new ksLinkedList<int>();
+			list.Add(1);
+			list.Add(2);
+			list.Add(3);
+			foreach (int value in list) {
+				if (value == on[i]) {
+					edits[i](list);
+					Assert.True(list.RemoveCurrent());
+				}
+			}
+			Assert.Equal(expected[i], new List<int>(list));
+			Assert.Equal(expected[i].Length, list.Count);
+		}
+	}
+
+	[Fact]
+	public void AtomicListRemoveRangeKeepsWithinTheList() {
+		AtomicList<int> list = new AtomicList<int>();
+		list.RemoveRange(0, 1);
+		Assert.Equal(0, list.Count);
+		list.Add(1);
+		list.Add(2);
+		list.RemoveRange(2, 1);
+		Assert.Equal(2, list.Count);
+		Assert.Equal(2, list[1]);
+	}
+
+	[Fact]
 	public void PropertyMapStoresOnlyWhenAValueIsSet() {
 		ksPropertyMap map = new ksPropertyMap();
 		List<uint> changed = new List<uint>();
@@ -249,5 +319,15 @@ public class ContainerTests {
 			Assert.Equal(a.NextUnitVector3(), b.NextUnitVector3());
 		}
 		Assert.Equal(1f, new ksRandom(7).NextUnitVector2().Magnitude(), 4);
+	}
+}
+
+public class LogTests {
+	[Fact]
+	public void AContextThatIsNotAnEngineObjectIsLogged() {
+		using (RoomHarness harness = new RoomHarness()) {
+			ksLog.Warning("plain context", new object());
+			Assert.Contains("plain context", harness.Warnings);
+		}
 	}
 }

@@ -432,7 +432,7 @@ namespace VALSANO.Reactor
             m_lock.EnterWriteLock();
             try
             {
-                index = Math.Min(index, m_count - 1);
+                index = Math.Min(index, m_count);
                 count = Math.Min(count, m_count - index);
                 m_list.RemoveRange(index, count);
                 m_count -= count;

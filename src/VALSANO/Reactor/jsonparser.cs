@@ -240,9 +240,9 @@ namespace VALSANO.Reactor
             if (token.Contains(".") || token.Contains("E") || token.Contains("e"))
             {
                 float floatvalue;
-                // float.TryParse uses the current culture. If it fails, the token falls through to
-                // the exception below.
-                if (float.TryParse(token, out floatvalue))
+                // The invariant culture reads '.' as the decimal point on every machine. If parsing
+                // fails, the token falls through to the exception below.
+                if (float.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out floatvalue))
                 {
                     return (ksJSON)floatvalue;
                 }
@@ -250,7 +250,7 @@ namespace VALSANO.Reactor
             else
             {
                 long longvalue;
-                if (long.TryParse(token, out longvalue))
+                if (long.TryParse(token, NumberStyles.Integer, CultureInfo.InvariantCulture, out longvalue))
                 {
                     return (ksJSON)longvalue;
                 }
@@ -414,7 +414,7 @@ namespace VALSANO.Reactor
         /// </summary>
         private void ThrowUnexpectedSymbol(string str, int index, string expected = null)
         {
-            string message = "Unexpected symbol '" + str[index] + "' on line " + GetLineNumber(str, index) + ".";
+            string message = (index < str.Length ? "Unexpected symbol '" + str[index] + "'" : "Unexpected end") + " on line " + GetLineNumber(str, index) + ".";
             if (expected != null)
             {
                 message += " Expected '" + expected + "'.";

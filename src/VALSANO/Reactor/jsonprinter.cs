@@ -170,9 +170,9 @@ namespace VALSANO.Reactor
                 return;
             }
 
-            // ToString uses the current culture and default precision, so the decimal separator
-            // and the round-trip precision depend on the machine.
-            string stringValue = value.ToString();
+            // The invariant culture writes '.' as the decimal separator on every machine; the
+            // precision is ToString's default.
+            string stringValue = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // Adding ".0" to whole values such as "3" makes the parser read them back as floats.
             // Only an upper-case "E" is checked for, the form ToString gives.
             if (!stringValue.Contains(".") && !stringValue.Contains("E"))

@@ -218,6 +218,7 @@ namespace VALSANO.Reactor
 			this.m_axes.Clear();
 			this.m_controllers.Clear();
 			this.m_reportedControllers = new uint[0];
+			this.m_numReportedControllers = 0;
 			this.m_stateDirty = false;
 		}
 

@@ -177,7 +177,7 @@ namespace VALSANO.Reactor
 
 		/// <summary>
 		/// The read-only wrapper is created once over m_list; the Vector, Quaternion and Color
-		/// setters replace m_list, leaving a wrapper made earlier on the old list.
+		/// setters replace m_list and drop the wrapper, so the next read wraps the new list.
 		/// </summary>
 		public ksConstList<ksJSON> Array
 		{
@@ -598,6 +598,7 @@ namespace VALSANO.Reactor
 			{
 				this.m_type = ksJSON.Types.ARRAY;
 				this.m_list = new System.Collections.Generic.List<ksJSON>();
+				this.m_constList = null;
 				this.m_list.Add(value.X);
 				this.m_list.Add(value.Y);
 			}
@@ -646,6 +647,7 @@ namespace VALSANO.Reactor
 			{
 				this.m_type = ksJSON.Types.ARRAY;
 				this.m_list = new System.Collections.Generic.List<ksJSON>();
+				this.m_constList = null;
 				this.m_list.Add(value.X);
 				this.m_list.Add(value.Y);
 				this.m_list.Add(value.Z);
@@ -698,6 +700,7 @@ namespace VALSANO.Reactor
 			{
 				this.m_type = ksJSON.Types.ARRAY;
 				this.m_list = new System.Collections.Generic.List<ksJSON>();
+				this.m_constList = null;
 				this.m_list.Add(value.X);
 				this.m_list.Add(value.Y);
 				this.m_list.Add(value.Z);
@@ -751,6 +754,7 @@ namespace VALSANO.Reactor
 			{
 				this.m_type = ksJSON.Types.ARRAY;
 				this.m_list = new System.Collections.Generic.List<ksJSON>();
+				this.m_constList = null;
 				this.m_list.Add(value.R);
 				this.m_list.Add(value.G);
 				this.m_list.Add(value.B);

@@ -93,6 +93,11 @@ public class ksLinkedList<T> : IList<T>
     {
       node.Next = m_head;
       m_head    = node;
+      // A walk with no previous node is on the first live item, so the new head precedes it.
+      if( m_current != null && m_previous == null )
+      {
+        m_previous = node;
+      }
     }
     else
     {
@@ -122,6 +127,11 @@ public class ksLinkedList<T> : IList<T>
     {
       node.Next = m_head;
       m_head    = node;
+      // Before the head item the new node is also the previous one, while a walk is running.
+      if( m_current != null )
+      {
+        m_previous    = node;
+      }
     }
     else
     {
@@ -390,6 +400,12 @@ public class ksLinkedList<T> : IList<T>
   /// </summary>
   private void Remove( Node previous, Node node )
   {
+    // Removing the enumerator's previous node steps it back, so later edits link from a live node.
+    if( node == m_previous )
+    {
+      m_previous        = previous;
+    }
+
     if( previous != null )
     {
       previous.Next     = node.Next;

@@ -383,18 +383,17 @@ public class ksLog
       {
         case Level.DEBUG:
         case Level.INFO:
-          // This cast throws for a context object that is not a UnityEngine.Object. A null context
-          // passes.
-          UnityEngine.Debug.Log( prefix + message, (UnityEngine.Object)context );
+          // A context object that is not a UnityEngine.Object is passed on as null.
+          UnityEngine.Debug.Log( prefix + message, context as UnityEngine.Object );
           break;
         
         case Level.WARNING:
-          UnityEngine.Debug.LogWarning( prefix + message, (UnityEngine.Object)context );
+          UnityEngine.Debug.LogWarning( prefix + message, context as UnityEngine.Object );
           break;
         
         case Level.ERROR:
         case Level.FATAL:
-          UnityEngine.Debug.LogError( prefix + message, (UnityEngine.Object)context );
+          UnityEngine.Debug.LogError( prefix + message, context as UnityEngine.Object );
           break;
       }
     }

@@ -235,7 +235,7 @@ namespace VALSANO.Reactor
 			// South Pole
 			if (test < -k_tolerance)
 			{
-				return new ksVector3((float)(-Math.PI / 2.0f), (float)(-2.0 * Math.Atan2(Y, W)), 0f);
+				return new ksVector3((float)(-Math.PI / 2.0f), (float)(2.0 * Math.Atan2(Y, W)), 0f);
 			}
 			
 			// Default

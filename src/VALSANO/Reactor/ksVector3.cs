@@ -163,9 +163,9 @@ namespace VALSANO.Reactor {
 		public static void OrthoNormalize(ref ksVector3 normal, ref ksVector3 tangent) {
 			normal.Normalize();
 			ksVector3 binormal = ksVector3.Cross(normal, tangent);
-			// Normal cross binormal lies in the plane of normal and tangent; its direction is
-			// fixed by the order of the crosses.
-			tangent = ksVector3.Cross(normal, binormal);
+			// Binormal cross normal lies in the plane of normal and tangent, on the side of the
+			// original tangent.
+			tangent = ksVector3.Cross(binormal, normal);
 			tangent.Normalize();
 		}
 		public static ksVector3 Project(ksVector3 vector, ksVector3 target) { return target == Zero ? Zero : target * Dot(vector, target) / Dot(target, target); }
