@@ -231,13 +231,6 @@ public class ksLinkedList<T> : IList<T>
         return false;
       }
       
-      // If the enumerator's previous node is removed, step it back to that node's predecessor so
-      // later edits still link from a live node.
-      if( node == m_previous )
-      {
-        m_previous      = previous;
-      }
-      
       Remove( previous, node );
     }
     
