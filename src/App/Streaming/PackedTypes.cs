@@ -9,7 +9,7 @@ namespace App.Streaming {
 	/// three floats and a ushort make 58 bytes. Reordering or retyping fields changes the byte
 	/// layout.
 	/// </summary>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct PackedFrame {
 		public uint OwnerId;
 		public uint SequenceNumber;
@@ -31,7 +31,7 @@ namespace App.Streaming {
 	/// <summary>
 	/// Packed with no padding: ten uints plus a ushort make 42 bytes, in declaration order.
 	/// </summary>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct PackedHeader {
 		public uint HeaderId;
 		public uint HeaderSequence;
@@ -83,13 +83,13 @@ namespace App.Streaming {
 	/// Sends the first size bytes of data to the given room.
 	/// </summary>
 	internal interface ITransmitter {
-		void Transmit(byte[] data, uint size, VALSANO.Reactor.Client.ksBaseRoom room);
+		void Transmit(byte[] data, uint size, ksBaseRoom room);
 	}
 	
 	/// <summary>
 	/// Packed with no padding: a 2-byte port followed directly by a 4-byte address, 6 bytes in all.
 	/// </summary>
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct PackedAddress {
 		public ushort Port;
 		public uint Address;
