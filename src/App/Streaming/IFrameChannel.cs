@@ -12,15 +12,15 @@ interface IFrameChannel {
         get; set;
     }
 
-        void BindConnection(VALSANO.Reactor.IConnection p0, ChannelOptions p1);
+        void BindConnection(VALSANO.Reactor.IConnection connection, ChannelOptions options);
         VALSANO.Reactor.Client.ksFrameInfo GetFrameInfo();
         /// <summary>
         /// Two send overloads take a list or a raw array for the same stream.
         /// </summary>
-        void SendBytes(StreamId p0, IList<byte> p1);
-        void SendBuffer(StreamId p0, byte[] p1);
+        void SendBytes(StreamId stream, IList<byte> data);
+        void SendBuffer(StreamId stream, byte[] data);
         void Reset();
-        void SetPaused(bool p0);
+        void SetPaused(bool immediate);
 
     }
 }
