@@ -138,14 +138,13 @@ namespace App.Streaming
 
     // --------------------------------------------------------------
 
-    public void StopThread(Thread threadInOut)
+    public void StopThread(Thread thread)
     {
       // A thread never aborts itself here, so when the read or write thread calls Disconnect it
       // stops the others and then leaves its own loop through the flags.
-      if(threadInOut != null && threadInOut.IsAlive && threadInOut != Thread.CurrentThread)
+      if(thread != null && thread.IsAlive && thread != Thread.CurrentThread)
       {
-        threadInOut.Abort();
-        threadInOut = null;
+        thread.Abort();
       }
     }
 
@@ -420,24 +419,24 @@ namespace App.Streaming
         switch(ex.SocketErrorCode)
         {
         case SocketError.TimedOut:
-          mConnectHandler(VALSANO.Reactor.ConnectionStatus.TIMEOUT);
+          mConnectHandler(ConnectionStatus.TIMEOUT);
           break;
 
         case SocketError.ConnectionAborted:
-          mConnectHandler(VALSANO.Reactor.ConnectionStatus.ABORTED);
+          mConnectHandler(ConnectionStatus.ABORTED);
           break;
 
         case SocketError.ConnectionRefused:
-          mConnectHandler(VALSANO.Reactor.ConnectionStatus.REFUSED);
+          mConnectHandler(ConnectionStatus.REFUSED);
           break;
 
         case SocketError.ConnectionReset:
-          mConnectHandler(VALSANO.Reactor.ConnectionStatus.RESET);
+          mConnectHandler(ConnectionStatus.RESET);
           break;
 
         default:
           ksLog.Error(this, "Socket Exception " + ex.SocketErrorCode, ex);
-          mConnectHandler(VALSANO.Reactor.ConnectionStatus.UNKNOWN_ERROR);
+          mConnectHandler(ConnectionStatus.UNKNOWN_ERROR);
           break;
         }
       }
