@@ -10,11 +10,11 @@ namespace App.Streaming
             List<uint> bitLengths = new List<uint>(RowCount - 1);
             if (SourceData[0] == 1)
             {
-                for (int i = 1; i < RowCount; i++) bitLengths.Add((uint)SourceData[i]);
+                for (int i = 1; i < RowCount; i++) bitLengths.Add(SourceData[i]);
             }
             else
             {
-                for (int i = 1; i < RowCount; i++) bitLengths.Add((uint)BitConverter.ToUInt16(SourceData, i * 2 - 1));
+                for (int i = 1; i < RowCount; i++) bitLengths.Add(BitConverter.ToUInt16(SourceData, i * 2 - 1));
             }
             int length = SourceData.Length;
             int readPos = length - 1;

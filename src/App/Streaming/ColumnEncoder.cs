@@ -69,13 +69,13 @@ namespace App.Streaming
             ColumnWork[] result = new ColumnWork[workerCount];
             for (int i = 0; i < workerCount; i++)
             {
-                ColumnRange tmp = new ColumnRange();
-                tmp.Owner = this;
-                tmp.Start = i * rangeSize;
-                tmp.End = tmp.Start + rangeSize;
-                if (tmp.End >= rowCount)
-                    tmp.End = rowCount;
-                result[i] = new ColumnWork(tmp.Run);
+                ColumnRange range = new ColumnRange();
+                range.Owner = this;
+                range.Start = i * rangeSize;
+                range.End = range.Start + rangeSize;
+                if (range.End >= rowCount)
+                    range.End = rowCount;
+                result[i] = new ColumnWork(range.Run);
             }
             return result;
         }
@@ -84,8 +84,7 @@ namespace App.Streaming
         {
             order.Sort(delegate (int left, int right)
             {
-                int compared = CompareRows(left, right);
-                return compared;
+                return CompareRows(left, right);
             });
         }
 

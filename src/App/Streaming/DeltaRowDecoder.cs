@@ -8,8 +8,7 @@ namespace App.Streaming
         {
             int to = 0;
             int from = 0;
-            int len = 0;
-            len = SourceData[from];
+            int len = SourceData[from];
             from++;
             Buffer.BlockCopy(SourceData, from, WorkBuffer, to, len);
             from += len;

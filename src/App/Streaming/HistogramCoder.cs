@@ -48,13 +48,13 @@ namespace App.Streaming
             HistogramWork[] result = new HistogramWork[workerCount];
             for (int i = 0; i < workerCount; i++)
             {
-                HistogramRange tmp = new HistogramRange();
-                tmp.Owner = this;
-                tmp.Start = i * rangeSize;
-                tmp.End = tmp.Start + rangeSize;
-                if (tmp.End >= rowLength)
-                    tmp.End = rowLength;
-                result[i] = new HistogramWork(tmp.Run);
+                HistogramRange range = new HistogramRange();
+                range.Owner = this;
+                range.Start = i * rangeSize;
+                range.End = range.Start + rangeSize;
+                if (range.End >= rowLength)
+                    range.End = rowLength;
+                result[i] = new HistogramWork(range.Run);
             }
             return result;
         }
@@ -149,15 +149,15 @@ namespace App.Streaming
             uint size = 0; //Byte length of each entry
             uint count = (uint)ranked.Count; //Number of definitions
             uint bits = (uint)(rowLength * 8); //Number of bits the original input has
-            if (bits > 65535 && bits <= uint.MaxValue)
+            if (bits > ushort.MaxValue && bits <= uint.MaxValue)
             {
                 size = 4;
             }
-            else if (bits > 255 && bits <= 65535)
+            else if (bits > byte.MaxValue && bits <= ushort.MaxValue)
             {
                 size = 2;
             }
-            else if (bits > 0 && bits <= 255)
+            else if (bits > 0 && bits <= byte.MaxValue)
             {
                 size = 1;
             }
@@ -187,11 +187,9 @@ namespace App.Streaming
         public void Decode()
         {
             int pos = 0;
-            int count = 0;
-            count = (int)ReadValue(encoded, ref pos, 2);
+            int count = (int)ReadValue(encoded, ref pos, 2);
             ranked = new List<uint>(count);
-            uint size = 0;
-            size = ReadValue(encoded, ref pos, 1);
+            uint size = ReadValue(encoded, ref pos, 1);
             for (int i = 0; i < count; i++)
             {
                 ranked.Add(ReadValue(encoded, ref pos, size));

@@ -40,19 +40,18 @@ namespace App.Streaming
         public virtual void Process()
         {
             int from = 0;
-            int to = 1;
+            int to = RowLength;
             int pos = 0;
-            byte[] temp = new byte[RowLength];
-            pos += ReadRow(pos, temp);
+            byte[] row = new byte[RowLength];
+            pos += ReadRow(pos, row);
             for (int i = 0; i < RowLength; i++)
             {
-                WorkBuffer[i] = temp[i];
+                WorkBuffer[i] = row[i];
             }
-            to = RowLength;
             for (int i = 1; i < RowCount; i++)
             {
-                pos += ReadRow(pos, temp);
-                AddRow(from, to, temp);
+                pos += ReadRow(pos, row);
+                AddRow(from, to, row);
                 from += RowLength;
                 to += RowLength;
             }
@@ -81,17 +80,17 @@ namespace App.Streaming
         }
         public void ApplyBitMap(int offset)
         {
-            int idx_from, idx_to, bi_from, bi_to;
+            int srcByte, srcBit, dstByte, dstBit;
             int count = BitMap.Count;
             for (int i = 0; i < count; i++)
             {
-                idx_from = i / 8;
-                idx_to = i % 8;
-                bi_from = (int)BitMap[i] / 8;
-                bi_to = (int)BitMap[i] % 8;
-                if ((WorkBuffer[offset + idx_from] & (byte)(1 << idx_to)) > 0)
+                srcByte = i / 8;
+                srcBit = i % 8;
+                dstByte = (int)BitMap[i] / 8;
+                dstBit = (int)BitMap[i] % 8;
+                if ((WorkBuffer[offset + srcByte] & (byte)(1 << srcBit)) > 0)
                 {
-                    MappedOutput[offset + bi_from] |= (byte)(1 << bi_to);
+                    MappedOutput[offset + dstByte] |= (byte)(1 << dstBit);
                 }
             }
         }
@@ -103,13 +102,13 @@ namespace App.Streaming
             RowWork[] result = new RowWork[workerCount];
             for (int i = 0; i < workerCount; i++)
             {
-                RowRange tmp = new RowRange();
-                tmp.Owner = this;
-                tmp.Start = i * rangeSize;
-                tmp.End = tmp.Start + rangeSize;
-                if (tmp.End >= RowCount)
-                    tmp.End = RowCount;
-                result[i] = new RowWork(tmp.Run);
+                RowRange range = new RowRange();
+                range.Owner = this;
+                range.Start = i * rangeSize;
+                range.End = range.Start + rangeSize;
+                if (range.End >= RowCount)
+                    range.End = RowCount;
+                result[i] = new RowWork(range.Run);
             }
             return result;
         }
