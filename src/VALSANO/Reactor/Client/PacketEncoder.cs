@@ -41,7 +41,7 @@ namespace VALSANO.Reactor.Client
 			m_channel.SendBytes(StreamId.MODEL_CHECKSUM, buffer);
 		}
 
-		public void EncodeMessage(List<ProtocolVersion> versions, ksMultiType[] authArgs)
+		public void EncodeAuthentication(List<ProtocolVersion> versions, ksMultiType[] authArgs)
 		{
 			List<byte> buffer = new List<byte>();
 			ksBitOStream stream = new ksBitOStream(buffer);
@@ -63,7 +63,7 @@ namespace VALSANO.Reactor.Client
 			FinishRPC(buffer, stream, rpcId, arguments);
 		}
 
-		public void EncodeRoomRPC(uint entityId, uint rpcId, ksMultiType[] arguments)
+		public void EncodeEntityRPC(uint entityId, uint rpcId, ksMultiType[] arguments)
 		{
 			ksBitOStream stream;
 			List<byte> buffer = StartRPC(RPCTarget.ENTITY, out stream);
@@ -71,7 +71,7 @@ namespace VALSANO.Reactor.Client
 			FinishRPC(buffer, stream, rpcId, arguments);
 		}
 
-		public void EncodeRoomRPC(IEnumerable<ksIEntity> entities, uint rpcId, ksMultiType[] arguments)
+		public void EncodeEntityRPC(IEnumerable<ksIEntity> entities, uint rpcId, ksMultiType[] arguments)
 		{
 			ksBitOStream stream;
 			List<byte> buffer = StartRPC(RPCTarget.ENTITIES, out stream);

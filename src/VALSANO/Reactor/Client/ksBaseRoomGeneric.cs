@@ -157,7 +157,7 @@ namespace VALSANO.Reactor.Client {
 		ksInput m_input;
 
 		ksInputRegistrar m_inputRegistrar = new ksInputRegistrar();
-		object m_inputAcknowlegementLock = new object();
+		object m_inputAcknowledgementLock = new object();
 
 		/// <summary>
 		/// Has the server acknowledged the state of input controllers?
@@ -601,7 +601,7 @@ namespace VALSANO.Reactor.Client {
 					// InputAcknowledged stays false until the server confirms.
 					if ( m_inputRegistrar.CheckControllersDirty() ) {
 						if ( m_inputRegistrar.NumReportedControllers == 0 ) {
-							lock ( m_inputAcknowlegementLock ) {
+							lock ( m_inputAcknowledgementLock ) {
 								++m_pendingInputAcknowledgements;
 							}
 							m_clientInputTime = 0;
@@ -664,7 +664,7 @@ namespace VALSANO.Reactor.Client {
 
 			// Server times are in microseconds, so the factor converts them to seconds. Example: a
 			// server delta of 16667 gives about 0.0167 s.
-			float deltaTime = m_serverDeltaTime * 0.000001f;
+			float deltaTime = m_serverDeltaTime * ksMathConstants.FFROM_MICRO;
 
 			if ( PredictorFactory != null || m_updateObjectsEveryServerFrame == true ) {
 				while ( m_syncObjects.Next( itr ) ) {
@@ -684,7 +684,7 @@ namespace VALSANO.Reactor.Client {
 				}
 			}
 
-			lock ( m_inputAcknowlegementLock ) {
+			lock ( m_inputAcknowledgementLock ) {
 				if ( InputAcknowledged ) {
 					// Server input time advances by the server frame delta only while no
 					// acknowledgement is pending and controllers are reported. It stays in
@@ -695,7 +695,7 @@ namespace VALSANO.Reactor.Client {
 		}
 
 		internal sealed override void AcknowledgeInput( int numAcknowledgements ) {
-			lock ( m_inputAcknowlegementLock ) {
+			lock ( m_inputAcknowledgementLock ) {
 				// Clamped at zero so that extra or duplicate acknowledgements can never leave a
 				// negative count, which would keep InputAcknowledged false forever.
 				m_pendingInputAcknowledgements = Math.Max( 0, m_pendingInputAcknowledgements - numAcknowledgements );
@@ -706,14 +706,14 @@ namespace VALSANO.Reactor.Client {
 			if ( CanCallRPC() == false ) {
 				return;
 			}
-			m_encoder.EncodeRoomRPC( entityId, rpcId, arguments );
+			m_encoder.EncodeEntityRPC( entityId, rpcId, arguments );
 		}
 
 		internal void CallBatchRPC( IEnumerable<Entity> entities, uint rpcId, params ksMultiType[] arguments ) {
 			if ( CanCallRPC() == false ) {
 				return;
 			}
-			m_encoder.EncodeRoomRPC( entities.Cast<ksIEntity>(), rpcId, arguments );
+			m_encoder.EncodeEntityRPC( entities.Cast<ksIEntity>(), rpcId, arguments );
 		}
 
 		internal sealed override SyncObject GetObject( uint objectId ) {
@@ -735,7 +735,7 @@ namespace VALSANO.Reactor.Client {
 			// m_serverDeltaTime is unsigned, so if gameTime were ever lower than the previous
 			// value the subtraction would wrap to a huge delta rather than a negative one.
 			if ( m_serverDeltaTime > 0 ) {
-				float deltaTime = m_serverDeltaTime * 0.000001f;
+				float deltaTime = m_serverDeltaTime * ksMathConstants.FFROM_MICRO;
 				foreach ( ITimeSynchronizer synchronizer in m_timeSynchronizers ) {
 					synchronizer.OnServerUpdate( deltaTime );
 				}
@@ -779,8 +779,8 @@ namespace VALSANO.Reactor.Client {
 		void SyncTime( float deltaTime ) {
 
 			Time.Delta = deltaTime;
-			Time.Uptime = m_serverUptime * 0.000001;
-			Time.GameTime = m_serverGameTime * 0.000001;
+			Time.Uptime = m_serverUptime * ksMathConstants.FROM_MICRO;
+			Time.GameTime = m_serverGameTime * ksMathConstants.FROM_MICRO;
 			Time.Frame = m_serverFrame;
 
 			foreach ( ITimeSynchronizer synchronizer in m_timeSynchronizers ) {
@@ -793,7 +793,7 @@ namespace VALSANO.Reactor.Client {
 				// Client input time advances in microseconds only once the server has reported
 				// controllers. This keeps it on the same unit as m_serverInputTime, which is
 				// advanced in ProcessServerFrame.
-				m_clientInputTime += (long)( deltaTime * 1000000.0 );
+				m_clientInputTime += (long)( deltaTime * ksMathConstants.TO_MICRO );
 			}
 		}
 
@@ -920,11 +920,11 @@ namespace VALSANO.Reactor.Client {
 
 			ksLog.Debug( this, "Authenticating with server..." );
 
-			List<ProtocolVersion> args = new List<ProtocolVersion>();
-			args.Add( PacketEncoder.GetProtocolVersion() );
+			List<ProtocolVersion> versions = new List<ProtocolVersion>();
+			versions.Add( PacketEncoder.GetProtocolVersion() );
 			// The protocol version is sent along with the caller's authentication arguments. The
 			// timer is reset so that the next periodic flush is timed from this send.
-			m_encoder.EncodeMessage( args, m_authenticationArgs );
+			m_encoder.EncodeAuthentication( versions, m_authenticationArgs );
 			m_packetIO.Reset();
 
 			m_updateServerTimer = 0;
@@ -1194,7 +1194,7 @@ namespace VALSANO.Reactor.Client {
 					// Ticks are 100 ns units, so dividing by validSamples * 10000 turns the summed
 					// samples into an average in milliseconds. Example: samples of 500000 and
 					// 300000 ticks give 800000 / (2 * 10000) = 40 ms.
-					m_rpcLatency = (int)( rpcLatency / ( validSamples * 10000 ) );
+					m_rpcLatency = (int)( rpcLatency / ( validSamples * TimeSpan.TicksPerMillisecond ) );
 				} else {
 					m_rpcLatency = 0;
 				}
@@ -1226,7 +1226,7 @@ namespace VALSANO.Reactor.Client {
 				if ( validSamples > 0 ) {
 					// Same tick to millisecond average as the RPC latency. Example: one sample of
 					// 250000 ticks gives 250000 / 10000 = 25 ms.
-					m_latency = (int)( latency / ( validSamples * 10000 ) );
+					m_latency = (int)( latency / ( validSamples * TimeSpan.TicksPerMillisecond ) );
 				} else {
 					m_latency = 0;
 				}
