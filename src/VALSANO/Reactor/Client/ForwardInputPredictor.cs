@@ -66,12 +66,12 @@ namespace VALSANO.Reactor.Client
             // lock with Update.
             lock (m_lock)
             {
-                // This runs once, since the start time is cleared afterwards; the 1e-6 scale turns
-                // the clock difference into seconds.
+                // This runs once, since the start time is cleared afterwards; the scale turns the
+                // clock difference from microseconds into seconds.
                 if (m_clientStartTime > 0)
                 {
                     // Initialize server time by the difference between send/receive clock data.
-                    m_serverTime = (m_entity.BaseRoom.ServerInputTime - m_clientStartTime) * 1e-6f;
+                    m_serverTime = (m_entity.BaseRoom.ServerInputTime - m_clientStartTime) * ksMathConstants.FFROM_MICRO;
                     m_clientStartTime = 0;
                 }
 
@@ -361,12 +361,11 @@ namespace VALSANO.Reactor.Client
             bool updatePosition = false;
             bool updateRotation = false;
 
-            // The 2 degree limit repeats ROTATION_TOLERANCE.
-            if (rotationError > 2f)
+            if (rotationError > ROTATION_TOLERANCE)
             {
                 // A velocity mismatch or a near-zero server velocity calls for an input replay
                 // instead of an offset.
-                if ((angular - m_predictedAngularVelocity).Magnitude() > ANGULAR_VELOCITY_TOLERANCE || angular.MagnitudeSquared() <= 1e-6)
+                if ((angular - m_predictedAngularVelocity).Magnitude() > ANGULAR_VELOCITY_TOLERANCE || angular.MagnitudeSquared() <= ksMathConstants.NEAR_ZERO)
                 {
                     replayInput = true;
                 }
@@ -384,7 +383,7 @@ namespace VALSANO.Reactor.Client
 
             if (positionError > POSITION_TOLERANCE)
             {
-                if ((velocity - m_predictedVelocity).Magnitude() > VELOCITY_TOLERANCE || velocity.MagnitudeSquared() <= 1e-6)
+                if ((velocity - m_predictedVelocity).Magnitude() > VELOCITY_TOLERANCE || velocity.MagnitudeSquared() <= ksMathConstants.NEAR_ZERO)
                 {
                     replayInput = true;
                 }

@@ -313,13 +313,13 @@ namespace VALSANO.Reactor.Client
                 int numSamples = 10,
                 int exceedThreshold = 10,
                 float threshold = 0.05f,
-                float minAjustmentDUration = 1.0f,
+                float minAdjustmentDuration = 1.0f,
                 float maxAdjustmentDuration = 4.0f)
             {
                 m_samples = new RingBuffer<float>(numSamples);
                 m_exceedThreshold = exceedThreshold;
                 m_threshold = threshold;
-                m_minAdjustmentDuration = minAjustmentDUration;
+                m_minAdjustmentDuration = minAdjustmentDuration;
                 m_maxAdjustmentDuration = maxAdjustmentDuration;
             }
 
@@ -537,7 +537,7 @@ namespace VALSANO.Reactor.Client
                 case SmoothingData.Types.SPHERICAL_FLOAT:
                     // The correction rate is the full width of the range, so one second of
                     // correction can cross the whole range.
-                    smoother = new Smoother<float, float>(new RangeSpace((float)smoothingData.Min, (float)smoothingData.Max), smoothingData.Max - smoothingData.Min);
+                    smoother = new Smoother<float, float>(new RangeSpace(smoothingData.Min, smoothingData.Max), smoothingData.Max - smoothingData.Min);
                     break;
                 case SmoothingData.Types.SPHERICAL_VECTOR2:
                     smoother = new Smoother<ksVector2, ksVector2>(new CircleSpace(), m_tuning.RotationCorrectionRate);

@@ -272,7 +272,7 @@ namespace VALSANO.Reactor.Client
         internal abstract void DestroyPlayer(uint playerId);
         internal abstract void DestroySyncObject(uint syncObjectId);
         internal abstract void ExecuteRoomRPC(uint rpcId, ksMultiType[] rpcArgs);
-        internal abstract void ExecuteSyncObjectRPC(uint syncObjectId, uint rpcId, ksMultiType[] rpcCArgs);
+        internal abstract void ExecuteSyncObjectRPC(uint syncObjectId, uint rpcId, ksMultiType[] rpcArgs);
         internal abstract void HandlePong(long ticks, bool isRPCPong);
         internal abstract void Authenticate();
 
