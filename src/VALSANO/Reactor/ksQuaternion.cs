@@ -218,9 +218,9 @@ namespace VALSANO.Reactor
 		/// <returns>Euler angles in radians.</returns>
 		public ksVector3 ToEulerRadians()
 		{
-			float theX = X * X;
-			float theY = Y * Y;
-			float theZ = Z * Z;
+			float xSquared = X * X;
+			float ySquared = Y * Y;
+			float zSquared = Z * Z;
 			
 			// The pitch term is clamped near the poles: beyond ±0.999 the pitch is taken as ±90
 			// degrees, roll is set to 0 and all the rotation goes into yaw.
@@ -240,8 +240,8 @@ namespace VALSANO.Reactor
 			
 			// Default
 			return new ksVector3((float)(Math.Asin(test)),
-				(float)(Math.Atan2(2f * (W * Y + X * Z), 1f - 2f * (theX + theY))),
-			    (float)(Math.Atan2(2f * (W * Z + X * Y), 1f - 2f * (theX + theZ))));
+				(float)(Math.Atan2(2f * (W * Y + X * Z), 1f - 2f * (xSquared + ySquared))),
+			    (float)(Math.Atan2(2f * (W * Z + X * Y), 1f - 2f * (xSquared + zSquared))));
 		}
 
 		/// <summary>
@@ -314,26 +314,26 @@ namespace VALSANO.Reactor
 				axis = v;
 			}
 			
-			double num = Math.Sqrt(X * X + Y * Y + Z * Z);
-			double num2 = W;
+			double length = Math.Sqrt(X * X + Y * Y + Z * Z);
+			double w = W;
 
 			// Rescaling by the largest vector component keeps the length finite when squaring
 			// overflows; the angle depends only on ratios, so it stays the same.
-			if (num > double.MaxValue) 
+			if (length > double.MaxValue) 
 			{
-				double num3 = Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
-				double num4 = X / num3;
-				double num5 = Y / num3;
-				double num6 = Z / num3;
+				double largest = Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
+				double scaledX = X / largest;
+				double scaledY = Y / largest;
+				double scaledZ = Z / largest;
 
-				num = Math.Sqrt((num4 * num4) + (num5 * num5) + (num6 * num6));
-				num2 = W / num3;
+				length = Math.Sqrt((scaledX * scaledX) + (scaledY * scaledY) + (scaledZ * scaledZ));
+				w = W / largest;
 			}
 
 
 			// Atan2 of the vector length and w gives half the angle; doubling it and wrapping the
 			// result keeps the angle within (-π, π].
-			angle = ((float)Math.Atan2(num, num2)) * 2.0f;
+			angle = ((float)Math.Atan2(length, w)) * 2.0f;
 			if (angle > Math.PI)
 			{
 				angle = angle - ksMathConstants.FTWO_PI;
@@ -441,7 +441,7 @@ namespace VALSANO.Reactor
 			ksVector3.OrthoNormalize(ref forward, ref up);
 			ksVector3 right = ksVector3.Cross(up, forward);
 			right.Normalize();
-			float num8, x, y, z;
+			float root, x, y, z;
 			
 			x = right.X;
 			y = right.Y;
@@ -455,8 +455,7 @@ namespace VALSANO.Reactor
 			float m12 = forward.Y;
 			float m22 = forward.Z;
 			
-			ksQuaternion quaternion;
-			quaternion = default(ksQuaternion);
+			ksQuaternion quaternion = default(ksQuaternion);
 			
 			// The branches pick the largest diagonal term so the square root stays well away from
 			// zero. The branch formulas depend on this column layout, so moving a column changes
@@ -464,43 +463,43 @@ namespace VALSANO.Reactor
 			float diag = x + m11 + m22;
 			if (diag > 0f)
 			{
-				num8 = (float)Math.Sqrt((diag + 1.0f));
-				quaternion.Z = num8 * 0.5f;
-				num8 = 0.5f / num8;
-				quaternion.X = (m02 - z) * num8;
-				quaternion.Y = (m12 - m21) * num8;
-				quaternion.W = (m01 - y) * num8;
+				root = (float)Math.Sqrt((diag + 1.0f));
+				quaternion.Z = root * 0.5f;
+				root = 0.5f / root;
+				quaternion.X = (m02 - z) * root;
+				quaternion.Y = (m12 - m21) * root;
+				quaternion.W = (m01 - y) * root;
 				return quaternion;
 			}
 			
 			if ((x >= m11) && (x >= m22))
 			{
-				num8 = (float)Math.Sqrt((1.0f + x - m11 - m22));
-				float num26 = 0.5f / num8;
-				quaternion.X = -(y + m01) * num26;
-				quaternion.Y = 0.5f * num8;
-				quaternion.Z = (m12 - m21) * num26;
-				quaternion.W = (m02 + z) * num26;
+				root = (float)Math.Sqrt((1.0f + x - m11 - m22));
+				float scale = 0.5f / root;
+				quaternion.X = -(y + m01) * scale;
+				quaternion.Y = 0.5f * root;
+				quaternion.Z = (m12 - m21) * scale;
+				quaternion.W = (m02 + z) * scale;
 				return quaternion;
 			}
 			
 			if (m11 > m22)
 			{
-				num8 = (float)Math.Sqrt((1.0f + m11 - x - m22));
-				float num28 = 0.5f / num8;
-				quaternion.X = -0.5f * num8;
-				quaternion.Y = (m01 + y) * num28;
-				quaternion.Z = (z - m02) * num28;
-				quaternion.W = (m12 + m21) * num28;
+				root = (float)Math.Sqrt((1.0f + m11 - x - m22));
+				float scale = 0.5f / root;
+				quaternion.X = -0.5f * root;
+				quaternion.Y = (m01 + y) * scale;
+				quaternion.Z = (z - m02) * scale;
+				quaternion.W = (m12 + m21) * scale;
 				return quaternion;
 			}
 
-			num8 = (float)Math.Sqrt((1.0f + m22 - x - m11));
-			float num27 = 0.5f / num8;
-			quaternion.X = -(m12 + m21) * num27;
-			quaternion.Y = (m02 + z) * num27;
-			quaternion.Z = (m01 - y) * num27;
-			quaternion.W = 0.5f * num8;
+			root = (float)Math.Sqrt((1.0f + m22 - x - m11));
+			float inverseRoot = 0.5f / root;
+			quaternion.X = -(m12 + m21) * inverseRoot;
+			quaternion.Y = (m02 + z) * inverseRoot;
+			quaternion.Z = (m01 - y) * inverseRoot;
+			quaternion.W = 0.5f * root;
 			return quaternion;
 		}
 		
@@ -611,8 +610,8 @@ namespace VALSANO.Reactor
 		{
 			// Taking the absolute value treats q and -q as the same rotation; the clamp to 1
 			// protects Acos from rounding just above 1.
-			double num = (double)Math.Min(Math.Abs(Dot(a, b)), 1f);
-			return ((float)(Math.Acos(num) * 2.0));
+			double dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+			return ((float)(Math.Acos(dot) * 2.0));
 		}
 
 		/// <summary>
@@ -638,8 +637,7 @@ namespace VALSANO.Reactor
 			float scale = t;
 			float iscale = 1.0f - scale;
 
-			ksQuaternion q;
-			q = default(ksQuaternion);
+			ksQuaternion q = default(ksQuaternion);
 			
 			// When the dot product is negative, 'to' is negated so the blend takes the shorter
 			// arc.
@@ -660,14 +658,14 @@ namespace VALSANO.Reactor
 			
 			// The result is rescaled by hand and then again by Normalized; if from and to cancel
 			// out, the division gives NaN first.
-			float num4 = (((q.X * q.X) + (q.Y * q.Y)) + (q.Z * q.Z)) + (q.W * q.W);
+			float lengthSquared = (((q.X * q.X) + (q.Y * q.Y)) + (q.Z * q.Z)) + (q.W * q.W);
 			
-			float num5 = (float)(1.0f / ((float)Math.Sqrt((float)num4)));
+			float inverseLength = 1.0f / (float)Math.Sqrt(lengthSquared);
 			
-			q.X *= num5;
-			q.Y *= num5;
-			q.Z *= num5;
-			q.W *= num5;
+			q.X *= inverseLength;
+			q.Y *= inverseLength;
+			q.Z *= inverseLength;
+			q.W *= inverseLength;
 			
 			return Normalized(q);
 		}
@@ -682,17 +680,15 @@ namespace VALSANO.Reactor
 		public static ksQuaternion Slerp(ksQuaternion from, ksQuaternion to, float t)
 		{
 			float scale0, scale1;
-			ksQuaternion q;
-			q = default(ksQuaternion);
+			ksQuaternion q = default(ksQuaternion);
 			
-			float tol = t;
 			float dot = ((((from.X * to.X) + (from.Y * to.Y))
 				+ (from.Z * to.Z)) + (from.W * to.W));
 			
-			bool flag = false;
+			bool flipped = false;
 			if (dot < (0.0f))
 			{
-				flag = true;
+				flipped = true;
 				dot = -dot;
 			}
 			
@@ -700,16 +696,16 @@ namespace VALSANO.Reactor
 			// approach zero in the divisor.
 			if (dot > (0.999999f))
 			{
-				scale1 = 1.0f - tol;
-				scale0 = (flag) ? -tol : tol;
+				scale1 = 1.0f - t;
+				scale0 = (flipped) ? -t : t;
 			}
 			else
 			{
-				float num5 = (float)Math.Acos((float)dot);
-				float num6 = (float)(1.0f / ((double)Math.Sin((float)num5)));
-				scale1 = (float)Math.Sin((float)((1.0f - tol) * num5)) * num6;
-				scale0 = (flag) ? ((float)(-Math.Sin((float)(tol * num5))) * num6)
-					: ((float)Math.Sin((float)(tol * num5)) * num6);
+				float angle = (float)Math.Acos(dot);
+				float inverseSine = (float)(1.0f / Math.Sin(angle));
+				scale1 = (float)Math.Sin((1.0f - t) * angle) * inverseSine;
+				scale0 = (flipped) ? ((float)(-Math.Sin(t * angle)) * inverseSine)
+					: ((float)Math.Sin(t * angle) * inverseSine);
 			}
 			// Unlike Lerp, the result is not renormalized; it keeps unit length only when both
 			// inputs are unit.
@@ -822,11 +818,11 @@ namespace VALSANO.Reactor
 			float scale;
 			// theta/sin(theta) tends to 1 as theta goes to 0. The series 1 + θ²/6 replaces it
 			// below 1e-4, and the constant 1 below 1e-6, to avoid dividing by a near-zero sine.
-			if (theta < 0.000001)
+			if (theta < ksMathConstants.NEAR_ZERO)
 			{
 				scale = 1f;
 			}
-			else if (theta < 0.0001)
+			else if (theta < ksMathConstants.NEARISH_ZERO)
 			{
 				scale = 1f + (theta * theta) / 6.0f;
 			}
@@ -883,8 +879,7 @@ namespace VALSANO.Reactor
 			float c = (float)Math.Cos(d * 0.5f);
 			float s = (float)Math.Sin(d * 0.5f);
 			
-			ksQuaternion q;
-			q = default(ksQuaternion);
+			ksQuaternion q = default(ksQuaternion);
 			// The displacement vector length is the angle and its direction the axis. For example
 			// (0, π, 0) gives (0, 1, 0, 0).
 			q.X = x * s / d;
@@ -1066,26 +1061,26 @@ namespace VALSANO.Reactor
 		{
 			ksQuaternion result = new ksQuaternion(quaternion.X, quaternion.Y, quaternion.Z, quaternion.W);
 			const double tol = 1e-6;
-			double num;
+			double lengthSquared;
 
 			{
 				double xx = result.X * result.X;
 				double yy = result.Y * result.Y;
 				double zz = result.Z * result.Z;
 				double ww = result.W * result.W;
-				num = xx + yy + zz + ww;
+				lengthSquared = xx + yy + zz + ww;
 			}
 
 			// Anything with squared length below 1e-6 becomes identity, not a scaled-up tiny
 			// quaternion.
-			if (num < tol) 
+			if (lengthSquared < tol) 
 			{
 				return new ksQuaternion(0, 0, 0, 1);
 			}
 			
 			// Rescaling by the largest component keeps the square root finite when the squared sum
 			// overflows.
-			if (num > double.MaxValue)
+			if (lengthSquared > double.MaxValue)
 			{
 				float invmax = 1f / Math.Max(Math.Max(Math.Abs(result.X), Math.Abs(result.Y)), Math.Max(Math.Abs(result.Z), Math.Abs(result.W)));
 
@@ -1098,10 +1093,10 @@ namespace VALSANO.Reactor
 				double yy = result.Y * result.Y;
 				double zz = result.Z * result.Z;
 				double ww = result.W * result.W;
-				num = xx + yy + zz + ww;
+				lengthSquared = xx + yy + zz + ww;
 			}
 
-			float invsqrt = (float)(1d / Math.Sqrt(num));
+			float invsqrt = (float)(1d / Math.Sqrt(lengthSquared));
 
 			result.X *= invsqrt;
 			result.Y *= invsqrt;
