@@ -109,16 +109,16 @@ namespace VALSANO.Reactor
 
             switch (code)
             {
-                case 0:
+                case BitStreamConstants.INT32:
                     ReadBits(ref val, 32);
                     break;
-                case 1:
+                case BitStreamConstants.INT16:
                     ReadBits(ref val, 16);
                     break;
-                case 2:
+                case BitStreamConstants.INT10:
                     ReadBits(ref val, 10);
                     break;
-                case 3:
+                case BitStreamConstants.INT6:
                     ReadBits(ref val, 6);
                     break;
             }
@@ -140,23 +140,23 @@ namespace VALSANO.Reactor
 
             switch (code)
             {
-                case 0:
+                case BitStreamConstants.INT32:
                     ReadBits(ref inVal, 32);
                     // The writer added a bias to shift signed values into unsigned range, and this
-                    // removes it. For example, 10-bit raw 500 gives 500 - 512 = -12.
+                    // removes it. For example, 10-bit raw 500 gives 500 + INT10_MIN = -12.
                     outVal = (int)inVal + int.MinValue;
                     break;
-                case 1:
+                case BitStreamConstants.INT16:
                     ReadBits(ref inVal, 16);
                     outVal = (int)inVal + short.MinValue;
                     break;
-                case 2:
+                case BitStreamConstants.INT10:
                     ReadBits(ref inVal, 10);
-                    outVal = (int)inVal - 512;
+                    outVal = (int)inVal + BitStreamConstants.INT10_MIN;
                     break;
-                case 3:
+                case BitStreamConstants.INT6:
                     ReadBits(ref inVal, 6);
-                    outVal = (int)inVal - 32;
+                    outVal = (int)inVal + BitStreamConstants.INT6_MIN;
                     break;
             }
             return outVal;
@@ -176,16 +176,16 @@ namespace VALSANO.Reactor
 
             switch (code)
             {
-                case 0:
+                case BitStreamConstants.LONG64:
                     ReadBits64(ref val, 64);
                     break;
-                case 1:
+                case BitStreamConstants.LONG38:
                     ReadBits64(ref val, 38);
                     break;
-                case 2:
+                case BitStreamConstants.LONG26:
                     ReadBits64(ref val, 26);
                     break;
-                case 3:
+                case BitStreamConstants.LONG14:
                     ReadBits64(ref val, 14);
                     break;
             }
@@ -207,23 +207,21 @@ namespace VALSANO.Reactor
 
             switch (code)
             {
-                case 0:
+                case BitStreamConstants.LONG64:
                     ReadBits64(ref inVal, 64);
                     outVal = (long)inVal + long.MinValue;
                     break;
-                case 1:
+                case BitStreamConstants.LONG38:
                     ReadBits64(ref inVal, 38);
-                    // 137438953472 is 2^37, the bias for 38-bit values. 33554432 is 2^25 for 26
-                    // bits, and 8192 is 2^13 for 14 bits.
-                    outVal = (long)inVal - 137438953472;
+                    outVal = (long)inVal + BitStreamConstants.INT38_MIN;
                     break;
-                case 2:
+                case BitStreamConstants.LONG26:
                     ReadBits64(ref inVal, 26);
-                    outVal = (long)inVal - 33554432;
+                    outVal = (long)inVal + BitStreamConstants.INT26_MIN;
                     break;
-                case 3:
+                case BitStreamConstants.LONG14:
                     ReadBits64(ref inVal, 14);
-                    outVal = (long)inVal - 8192;
+                    outVal = (long)inVal + BitStreamConstants.INT14_MIN;
                     break;
             }
             return outVal;

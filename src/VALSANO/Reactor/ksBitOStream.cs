@@ -104,24 +104,24 @@ namespace VALSANO.Reactor
             /// 10 -  int (10 bits)
             /// 11 -  int (6 bit)
 
-            if (input <= 0x3F) // check if can fit in 6 bits
+            if (input <= BitStreamConstants.UINT6_MAX) // check if can fit in 6 bits
             {
-                WriteBits(3, 2);    // 11 - 6bit value
+                WriteBits(BitStreamConstants.INT6, 2);    // 11 - 6bit value
                 WriteBits(input, 6);
             }
-            else if (input <= 0x3FF) // check if it fits in 10 bits
+            else if (input <= BitStreamConstants.UINT10_MAX) // check if it fits in 10 bits
             {
-                WriteBits(2, 2);    // 10 - 10bit value
+                WriteBits(BitStreamConstants.INT10, 2);    // 10 - 10bit value
                 WriteBits(input, 10);
             }
             else if (input <= 0xFFFF) // check if can fit into 16 bits
             {
-                WriteBits(1, 2); // 01 - 16 bit value
+                WriteBits(BitStreamConstants.INT16, 2); // 01 - 16 bit value
                 WriteBits(input, 16);
             }
             else // 32 bit value was needed
             {
-                WriteBits(0, 2);// 00 - 32 bit value
+                WriteBits(BitStreamConstants.INT32, 2);// 00 - 32 bit value
                 WriteBits(input, 32);
             }
         }
@@ -134,23 +134,23 @@ namespace VALSANO.Reactor
             /// 10 -  int   (10 bits)
             /// 11 -  int   (6 bit)
 
-            if (input >= -0x20 && input <= 0x1F) // check if can fit in 6 bits
+            if (input >= BitStreamConstants.INT6_MIN && input <= BitStreamConstants.INT6_MAX) // check if can fit in 6 bits
             {
-                input -= -0x20;
-                WriteBits(3, 2);    // 11 - 6bit value
+                input -= BitStreamConstants.INT6_MIN;
+                WriteBits(BitStreamConstants.INT6, 2);    // 11 - 6bit value
                 WriteBits((uint)input, 6);
             }
-            else if (input >= -0x200 && input <= 0x1FF) // check if it fits in 10 bits
+            else if (input >= BitStreamConstants.INT10_MIN && input <= BitStreamConstants.INT10_MAX) // check if it fits in 10 bits
             {
-                input -= -0x200;
-                WriteBits(2, 2);    // 10 - 10bit value
+                input -= BitStreamConstants.INT10_MIN;
+                WriteBits(BitStreamConstants.INT10, 2);    // 10 - 10bit value
                 WriteBits((uint)input, 10);
             }
             else if (input >= short.MinValue && input <= short.MaxValue) // check if can fit into 16 bits
             {
                 // Subtracting short.MinValue maps -32768..32767 onto 0..65535.
                 input -= short.MinValue;
-                WriteBits(1, 2); // 01 - 16 bit value
+                WriteBits(BitStreamConstants.INT16, 2); // 01 - 16 bit value
                 WriteBits((uint)input, 16);
             }
             else // 32 bit value was needed
@@ -158,7 +158,7 @@ namespace VALSANO.Reactor
                 // Subtracting int.MinValue is integer overflow. It wraps unless checked arithmetic
                 // is turned on, and that wrap is the intended mapping.
                 input -= int.MinValue;
-                WriteBits(0, 2);// 00 - 32 bit value
+                WriteBits(BitStreamConstants.INT32, 2);// 00 - 32 bit value
                 WriteBits((uint)input, 32);
             }
         }
@@ -171,24 +171,24 @@ namespace VALSANO.Reactor
             /// 10 -  uint  (26 bits)
             /// 11 -  ushort(14 bit)
 
-            if (input <= 0x3FFF) // check if can fit in 14 bits
+            if (input <= BitStreamConstants.UINT14_MAX) // check if can fit in 14 bits
             {
-                WriteBits(3, 2);    // 11 - 14bit value
+                WriteBits(BitStreamConstants.LONG14, 2);    // 11 - 14bit value
                 WriteBits64(input, 14);
             }
-            else if (input <= 0x3FFFFFF) // check if it fits in 26 bits
+            else if (input <= BitStreamConstants.UINT26_MAX) // check if it fits in 26 bits
             {
-                WriteBits(2, 2);    // 10 - 26 bit value
+                WriteBits(BitStreamConstants.LONG26, 2);    // 10 - 26 bit value
                 WriteBits64(input, 26);
             }
-            else if (input <= 0x3FFFFFFFFF) // check if can fit into 38 bits
+            else if (input <= BitStreamConstants.UINT38_MAX) // check if can fit into 38 bits
             {
-                WriteBits(1, 2); // 01 - 38 bit value
+                WriteBits(BitStreamConstants.LONG38, 2); // 01 - 38 bit value
                 WriteBits64(input, 38);
             }
             else // 64 bit value was needed
             {
-                WriteBits(0, 2);// 00 - 64 bit value
+                WriteBits(BitStreamConstants.LONG64, 2);// 00 - 64 bit value
                 WriteBits64(input, 64);
             }
         }
@@ -201,22 +201,22 @@ namespace VALSANO.Reactor
             /// 10 -  int   (26 bits)
             /// 11 -  int   (14 bit)
 
-            if (input >= -0x2000 && input <= 0x1FFF) // check if can fit in 14 bits
+            if (input >= BitStreamConstants.INT14_MIN && input <= BitStreamConstants.INT14_MAX) // check if can fit in 14 bits
             {
-                input -= -0x2000;
-                WriteBits(3, 2);    // 11 - 14bit value
+                input -= BitStreamConstants.INT14_MIN;
+                WriteBits(BitStreamConstants.LONG14, 2);    // 11 - 14bit value
                 WriteBits64((ulong)input, 14);
             }
-            else if (input >= -0x2000000 && input <= 0x1FFFFFF) // check if it fits in 26 bits
+            else if (input >= BitStreamConstants.INT26_MIN && input <= BitStreamConstants.INT26_MAX) // check if it fits in 26 bits
             {
-                input -= -0x2000000;
-                WriteBits(2, 2);    // 10 - 26 bit value
+                input -= BitStreamConstants.INT26_MIN;
+                WriteBits(BitStreamConstants.LONG26, 2);    // 10 - 26 bit value
                 WriteBits64((ulong)input, 26);
             }
-            else if (input >= -0x2000000000 && input <= 0x1FFFFFFFFF) // check if can fit into 38 bits
+            else if (input >= BitStreamConstants.INT38_MIN && input <= BitStreamConstants.INT38_MAX) // check if can fit into 38 bits
             {
-                input -= -0x2000000000;
-                WriteBits(1, 2); // 01 - 38 bit value
+                input -= BitStreamConstants.INT38_MIN;
+                WriteBits(BitStreamConstants.LONG38, 2); // 01 - 38 bit value
                 WriteBits64((ulong)input, 38);
             }
             else // 64 bit value was needed
@@ -224,7 +224,7 @@ namespace VALSANO.Reactor
                 // As in the 32-bit case, subtracting long.MinValue wraps to give the biased
                 // unsigned value.
                 input -= long.MinValue;
-                WriteBits(0, 2);// 00 - 64 bit value
+                WriteBits(BitStreamConstants.LONG64, 2);// 00 - 64 bit value
                 WriteBits64((ulong)input, 64);
             }
         }
