@@ -21,10 +21,10 @@ namespace VALSANO.Reactor
                 // else.
                 GCHandle byteHandle = GCHandle.Alloc(output, GCHandleType.Pinned);
                 IntPtr ptr = byteHandle.AddrOfPinnedObject();
-                IntPtr ptr2 = new IntPtr(ptr.ToInt64() + offset);
+                IntPtr destination = new IntPtr(ptr.ToInt64() + offset);
                 // false tells the marshaller not to free anything at the destination first,
                 // because the bytes there are plain data.
-                Marshal.StructureToPtr(data, ptr2, false);
+                Marshal.StructureToPtr(data, destination, false);
                 byteHandle.Free();
             }
             return sizeOfT;
