@@ -219,10 +219,10 @@ class ConvergingInputPredictor : IPredictor
             return m_space.Add(clientValue, converge);
         }
 
-        public void ZeroFillHistory(int num)
+        public void ZeroFillHistory(int count)
         {
             Frame zero = new Frame(m_space.Zero, m_space.Zero);
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
                 m_history.Add(zero);
             }
@@ -244,7 +244,7 @@ class ConvergingInputPredictor : IPredictor
         float CompareChangeRates();
         void AddPrediction(ksMultiType value, float deltaTime);
         ksMultiType Interpolate(ksMultiType clientValue, ksMultiType startValue, ksMultiType controllerValue, float deltaTime, float latency);
-        void ZeroFillHistory(int num);
+        void ZeroFillHistory(int count);
     }
 
     /// <summary>
