@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace VALSANO.Reactor
 {
 	/// <summary>
@@ -38,13 +41,13 @@ namespace VALSANO.Reactor
 
 		private static JSONPrinter m_printer = JSONPrinter.Instance;
 
-		private ksJSON.Types m_type;
+		private Types m_type;
 
-		private System.Collections.Generic.List<ksJSON> m_list;
+		private List<ksJSON> m_list;
 
 		private ksConstList<ksJSON> m_constList;
 
-		private System.Collections.Generic.Dictionary<string, ksJSON> m_fields;
+		private Dictionary<string, ksJSON> m_fields;
 
 		private ksConstMap<string, ksJSON> m_constFields;
 
@@ -60,7 +63,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.NULL;
+				return m_type == Types.NULL;
 			}
 		}
 
@@ -68,7 +71,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.STRING;
+				return m_type == Types.STRING;
 			}
 		}
 
@@ -76,7 +79,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.FLOAT;
+				return m_type == Types.FLOAT;
 			}
 		}
 
@@ -84,7 +87,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.INT;
+				return m_type == Types.INT;
 			}
 		}
 
@@ -92,7 +95,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.BOOL;
+				return m_type == Types.BOOL;
 			}
 		}
 
@@ -100,7 +103,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.ARRAY;
+				return m_type == Types.ARRAY;
 			}
 		}
 
@@ -108,7 +111,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.OBJECT;
+				return m_type == Types.OBJECT;
 			}
 		}
 
@@ -116,7 +119,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.FLOAT || this.m_type == ksJSON.Types.INT;
+				return m_type == Types.FLOAT || m_type == Types.INT;
 			}
 		}
 
@@ -124,7 +127,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_type == ksJSON.Types.ARRAY || this.m_type == ksJSON.Types.OBJECT;
+				return m_type == Types.ARRAY || m_type == Types.OBJECT;
 			}
 		}
 
@@ -132,27 +135,27 @@ namespace VALSANO.Reactor
 		/// Switching to ARRAY or OBJECT creates the container if absent but keeps an existing one,
 		/// so earlier elements reappear.
 		/// </summary>
-		public ksJSON.Types Type
+		public Types Type
 		{
 			get
 			{
-				return this.m_type;
+				return m_type;
 			}
 			set
 			{
-				this.m_type = value;
+				m_type = value;
 				switch (value)
 				{
-				case ksJSON.Types.ARRAY:
-					if (this.m_list == null)
+				case Types.ARRAY:
+					if (m_list == null)
 					{
-						this.m_list = new System.Collections.Generic.List<ksJSON>();
+						m_list = new List<ksJSON>();
 					}
 					break;
-				case ksJSON.Types.OBJECT:
-					if (this.m_fields == null)
+				case Types.OBJECT:
+					if (m_fields == null)
 					{
-						this.m_fields = new System.Collections.Generic.Dictionary<string, ksJSON>();
+						m_fields = new Dictionary<string, ksJSON>();
 					}
 					break;
 				}
@@ -163,13 +166,13 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.IsObject)
+				if (IsObject)
 				{
-					return this.m_fields.Count;
+					return m_fields.Count;
 				}
-				if (this.IsArray)
+				if (IsArray)
 				{
-					return this.m_list.Count;
+					return m_list.Count;
 				}
 				return 0;
 			}
@@ -183,15 +186,15 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.m_constList == null)
+				if (m_constList == null)
 				{
-					if (this.m_list == null)
+					if (m_list == null)
 					{
-						this.m_list = new System.Collections.Generic.List<ksJSON>();
+						m_list = new List<ksJSON>();
 					}
-					this.m_constList = new ksConstList<ksJSON>(this.m_list);
+					m_constList = new ksConstList<ksJSON>(m_list);
 				}
-				return this.m_constList;
+				return m_constList;
 			}
 		}
 
@@ -199,15 +202,15 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.m_constFields == null)
+				if (m_constFields == null)
 				{
-					if (this.m_fields == null)
+					if (m_fields == null)
 					{
-						this.m_fields = new System.Collections.Generic.Dictionary<string, ksJSON>();
+						m_fields = new Dictionary<string, ksJSON>();
 					}
-					this.m_constFields = new ksConstMap<string, ksJSON>(this.m_fields);
+					m_constFields = new ksConstMap<string, ksJSON>(m_fields);
 				}
-				return this.m_constFields;
+				return m_constFields;
 			}
 		}
 
@@ -215,23 +218,23 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (!this.IsArray)
+				if (!IsArray)
 				{
-					throw new System.Exception("JSON is not an array");
+					throw new Exception("JSON is not an array");
 				}
-				return this.m_list[index];
+				return m_list[index];
 			}
 			// Turns this value into an array if needed, but only overwrites existing indices;
 			// out-of-range writes are dropped silently. Null is stored as a JSON null.
 			set
 			{
-				if (!this.IsArray)
+				if (!IsArray)
 				{
-					this.Type = ksJSON.Types.ARRAY;
+					Type = Types.ARRAY;
 				}
-				if (index >= 0 && index < this.m_list.Count)
+				if (index >= 0 && index < m_list.Count)
 				{
-					this.m_list[index] = ((value == null) ? new ksJSON() : value);
+					m_list[index] = ((value == null) ? new ksJSON() : value);
 				}
 			}
 		}
@@ -240,11 +243,11 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.GetField(name);
+				return GetField(name);
 			}
 			set
 			{
-				this.SetField(name, value);
+				SetField(name, value);
 			}
 		}
 
@@ -252,16 +255,16 @@ namespace VALSANO.Reactor
 		{
 		}
 
-		public ksJSON(ksJSON.Types type)
+		public ksJSON(Types type)
 		{
-			this.m_type = type;
+			m_type = type;
 			switch (type)
 			{
-			case ksJSON.Types.ARRAY:
-				this.m_list = new System.Collections.Generic.List<ksJSON>();
+			case Types.ARRAY:
+				m_list = new List<ksJSON>();
 				break;
-			case ksJSON.Types.OBJECT:
-				this.m_fields = new System.Collections.Generic.Dictionary<string, ksJSON>();
+			case Types.OBJECT:
+				m_fields = new Dictionary<string, ksJSON>();
 				break;
 			}
 		}
@@ -274,37 +277,37 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				ksJSON.Types type = this.m_type;
+				Types type = m_type;
 				switch (type)
 				{
-				case ksJSON.Types.NULL:
+				case Types.NULL:
 					return null;
-				case ksJSON.Types.STRING:
-					return this.m_string;
+				case Types.STRING:
+					return m_string;
 				default:
 					switch (type)
 					{
-					case ksJSON.Types.BOOL:
-						return this.m_bool.ToString();
-					case ksJSON.Types.FLOAT:
-						return this.m_double.ToString();
-					case ksJSON.Types.INT:
-						return this.m_long.ToString();
+					case Types.BOOL:
+						return m_bool.ToString();
+					case Types.FLOAT:
+						return m_double.ToString();
+					case Types.INT:
+						return m_long.ToString();
 					default:
-						return this.Print(true, true);
+						return Print(true, true);
 					}
 				}
 			}
 			set
 			{
-				this.m_string = value;
-				this.m_type = ((value == null) ? ksJSON.Types.NULL : ksJSON.Types.STRING);
+				m_string = value;
+				m_type = ((value == null) ? Types.NULL : Types.STRING);
 			}
 		}
 
 		public ksJSON(string value)
 		{
-			this.String = value;
+			String = value;
 		}
 
 		public static implicit operator ksJSON(string value)
@@ -323,29 +326,29 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref string field)
 		{
-			return this.GetField<string>(name, ref field, (ksJSON value) => (string)value);
+			return GetField<string>(name, ref field, (ksJSON value) => (string)value);
 		}
 
 		public double Double
 		{
 			get
 			{
-				if (this.IsInt)
+				if (IsInt)
 				{
-					return (double)this.m_long;
+					return (double)m_long;
 				}
-				return this.m_double;
+				return m_double;
 			}
 			set
 			{
-				this.m_double = value;
-				this.m_type = ksJSON.Types.FLOAT;
+				m_double = value;
+				m_type = Types.FLOAT;
 			}
 		}
 
 		public ksJSON(double value)
 		{
-			this.Double = value;
+			Double = value;
 		}
 
 		public static implicit operator ksJSON(double value)
@@ -364,7 +367,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref double field)
 		{
-			return this.GetField<double>(name, ref field, (ksJSON value) => (double)value);
+			return GetField<double>(name, ref field, (ksJSON value) => (double)value);
 		}
 
 		/// <summary>
@@ -374,22 +377,22 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.IsFloat)
+				if (IsFloat)
 				{
-					return (long)this.m_double;
+					return (long)m_double;
 				}
-				return this.m_long;
+				return m_long;
 			}
 			set
 			{
-				this.m_long = value;
-				this.m_type = ksJSON.Types.INT;
+				m_long = value;
+				m_type = Types.INT;
 			}
 		}
 
 		public ksJSON(long value)
 		{
-			this.Long = value;
+			Long = value;
 		}
 
 		public static implicit operator ksJSON(long value)
@@ -408,7 +411,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref long field)
 		{
-			return this.GetField<long>(name, ref field, (ksJSON value) => (long)value);
+			return GetField<long>(name, ref field, (ksJSON value) => (long)value);
 		}
 
 		/// <summary>
@@ -419,18 +422,18 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_bool;
+				return m_bool;
 			}
 			set
 			{
-				this.m_bool = value;
-				this.m_type = ksJSON.Types.BOOL;
+				m_bool = value;
+				m_type = Types.BOOL;
 			}
 		}
 
 		public ksJSON(bool value)
 		{
-			this.Bool = value;
+			Bool = value;
 		}
 
 		public static implicit operator ksJSON(bool value)
@@ -445,7 +448,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref bool field)
 		{
-			return this.GetField<bool>(name, ref field, (ksJSON value) => (bool)value);
+			return GetField<bool>(name, ref field, (ksJSON value) => (bool)value);
 		}
 
 		/// <summary>
@@ -455,21 +458,21 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.IsFloat)
+				if (IsFloat)
 				{
-					return (int)this.m_double;
+					return (int)m_double;
 				}
-				return (int)this.m_long;
+				return (int)m_long;
 			}
 			set
 			{
-				this.Long = (long)value;
+				Long = (long)value;
 			}
 		}
 
 		public ksJSON(int value)
 		{
-			this.Int = value;
+			Int = value;
 		}
 
 		public static implicit operator ksJSON(int value)
@@ -488,7 +491,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref int field)
 		{
-			return this.GetField<int>(name, ref field, (ksJSON value) => (int)value);
+			return GetField<int>(name, ref field, (ksJSON value) => (int)value);
 		}
 
 		/// <summary>
@@ -498,21 +501,21 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				if (this.IsFloat)
+				if (IsFloat)
 				{
-					return (uint)this.m_double;
+					return (uint)m_double;
 				}
-				return (uint)this.m_long;
+				return (uint)m_long;
 			}
 			set
 			{
-				this.Long = (long)value;
+				Long = (long)value;
 			}
 		}
 
 		public ksJSON(uint value)
 		{
-			this.UInt = value;
+			UInt = value;
 		}
 
 		public static implicit operator ksJSON(uint value)
@@ -531,29 +534,29 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref uint field)
 		{
-			return this.GetField<uint>(name, ref field, (ksJSON value) => (uint)value);
+			return GetField<uint>(name, ref field, (ksJSON value) => (uint)value);
 		}
 
 		public float Float
 		{
 			get
 			{
-				if (this.IsInt)
+				if (IsInt)
 				{
-					return (float)(double)this.m_long;
+					return (float)(double)m_long;
 				}
-				return (float)this.m_double;
+				return (float)m_double;
 			}
 			set
 			{
-				this.m_double = (double)value;
-				this.m_type = ksJSON.Types.FLOAT;
+				m_double = (double)value;
+				m_type = Types.FLOAT;
 			}
 		}
 
 		public ksJSON(float value)
 		{
-			this.Float = value;
+			Float = value;
 		}
 
 		public static implicit operator ksJSON(float value)
@@ -572,7 +575,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref float field)
 		{
-			return this.GetField<float>(name, ref field, (ksJSON value) => (float)value);
+			return GetField<float>(name, ref field, (ksJSON value) => (float)value);
 		}
 
 		/// <summary>
@@ -584,29 +587,29 @@ namespace VALSANO.Reactor
 			get
 			{
 				ksVector2 result = ksVector2.Zero;
-				if (this.IsArray)
+				if (IsArray)
 				{
-					int num = System.Math.Min(this.m_list.Count, 2);
-					for (int i = 0; i < num; i++)
+					int count = Math.Min(m_list.Count, 2);
+					for (int i = 0; i < count; i++)
 					{
-						result[i] = (float)this.m_list[i];
+						result[i] = (float)m_list[i];
 					}
 				}
 				return result;
 			}
 			set
 			{
-				this.m_type = ksJSON.Types.ARRAY;
-				this.m_list = new System.Collections.Generic.List<ksJSON>();
-				this.m_constList = null;
-				this.m_list.Add(value.X);
-				this.m_list.Add(value.Y);
+				m_type = Types.ARRAY;
+				m_list = new List<ksJSON>();
+				m_constList = null;
+				m_list.Add(value.X);
+				m_list.Add(value.Y);
 			}
 		}
 
 		public ksJSON(ksVector2 value)
 		{
-			this.Vector2 = value;
+			Vector2 = value;
 		}
 
 		public static implicit operator ksJSON(ksVector2 value)
@@ -625,7 +628,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref ksVector2 field)
 		{
-			return this.GetField<ksVector2>(name, ref field, (ksJSON value) => (ksVector2)value);
+			return GetField<ksVector2>(name, ref field, (ksJSON value) => (ksVector2)value);
 		}
 
 		public ksVector3 Vector3
@@ -633,30 +636,30 @@ namespace VALSANO.Reactor
 			get
 			{
 				ksVector3 result = ksVector3.Zero;
-				if (this.IsArray)
+				if (IsArray)
 				{
-					int num = System.Math.Min(this.m_list.Count, 3);
-					for (int i = 0; i < num; i++)
+					int count = Math.Min(m_list.Count, 3);
+					for (int i = 0; i < count; i++)
 					{
-						result[i] = (float)this.m_list[i];
+						result[i] = (float)m_list[i];
 					}
 				}
 				return result;
 			}
 			set
 			{
-				this.m_type = ksJSON.Types.ARRAY;
-				this.m_list = new System.Collections.Generic.List<ksJSON>();
-				this.m_constList = null;
-				this.m_list.Add(value.X);
-				this.m_list.Add(value.Y);
-				this.m_list.Add(value.Z);
+				m_type = Types.ARRAY;
+				m_list = new List<ksJSON>();
+				m_constList = null;
+				m_list.Add(value.X);
+				m_list.Add(value.Y);
+				m_list.Add(value.Z);
 			}
 		}
 
 		public ksJSON(ksVector3 value)
 		{
-			this.Vector3 = value;
+			Vector3 = value;
 		}
 
 		public static implicit operator ksJSON(ksVector3 value)
@@ -675,7 +678,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref ksVector3 field)
 		{
-			return this.GetField<ksVector3>(name, ref field, (ksJSON value) => (ksVector3)value);
+			return GetField<ksVector3>(name, ref field, (ksJSON value) => (ksVector3)value);
 		}
 
 		/// <summary>
@@ -686,31 +689,31 @@ namespace VALSANO.Reactor
 			get
 			{
 				ksQuaternion result = ksQuaternion.Identity;
-				if (this.IsArray)
+				if (IsArray)
 				{
-					int num = System.Math.Min(this.m_list.Count, 4);
-					for (int i = 0; i < num; i++)
+					int count = Math.Min(m_list.Count, 4);
+					for (int i = 0; i < count; i++)
 					{
-						result[i] = (float)this.m_list[i];
+						result[i] = (float)m_list[i];
 					}
 				}
 				return result;
 			}
 			set
 			{
-				this.m_type = ksJSON.Types.ARRAY;
-				this.m_list = new System.Collections.Generic.List<ksJSON>();
-				this.m_constList = null;
-				this.m_list.Add(value.X);
-				this.m_list.Add(value.Y);
-				this.m_list.Add(value.Z);
-				this.m_list.Add(value.W);
+				m_type = Types.ARRAY;
+				m_list = new List<ksJSON>();
+				m_constList = null;
+				m_list.Add(value.X);
+				m_list.Add(value.Y);
+				m_list.Add(value.Z);
+				m_list.Add(value.W);
 			}
 		}
 
 		public ksJSON(ksQuaternion value)
 		{
-			this.Quaternion = value;
+			Quaternion = value;
 		}
 
 		public static implicit operator ksJSON(ksQuaternion value)
@@ -729,7 +732,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref ksQuaternion field)
 		{
-			return this.GetField<ksQuaternion>(name, ref field, (ksJSON value) => (ksQuaternion)value);
+			return GetField<ksQuaternion>(name, ref field, (ksJSON value) => (ksQuaternion)value);
 		}
 
 		/// <summary>
@@ -740,31 +743,31 @@ namespace VALSANO.Reactor
 			get
 			{
 				ksColor result = ksColor.Zero;
-				if (this.IsArray)
+				if (IsArray)
 				{
-					int num = System.Math.Min(this.m_list.Count, 4);
-					for (int i = 0; i < num; i++)
+					int count = Math.Min(m_list.Count, 4);
+					for (int i = 0; i < count; i++)
 					{
-						result[i] = (float)this.m_list[i];
+						result[i] = (float)m_list[i];
 					}
 				}
 				return result;
 			}
 			set
 			{
-				this.m_type = ksJSON.Types.ARRAY;
-				this.m_list = new System.Collections.Generic.List<ksJSON>();
-				this.m_constList = null;
-				this.m_list.Add(value.R);
-				this.m_list.Add(value.G);
-				this.m_list.Add(value.B);
-				this.m_list.Add(value.A);
+				m_type = Types.ARRAY;
+				m_list = new List<ksJSON>();
+				m_constList = null;
+				m_list.Add(value.R);
+				m_list.Add(value.G);
+				m_list.Add(value.B);
+				m_list.Add(value.A);
 			}
 		}
 
 		public ksJSON(ksColor value)
 		{
-			this.Color = value;
+			Color = value;
 		}
 
 		public static implicit operator ksJSON(ksColor value)
@@ -783,7 +786,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref ksColor field)
 		{
-			return this.GetField<ksColor>(name, ref field, (ksJSON value) => (ksColor)value);
+			return GetField<ksColor>(name, ref field, (ksJSON value) => (ksColor)value);
 		}
 
 		/// <summary>
@@ -796,15 +799,15 @@ namespace VALSANO.Reactor
 			{
 				value = new ksJSON();
 			}
-			if (!this.IsArray)
+			if (!IsArray)
 			{
-				this.m_type = ksJSON.Types.ARRAY;
-				if (this.m_list == null)
+				m_type = Types.ARRAY;
+				if (m_list == null)
 				{
-					this.m_list = new System.Collections.Generic.List<ksJSON>();
+					m_list = new List<ksJSON>();
 				}
 			}
-			this.m_list.Add(value);
+			m_list.Add(value);
 		}
 
 		/// <summary>
@@ -817,27 +820,27 @@ namespace VALSANO.Reactor
 			{
 				value = new ksJSON();
 			}
-			if (!this.IsObject)
+			if (!IsObject)
 			{
-				if (this.m_fields == null)
+				if (m_fields == null)
 				{
-					this.m_fields = new System.Collections.Generic.Dictionary<string, ksJSON>();
+					m_fields = new Dictionary<string, ksJSON>();
 				}
-				this.m_type = ksJSON.Types.OBJECT;
+				m_type = Types.OBJECT;
 			}
-			this.m_fields[name] = value;
+			m_fields[name] = value;
 		}
 
 		public ksJSON GetField(string name)
 		{
-			if (!this.IsObject)
+			if (!IsObject)
 			{
-				throw new System.Exception("JSON is not an object");
+				throw new Exception("JSON is not an object");
 			}
 			ksJSON result;
-			if (!this.m_fields.TryGetValue(name, out result))
+			if (!m_fields.TryGetValue(name, out result))
 			{
-				throw new System.Collections.Generic.KeyNotFoundException("Field " + name + " is not in the JSON object");
+				throw new KeyNotFoundException("Field " + name + " is not in the JSON object");
 			}
 			return result;
 		}
@@ -848,7 +851,7 @@ namespace VALSANO.Reactor
 		public ksJSON GetField(string name, ksJSON defaultValue)
 		{
 			ksJSON result;
-			if (!this.IsObject || !this.m_fields.TryGetValue(name, out result))
+			if (!IsObject || !m_fields.TryGetValue(name, out result))
 			{
 				return defaultValue;
 			}
@@ -857,7 +860,7 @@ namespace VALSANO.Reactor
 
 		public bool GetField(string name, ref ksJSON field)
 		{
-			return this.GetField<ksJSON>(name, ref field, (ksJSON value) => value);
+			return GetField<ksJSON>(name, ref field, (ksJSON value) => value);
 		}
 
 		/// <summary>
@@ -867,7 +870,7 @@ namespace VALSANO.Reactor
 		private bool GetField<T>(string name, ref T field, ksJSON.Getter<T> getter)
 		{
 			ksJSON arg;
-			if (this.IsObject && this.m_fields.TryGetValue(name, out arg))
+			if (IsObject && m_fields.TryGetValue(name, out arg))
 			{
 				field = getter(arg);
 				return true;
@@ -881,33 +884,33 @@ namespace VALSANO.Reactor
 		/// </summary>
 		public bool RemoveField(string name)
 		{
-			if (!this.IsObject)
+			if (!IsObject)
 			{
-				if (this.m_fields == null)
+				if (m_fields == null)
 				{
-					this.m_fields = new System.Collections.Generic.Dictionary<string, ksJSON>();
+					m_fields = new Dictionary<string, ksJSON>();
 				}
-				this.m_type = ksJSON.Types.OBJECT;
+				m_type = Types.OBJECT;
 			}
-			return this.m_fields.Remove(name);
+			return m_fields.Remove(name);
 		}
 
 		public bool HasField(string name)
 		{
-			return this.IsObject && this.m_fields.ContainsKey(name);
+			return IsObject && m_fields.ContainsKey(name);
 		}
 
 		public bool HasFields(params string[] names)
 		{
-			if (!this.IsObject)
+			if (!IsObject)
 			{
 				return false;
 			}
 			int i = 0;
-			int num = names.Length;
-			while (i < num)
+			int count = names.Length;
+			while (i < count)
 			{
-				if (!this.m_fields.ContainsKey(names[i]))
+				if (!m_fields.ContainsKey(names[i]))
 				{
 					return false;
 				}
@@ -918,24 +921,24 @@ namespace VALSANO.Reactor
 
 		public void Clear()
 		{
-			if (this.m_list != null)
+			if (m_list != null)
 			{
-				this.m_list.Clear();
+				m_list.Clear();
 			}
-			if (this.m_fields != null)
+			if (m_fields != null)
 			{
-				this.m_fields.Clear();
+				m_fields.Clear();
 			}
-			this.m_string = null;
-			this.m_double = 0.0;
-			this.m_long = 0L;
-			this.m_bool = false;
-			this.m_type = ksJSON.Types.NULL;
+			m_string = null;
+			m_double = 0.0;
+			m_long = 0L;
+			m_bool = false;
+			m_type = Types.NULL;
 		}
 
 		public override string ToString()
 		{
-			return this.String;
+			return String;
 		}
 
 		public static ksJSON Parse(string str)
@@ -954,23 +957,23 @@ namespace VALSANO.Reactor
 		/// </summary>
 		public bool Equals(ksJSON other)
 		{
-			if (other == null || this.m_type != other.m_type || this.Count != other.Count)
+			if (other == null || m_type != other.m_type || Count != other.Count)
 			{
 				return false;
 			}
-			if (this.m_type == ksJSON.Types.ARRAY)
+			if (m_type == Types.ARRAY)
 			{
-				for (int i = 0; i < this.m_list.Count; i++)
+				for (int i = 0; i < m_list.Count; i++)
 				{
-					if (!this.m_list[i].Equals(other.m_list[i]))
+					if (!m_list[i].Equals(other.m_list[i]))
 					{
 						return false;
 					}
 				}
 			}
-			else if (this.m_type == ksJSON.Types.OBJECT)
+			else if (m_type == Types.OBJECT)
 			{
-				foreach (System.Collections.Generic.KeyValuePair<string, ksJSON> current in this.m_fields)
+				foreach (KeyValuePair<string, ksJSON> current in m_fields)
 				{
 					if (!other.HasField(current.Key) || !current.Value.Equals(other[current.Key]))
 					{
@@ -980,16 +983,16 @@ namespace VALSANO.Reactor
 			}
 			else
 			{
-				switch (this.m_type)
+				switch (m_type)
 				{
-				case ksJSON.Types.FLOAT:
-					return this.m_double == other.Double || (double.IsNaN(this.m_double) && double.IsNaN(other.Double));
-				case ksJSON.Types.INT:
-					return this.m_long == other.Long;
-				case ksJSON.Types.BOOL:
-					return this.m_bool == other.Bool;
-				case ksJSON.Types.STRING:
-					return this.m_string == other.String;
+				case Types.FLOAT:
+					return m_double == other.Double || (double.IsNaN(m_double) && double.IsNaN(other.Double));
+				case Types.INT:
+					return m_long == other.Long;
+				case Types.BOOL:
+					return m_bool == other.Bool;
+				case Types.STRING:
+					return m_string == other.String;
 				}
 			}
 			return true;
