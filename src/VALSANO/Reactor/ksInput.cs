@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace VALSANO.Reactor
 {
 	/// <summary>
@@ -14,61 +16,61 @@ namespace VALSANO.Reactor
 			RELEASED = 3
 		}
 
-		private System.Collections.Generic.Dictionary<uint, ksInput.State> m_buttonStates = new System.Collections.Generic.Dictionary<uint, ksInput.State>();
+		private Dictionary<uint, State> m_buttonStates = new Dictionary<uint, State>();
 
-		private System.Collections.Generic.Dictionary<uint, float> m_axes = new System.Collections.Generic.Dictionary<uint, float>();
+		private Dictionary<uint, float> m_axes = new Dictionary<uint, float>();
 
 		public ksInput()
 		{
-			this.m_buttonStates = new System.Collections.Generic.Dictionary<uint, ksInput.State>();
-			this.m_axes = new System.Collections.Generic.Dictionary<uint, float>();
+			m_buttonStates = new Dictionary<uint, State>();
+			m_axes = new Dictionary<uint, float>();
 		}
 
 		/// <summary>
 		/// Takes ownership of the given dictionaries without copying; only Clone passes fresh
 		/// copies.
 		/// </summary>
-		private ksInput(System.Collections.Generic.Dictionary<uint, ksInput.State> buttonStates, System.Collections.Generic.Dictionary<uint, float> axes)
+		private ksInput(Dictionary<uint, State> buttonStates, Dictionary<uint, float> axes)
 		{
-			this.m_buttonStates = buttonStates;
-			this.m_axes = axes;
+			m_buttonStates = buttonStates;
+			m_axes = axes;
 		}
 
 		public bool IsDown(uint button)
 		{
-			ksInput.State state = this.GetState(button);
-			return state == ksInput.State.DOWN || state == ksInput.State.PRESSED;
+			State state = GetState(button);
+			return state == State.DOWN || state == State.PRESSED;
 		}
 
 		public bool IsPressed(uint button)
 		{
-			return this.GetState(button) == ksInput.State.PRESSED;
+			return GetState(button) == State.PRESSED;
 		}
 
 		public bool IsReleased(uint button)
 		{
-			return this.GetState(button) == ksInput.State.RELEASED;
+			return GetState(button) == State.RELEASED;
 		}
 
 		public float GetAxis(uint axis)
 		{
-			float num = 0f;
-			if (!this.m_axes.TryGetValue(axis, out num))
+			float value = 0f;
+			if (!m_axes.TryGetValue(axis, out value))
 			{
 				return 0f;
 			}
-			return num;
+			return value;
 		}
 
 		/// <summary>
 		/// A button with no entry reads as UP, so an unused id needs no entry.
 		/// </summary>
-		internal ksInput.State GetState(uint button)
+		internal State GetState(uint button)
 		{
-			ksInput.State result;
-			if (!this.m_buttonStates.TryGetValue(button, out result))
+			State result;
+			if (!m_buttonStates.TryGetValue(button, out result))
 			{
-				return ksInput.State.UP;
+				return State.UP;
 			}
 			return result;
 		}
@@ -80,17 +82,17 @@ namespace VALSANO.Reactor
 		/// </summary>
 		internal bool SetButton(uint button, bool down)
 		{
-			ksInput.State state = this.GetState(button);
-			bool flag = state == ksInput.State.DOWN || state == ksInput.State.PRESSED;
+			State state = GetState(button);
+			bool wasDown = state == State.DOWN || state == State.PRESSED;
 			if (down)
 			{
-				this.m_buttonStates[button] = ((!flag) ? ksInput.State.PRESSED : ksInput.State.DOWN);
+				m_buttonStates[button] = ((!wasDown) ? State.PRESSED : State.DOWN);
 			}
 			else
 			{
-				this.m_buttonStates[button] = ((!flag) ? ksInput.State.UP : ksInput.State.RELEASED);
+				m_buttonStates[button] = ((!wasDown) ? State.UP : State.RELEASED);
 			}
-			return state != this.m_buttonStates[button];
+			return state != m_buttonStates[button];
 		}
 
 		/// <summary>
@@ -105,14 +107,14 @@ namespace VALSANO.Reactor
 			}
 			value = System.Math.Max(-1f, value);
 			value = System.Math.Min(1f, value);
-			float axis2 = this.GetAxis(axis);
-			this.m_axes[axis] = value;
-			return axis2 != value;
+			float previousValue = GetAxis(axis);
+			m_axes[axis] = value;
+			return previousValue != value;
 		}
 
-		internal void SetState(uint button, ksInput.State state)
+		internal void SetState(uint button, State state)
 		{
-			this.m_buttonStates[button] = state;
+			m_buttonStates[button] = state;
 		}
 
 		/// <summary>
@@ -120,7 +122,7 @@ namespace VALSANO.Reactor
 		/// </summary>
 		internal ksInput Clone()
 		{
-			return new ksInput(new System.Collections.Generic.Dictionary<uint, ksInput.State>(this.m_buttonStates), new System.Collections.Generic.Dictionary<uint, float>(this.m_axes));
+			return new ksInput(new Dictionary<uint, State>(m_buttonStates), new Dictionary<uint, float>(m_axes));
 		}
 	}
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace VALSANO.Reactor
 {
 	/// <summary>
@@ -6,19 +8,19 @@ namespace VALSANO.Reactor
 	/// </summary>
 	public class ksInputRegistrar
 	{
-		private System.Collections.Generic.Dictionary<uint, int> m_buttonCounts = new System.Collections.Generic.Dictionary<uint, int>();
+		private Dictionary<uint, int> m_buttonCounts = new Dictionary<uint, int>();
 
-		private System.Collections.Generic.Dictionary<uint, int> m_axisCounts = new System.Collections.Generic.Dictionary<uint, int>();
+		private Dictionary<uint, int> m_axisCounts = new Dictionary<uint, int>();
 
-		private System.Collections.Generic.Dictionary<uint, int> m_controllerCounts = new System.Collections.Generic.Dictionary<uint, int>();
+		private Dictionary<uint, int> m_controllerCounts = new Dictionary<uint, int>();
 
 		private uint[] m_reportedControllers = new uint[0];
 
-		private System.Collections.Generic.List<uint> m_buttons = new System.Collections.Generic.List<uint>();
+		private List<uint> m_buttons = new List<uint>();
 
-		private System.Collections.Generic.List<uint> m_axes = new System.Collections.Generic.List<uint>();
+		private List<uint> m_axes = new List<uint>();
 
-		private System.Collections.Generic.List<uint> m_controllers = new System.Collections.Generic.List<uint>();
+		private List<uint> m_controllers = new List<uint>();
 
 		/// <summary>
 		/// Selects whether RegisterButtons and RegisterAxes add or remove; the controller methods
@@ -30,27 +32,27 @@ namespace VALSANO.Reactor
 
 		private int m_numReportedControllers;
 
-		internal System.Collections.Generic.List<uint> Buttons
+		internal List<uint> Buttons
 		{
 			get
 			{
-				return this.m_buttons;
+				return m_buttons;
 			}
 		}
 
-		internal System.Collections.Generic.List<uint> Axes
+		internal List<uint> Axes
 		{
 			get
 			{
-				return this.m_axes;
+				return m_axes;
 			}
 		}
 
-		internal System.Collections.Generic.List<uint> Controllers
+		internal List<uint> Controllers
 		{
 			get
 			{
-				return this.m_controllers;
+				return m_controllers;
 			}
 		}
 
@@ -58,11 +60,11 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_stateDirty;
+				return m_stateDirty;
 			}
 			set
 			{
-				this.m_stateDirty = value;
+				m_stateDirty = value;
 			}
 		}
 
@@ -70,7 +72,7 @@ namespace VALSANO.Reactor
 		{
 			get
 			{
-				return this.m_numReportedControllers;
+				return m_numReportedControllers;
 			}
 		}
 
@@ -84,55 +86,55 @@ namespace VALSANO.Reactor
 		/// </summary>
 		public void RegisterButtons(params uint[] buttons)
 		{
-			foreach (uint num in buttons)
+			foreach (uint button in buttons)
 			{
-				if (this.m_buttonCounts.ContainsKey(num))
+				if (m_buttonCounts.ContainsKey(button))
 				{
-					if (this.m_registering)
+					if (m_registering)
 					{
-						this.m_buttonCounts[num]++;
+						m_buttonCounts[button]++;
 					}
 					else
 					{
-						this.m_buttonCounts[num]--;
-						if (this.m_buttonCounts[num] <= 0)
+						m_buttonCounts[button]--;
+						if (m_buttonCounts[button] <= 0)
 						{
 							// RemoveButton removes the count entry again; removing a missing key
 							// does nothing.
-							this.m_buttonCounts.Remove(num);
-							this.RemoveButton(num);
+							m_buttonCounts.Remove(button);
+							RemoveButton(button);
 						}
 					}
 				}
-				else if (this.m_registering)
+				else if (m_registering)
 				{
-					this.AddButton(num);
+					AddButton(button);
 				}
 			}
 		}
 
 		public void RegisterAxes(params uint[] axes)
 		{
-			foreach (uint num in axes)
+			foreach (uint axis in axes)
 			{
-				if (this.m_axisCounts.ContainsKey(num))
+				if (m_axisCounts.ContainsKey(axis))
 				{
-					if (this.m_registering)
+					if (m_registering)
 					{
-						this.m_axisCounts[num]++;
+						m_axisCounts[axis]++;
 					}
 					else
 					{
-						this.m_axisCounts[num]--;
-						if (this.m_axisCounts[num] <= 0)
+						m_axisCounts[axis]--;
+						if (m_axisCounts[axis] <= 0)
 						{
-							this.RemoveAxis(num);
+							RemoveAxis(axis);
 						}
 					}
 				}
-				else if (this.m_registering)
+				else if (m_registering)
 				{
-					this.AddAxis(num);
+					AddAxis(axis);
 				}
 			}
 		}
@@ -144,14 +146,14 @@ namespace VALSANO.Reactor
 		internal void RegisterController(ksPlayerController controller)
 		{
 			uint type = controller.Type;
-			if (this.m_controllerCounts.ContainsKey(type))
+			if (m_controllerCounts.ContainsKey(type))
 			{
-				this.m_controllerCounts[type]++;
+				m_controllerCounts[type]++;
 				return;
 			}
-			this.m_controllerCounts[type] = 1;
-			this.m_controllers.Add(type);
-			this.m_registering = true;
+			m_controllerCounts[type] = 1;
+			m_controllers.Add(type);
+			m_registering = true;
 			controller.RegisterInputs(this);
 		}
 
@@ -162,16 +164,16 @@ namespace VALSANO.Reactor
 		internal void UnregisterController(ksPlayerController controller)
 		{
 			uint type = controller.Type;
-			if (!this.m_controllerCounts.ContainsKey(type))
+			if (!m_controllerCounts.ContainsKey(type))
 			{
 				return;
 			}
-			this.m_controllerCounts[type]--;
-			if (this.m_controllerCounts[type] <= 0)
+			m_controllerCounts[type]--;
+			if (m_controllerCounts[type] <= 0)
 			{
-				this.m_controllerCounts.Remove(type);
-				this.m_controllers.Remove(type);
-				this.m_registering = false;
+				m_controllerCounts.Remove(type);
+				m_controllers.Remove(type);
+				m_registering = false;
 				controller.RegisterInputs(this);
 			}
 		}
@@ -183,15 +185,15 @@ namespace VALSANO.Reactor
 		/// </summary>
 		internal bool CheckControllersDirty()
 		{
-			if (this.m_reportedControllers.Length != this.m_controllers.Count)
+			if (m_reportedControllers.Length != m_controllers.Count)
 			{
 				return true;
 			}
-			uint[] reportedControllers = this.m_reportedControllers;
+			uint[] reportedControllers = m_reportedControllers;
 			for (int i = 0; i < reportedControllers.Length; i++)
 			{
 				uint key = reportedControllers[i];
-				if (!this.m_controllerCounts.ContainsKey(key))
+				if (!m_controllerCounts.ContainsKey(key))
 				{
 					return true;
 				}
@@ -201,8 +203,8 @@ namespace VALSANO.Reactor
 
 		internal void RecordControllers()
 		{
-			this.m_reportedControllers = this.m_controllers.ToArray();
-			this.m_numReportedControllers = this.m_reportedControllers.Length;
+			m_reportedControllers = m_controllers.ToArray();
+			m_numReportedControllers = m_reportedControllers.Length;
 		}
 
 		/// <summary>
@@ -211,30 +213,30 @@ namespace VALSANO.Reactor
 		/// </summary>
 		internal void Clear()
 		{
-			this.m_buttonCounts.Clear();
-			this.m_axisCounts.Clear();
-			this.m_controllerCounts.Clear();
-			this.m_buttons.Clear();
-			this.m_axes.Clear();
-			this.m_controllers.Clear();
-			this.m_reportedControllers = new uint[0];
-			this.m_numReportedControllers = 0;
-			this.m_stateDirty = false;
+			m_buttonCounts.Clear();
+			m_axisCounts.Clear();
+			m_controllerCounts.Clear();
+			m_buttons.Clear();
+			m_axes.Clear();
+			m_controllers.Clear();
+			m_reportedControllers = new uint[0];
+			m_numReportedControllers = 0;
+			m_stateDirty = false;
 		}
 
 		internal bool IsButtonRegistered(uint button)
 		{
-			return this.m_buttonCounts.ContainsKey(button);
+			return m_buttonCounts.ContainsKey(button);
 		}
 
 		internal bool IsAxisRegistered(uint axis)
 		{
-			return this.m_axisCounts.ContainsKey(axis);
+			return m_axisCounts.ContainsKey(axis);
 		}
 
 		internal bool IsControllerRegistered(uint controller)
 		{
-			return this.m_controllerCounts.ContainsKey(controller);
+			return m_controllerCounts.ContainsKey(controller);
 		}
 
 		/// <summary>
@@ -243,25 +245,25 @@ namespace VALSANO.Reactor
 		/// </summary>
 		private void AddButton(uint button)
 		{
-			this.m_buttonCounts[button] = 1;
+			m_buttonCounts[button] = 1;
 			int i = 0;
-			int count = this.m_buttons.Count;
+			int count = m_buttons.Count;
 			while (i < count)
 			{
-				if (button < this.m_buttons[i])
+				if (button < m_buttons[i])
 				{
-					this.m_buttons.Insert(i, button);
+					m_buttons.Insert(i, button);
 					return;
 				}
 				i++;
 			}
-			this.m_buttons.Add(button);
+			m_buttons.Add(button);
 		}
 
 		private void RemoveButton(uint button)
 		{
-			this.m_buttonCounts.Remove(button);
-			this.m_buttons.Remove(button);
+			m_buttonCounts.Remove(button);
+			m_buttons.Remove(button);
 		}
 
 		/// <summary>
@@ -269,25 +271,25 @@ namespace VALSANO.Reactor
 		/// </summary>
 		private void AddAxis(uint axis)
 		{
-			this.m_axisCounts[axis] = 1;
+			m_axisCounts[axis] = 1;
 			int i = 0;
-			int count = this.m_axes.Count;
+			int count = m_axes.Count;
 			while (i < count)
 			{
-				if (axis < this.m_axes[i])
+				if (axis < m_axes[i])
 				{
-					this.m_axes.Insert(i, axis);
+					m_axes.Insert(i, axis);
 					return;
 				}
 				i++;
 			}
-			this.m_axes.Add(axis);
+			m_axes.Add(axis);
 		}
 
 		private void RemoveAxis(uint axis)
 		{
-			this.m_axisCounts.Remove(axis);
-			this.m_axes.Remove(axis);
+			m_axisCounts.Remove(axis);
+			m_axes.Remove(axis);
 		}
 	}
 }
