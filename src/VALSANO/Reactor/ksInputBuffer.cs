@@ -44,63 +44,63 @@ namespace VALSANO.Reactor
         {
             // A char takes two bytes here, as UTF-16.
             char value = BitConverter.ToChar(m_buffer, m_offset);
-            m_offset += 2;
+            m_offset += sizeof(char);
             return value;
         }
 
         public short GetShort()
         {
             short value = BitConverter.ToInt16(m_buffer, m_offset);
-            m_offset += 2;
+            m_offset += sizeof(short);
             return value;
         }
 
         public ushort GetUShort()
         {
             ushort value = BitConverter.ToUInt16(m_buffer, m_offset);
-            m_offset += 2;
+            m_offset += sizeof(ushort);
             return value;
         }
 
         public int GetInt()
         {
             int value = BitConverter.ToInt32(m_buffer, m_offset);
-            m_offset += 4;
+            m_offset += sizeof(int);
             return value;
         }
 
         public uint GetUInt()
         {
             uint value = BitConverter.ToUInt32(m_buffer, m_offset);
-            m_offset += 4;
+            m_offset += sizeof(uint);
             return value;
         }
 
         public long GetLong()
         {
             long value = BitConverter.ToInt64(m_buffer, m_offset);
-            m_offset += 8;
+            m_offset += sizeof(long);
             return value;
         }
 
         public ulong GetULong()
         {
             ulong value = BitConverter.ToUInt64(m_buffer, m_offset);
-            m_offset += 8;
+            m_offset += sizeof(ulong);
             return value;
         }
 
         public float GetFloat()
         {
             float value = BitConverter.ToSingle(m_buffer, m_offset);
-            m_offset += 4;
+            m_offset += sizeof(float);
             return value;
         }
 
         public double GetDouble()
         {
             double value = BitConverter.ToDouble(m_buffer, m_offset);
-            m_offset += 8;
+            m_offset += sizeof(double);
             return value;
         }
 
@@ -160,52 +160,52 @@ namespace VALSANO.Reactor
 
         public byte[] GetByteArray()
         {
-            return this.GetArray<byte>(1);
+            return this.GetArray<byte>(sizeof(byte));
         }
 
         public char[] GetCharArray()
         {
-            return this.GetArray<char>(2);
+            return this.GetArray<char>(sizeof(char));
         }
 
         public short[] GetShortArray()
         {
-            return this.GetArray<short>(2);
+            return this.GetArray<short>(sizeof(short));
         }
 
         public ushort[] GetUShortArray()
         {
-            return this.GetArray<ushort>(2);
+            return this.GetArray<ushort>(sizeof(ushort));
         }
 
         public int[] GetIntArray()
         {
-            return this.GetArray<int>(4);
+            return this.GetArray<int>(sizeof(int));
         }
 
         public uint[] GetUIntArray()
         {
-            return this.GetArray<uint>(4);
+            return this.GetArray<uint>(sizeof(uint));
         }
 
         public long[] GetLongArray()
         {
-            return this.GetArray<long>(8);
+            return this.GetArray<long>(sizeof(long));
         }
 
         public ulong[] GetULongArray()
         {
-            return this.GetArray<ulong>(8);
+            return this.GetArray<ulong>(sizeof(ulong));
         }
 
         public float[] GetFloatArray()
         {
-            return this.GetArray<float>(4);
+            return this.GetArray<float>(sizeof(float));
         }
 
         public double[] GetDoubleArray()
         {
-            return this.GetArray<double>(8);
+            return this.GetArray<double>(sizeof(double));
         }
 
         public string[] GetStringArray()
