@@ -589,9 +589,9 @@ namespace VALSANO.Reactor
             {
                 if (m_count > 0)
                 {
-                    var tmp = m_queue.Dequeue();
+                    var value = m_queue.Dequeue();
                     --m_count;
-                    return tmp;
+                    return value;
                 }
                 return default(T);
             }

@@ -1819,11 +1819,11 @@ namespace VALSANO.Reactor
         default:
           return Types.UNDEFINED;
       }
-      // OR-ing with INT_ARRAY (0x08) sets the array flag, turning each scalar type into its array
-      // form. For example, FLOAT 1 becomes 0x09, which is FLOAT_ARRAY. This relies on each array
-      // value being its scalar value plus 0x08.
+      // Setting the array flag turns each scalar type into its array form. For example, FLOAT 1
+      // becomes 0x09, which is FLOAT_ARRAY. This relies on each array value being its scalar value
+      // plus ARRAY_FLAG.
       if (inArray)
-        type |= Types.INT_ARRAY;
+        type |= (Types)ARRAY_FLAG;
       return type;
     }
     
