@@ -221,17 +221,17 @@ namespace VALSANO.Reactor
             {
                 // Infinity, NegInfinity and NaN are accepted here to match the words JSONPrinter
                 // writes when allowNaN is set.
-                case "Infinity":
+                case ksJSON.Literals.INFINITY:
                     return float.PositiveInfinity;
-                case "NegInfinity":
+                case ksJSON.Literals.NEG_INFINITY:
                     return float.NegativeInfinity;
-                case "NaN":
+                case ksJSON.Literals.NAN:
                     return float.NaN;
-                case "true":
+                case ksJSON.Literals.TRUE:
                     return true;
-                case "false":
+                case ksJSON.Literals.FALSE:
                     return false;
-                case "null":
+                case ksJSON.Literals.NULL:
                     return new ksJSON();
             }
 

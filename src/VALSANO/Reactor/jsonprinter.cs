@@ -38,7 +38,7 @@ namespace VALSANO.Reactor
         {
             if (json == null)
             {
-                builder.Append("null");
+                builder.Append(ksJSON.Literals.NULL);
                 return;
             }
 
@@ -56,7 +56,7 @@ namespace VALSANO.Reactor
                     builder.Append(json.Long);
                     break;
                 case ksJSON.Types.BOOL:
-                    builder.Append(json.Bool ? "true" : "false");
+                    builder.Append(json.Bool ? ksJSON.Literals.TRUE : ksJSON.Literals.FALSE);
                     break;
                 case ksJSON.Types.OBJECT:
                     PrintObject(json, builder, parents, depth, pretty, allowNaN);
@@ -66,7 +66,7 @@ namespace VALSANO.Reactor
                     break;
                 // Null types and any type not handled above print as null.
                 default:
-                    builder.Append("null");
+                    builder.Append(ksJSON.Literals.NULL);
                     break;
             }
         }
@@ -154,19 +154,19 @@ namespace VALSANO.Reactor
             {
                 // Without allowNaN, values that JSON cannot represent are written as null, so
                 // reading them back gives null, not the float.
-                builder.Append(allowNaN ? "NaN" : "null");
+                builder.Append(allowNaN ? ksJSON.Literals.NAN : ksJSON.Literals.NULL);
                 return;
             }
 
             if (float.IsPositiveInfinity(value))
             {
-                builder.Append(allowNaN ? "Infinity" : "null");
+                builder.Append(allowNaN ? ksJSON.Literals.INFINITY : ksJSON.Literals.NULL);
                 return;
             }
 
             if (float.IsNegativeInfinity(value))
             {
-                builder.Append(allowNaN ? "NegInfinity" : "null");
+                builder.Append(allowNaN ? ksJSON.Literals.NEG_INFINITY : ksJSON.Literals.NULL);
                 return;
             }
 
