@@ -170,8 +170,8 @@ namespace VALSANO.Reactor {
 		}
 		public static float Dot(ksVector2 lhs, ksVector2 rhs) { return lhs.X * rhs.X + lhs.Y * rhs.Y; }
 
-		public static ksVector2 Max(ksVector2 lhs, ksVector2 rhs) { return new ksVector2((float)System.Math.Max(lhs.X, rhs.X), (float)System.Math.Max(lhs.Y, rhs.Y)); }
-		public static ksVector2 Min(ksVector2 lhs, ksVector2 rhs) { return new ksVector2((float)System.Math.Min(lhs.X, rhs.X), (float)System.Math.Min(lhs.Y, rhs.Y)); }
+		public static ksVector2 Max(ksVector2 lhs, ksVector2 rhs) { return new ksVector2(System.Math.Max(lhs.X, rhs.X), System.Math.Max(lhs.Y, rhs.Y)); }
+		public static ksVector2 Min(ksVector2 lhs, ksVector2 rhs) { return new ksVector2(System.Math.Min(lhs.X, rhs.X), System.Math.Min(lhs.Y, rhs.Y)); }
 
 		/// <summary>
 		/// Projecting onto a zero target returns zero instead of dividing by zero.

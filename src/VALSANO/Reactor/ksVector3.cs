@@ -153,8 +153,8 @@ namespace VALSANO.Reactor {
 		public static float Dot(ksVector3 lhs, ksVector3 rhs) { return lhs.X * rhs.X + lhs.Y * rhs.Y + lhs.Z * rhs.Z; }
 		public static ksVector3 Cross(ksVector3 lhs, ksVector3 rhs) { return new ksVector3(lhs.Y * rhs.Z - lhs.Z * rhs.Y, lhs.Z * rhs.X - lhs.X * rhs.Z, lhs.X * rhs.Y - lhs.Y * rhs.X); }
 
-		public static ksVector3 Max(ksVector3 lhs, ksVector3 rhs) { return new ksVector3((float)System.Math.Max(lhs.X, rhs.X), (float)System.Math.Max(lhs.Y, rhs.Y), (float)System.Math.Max(lhs.Z, rhs.Z)); }
-		public static ksVector3 Min(ksVector3 lhs, ksVector3 rhs) { return new ksVector3((float)System.Math.Min(lhs.X, rhs.X), (float)System.Math.Min(lhs.Y, rhs.Y), (float)System.Math.Min(lhs.Z, rhs.Z)); }
+		public static ksVector3 Max(ksVector3 lhs, ksVector3 rhs) { return new ksVector3(System.Math.Max(lhs.X, rhs.X), System.Math.Max(lhs.Y, rhs.Y), System.Math.Max(lhs.Z, rhs.Z)); }
+		public static ksVector3 Min(ksVector3 lhs, ksVector3 rhs) { return new ksVector3(System.Math.Min(lhs.X, rhs.X), System.Math.Min(lhs.Y, rhs.Y), System.Math.Min(lhs.Z, rhs.Z)); }
 
 		/// <summary>
 		/// normal is normalized in place and tangent is replaced by a unit vector perpendicular to
